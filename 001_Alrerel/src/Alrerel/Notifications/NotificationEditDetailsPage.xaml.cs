@@ -1,0 +1,220 @@
+using System;
+using System.Linq;
+using System.Reactive.Linq;
+using System.Runtime.CompilerServices;
+using CarouselView.FormsPlugin.Abstractions;
+using Alrerel.UI.Controls;
+using Alrerel.UI.Pages;
+using ReactiveUI;
+using ReactiveUI.XamForms;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace Alrerel.Notifications
+{
+    public partial class NotificationEditDetailsPage : BasePage<NotificationEditDetailsViewModel>
+    {
+        public NotificationEditDetailsPage()
+        {
+            InitializeComponent();
+        }
+
+        protected override void SetupBindings(System.Reactive.Disposables.CompositeDisposable compositeDisposable)
+        {
+            this.Bind(ViewModel, x => x.IsLoading, x => x.indicator.IsRunning)
+                .DisposeWith(compositeDisposable);
+
+            this.WhenAnyValue(x => x.ViewModel)
+                .Where(x => x != null && !x.Initialized)
+                .SelectMany(x => x.LoadItemsCommand.Execute())
+                .Subscribe(x => 
+                    carouselView.IsVisible = true)
+                .DisposeWith(compositeDisposable);
+
+            this.WhenAnyValue(x => x.ViewModel.SelectedTabIndex)
+                .Where(x => x != -1)
+                .ObserveOn(RxApp.MainThreadScheduler)
+                .Subscribe(x =>
+                    Handle_TabPositionSelected(null, new TabPositionSelectedEventArgs { NewValue = x }))
+                .DisposeWith(compositeDisposable);
+        }
+
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+
+            if (ViewModel.Initialized && ViewModel.CanRefresh)
+                ViewModel.RefreshOptions();
+        }
+
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+
+            var navigationStack = Navigation.NavigationStack;
+
+            if (navigationStack.Count == 1)
+                return;
+
+            var prevPage = navigationStack[navigationStack.Count - 2];
+
+            if (prevPage != null && prevPage is IBasePage && Navigation.ModalStack.Count == 1)
+                ((IBasePage)prevPage).OnRefresh();
+        }
+
+        void Handle_PositionSelected(object sender, PositionSelectedEventArgs e)
+        {
+            if (e.NewValue != tabView.SelectedIndex)
+            {
+                tabView.SetSelectedIndex(e.NewValue);
+                ViewModel.SelectedTarget = ViewModel.TabList[e.NewValue];
+            }
+        }
+
+        void Handle_TabPositionSelected(object sender, TabPositionSelectedEventArgs e)
+        {
+            if (carouselView != null)
+            {
+                carouselView.Position = e.NewValue;
+                ViewModel.SelectedTarget = ViewModel.TabList[e.NewValue];
+            }
+        }
+
+        void Handle_Scrolled(object sender, CarouselView.FormsPlugin.Abstractions.ScrolledEventArgs e)
+        {
+        }
+
+        void Handle_MessageTextChanged(object sender, TextChangedEventArgs e)
+        {
+            if (sender == null || e == null || ViewModel.TabList.IndexOf(ViewModel.SelectedTarget) != tabView.SelectedIndex)
+                return;
+            
+            var text = string.IsNullOrWhiteSpace(e.NewTextValue) ? string.Empty : e.NewTextValue;
+
+            if (ViewModel.CarouselViewList.Any(x => x.Target == ViewModel.SelectedTarget))
+            {
+                ViewModel.CarouselViewList.SingleOrDefault(x => x.Target == ViewModel.SelectedTarget).MessageEdited = true;
+
+                if (Alrerel.Resources.Strings._default.Equals(ViewModel.SelectedTarget))
+                {
+                    foreach (var view in ViewModel.CarouselViewList)
+                    {
+                        if (view.MessageEdited)
+                            continue;
+
+                        view.Message = text;
+                        
+                        ViewModel.EditNotification.Graph.Root.Verbiage.SingleOrDefault(x => x.Locale == ViewModel.TargetLocale && x.Target == ViewModel.notificationHelper.ReverseTargetHumanization(view.Target))
+                            .Text = text;
+                    }
+                }
+
+                ViewModel.CarouselViewList.SingleOrDefault(x => x.Target == ViewModel.SelectedTarget).Message = text;
+                ViewModel.EditNotification.Graph.Root.Verbiage.SingleOrDefault(x => x.Locale == ViewModel.TargetLocale && x.Target == ViewModel.notificationHelper.ReverseTargetHumanization(ViewModel.SelectedTarget))
+                        .Text = text;
+            }
+
+            ViewModel.CanNextStep = text.Length >= 3;
+        }
+
+        void EditResponseOption(object sender, EventArgs e)
+        {
+            var option = (Alrerel.Models.NotificationGraphNodeChoiceOption)((TappedEventArgs)e).Parameter;
+
+            ViewModel.SelectedResponseOption = option;
+
+            ViewModel.SelectedTarget = ViewModel.TabList[tabView.SelectedIndex];
+
+            ViewModel.EditResponseOption.Execute(option);
+        }
+
+        void PlayButtonPressed(object sender, EventArgs e)
+        {
+            var index = (int?)((TappedEventArgs)e).Parameter;
+
+            ViewModel.PlayAudio.Execute(index);
+        }
+
+        void RemoveVoiceFile(object sender, EventArgs e)
+        {
+            var index = (int?)((TappedEventArgs)e).Parameter;
+
+            ViewModel.RemoveAudio.Execute(index);
+        }
+
+        public async void Handle_RemoveTargetClicked(object sender, EventArgs e)
+        {
+            if (sender == null || e == null)
+                return;
+
+            var confirmed = await IoC.Locator.CurrentMutable.Resolve<CommonDialogs>().ConfirmTask(
+                string.Format(Alrerel.Resources.Strings.RemoveTargetTitle, ViewModel.SelectedTarget),
+                string.Format(Alrerel.Resources.Strings.RemoveTargetMessage, ViewModel.SelectedTarget),
+                Alrerel.Resources.Strings.Remove, Alrerel.Resources.Strings.Cancel);
+
+            if (!confirmed)
+                return;
+
+            var toRemove = ViewModel.CarouselViewList.SingleOrDefault(x => x.Target == ViewModel.TabList[tabView.SelectedIndex]);
+
+            if (toRemove == null || tabView.SelectedIndex == -1)
+                return;
+
+            var index = tabView.SelectedIndex;
+            var size = ViewModel.TabList.Count;
+            
+            ViewModel.TabList.Remove(ViewModel.TabList[tabView.SelectedIndex]);
+            ViewModel.CarouselViewList.Remove(toRemove);
+
+            tabView.RemoveTab(index, size);
+            ViewModel.Graph.Nodes.Remove(ViewModel.Graph.Nodes.SingleOrDefault(x => x.UID == ViewModel.notificationHelper.ReverseTargetHumanization(ViewModel.SelectedTarget)));
+
+            var counter = true;
+
+            foreach (var node in ViewModel.Graph.Nodes)
+                foreach (var c in node.Choices)
+                    foreach (var o in c.Options)
+                        if ((o.NextNodeId == ViewModel.notificationHelper.ReverseTargetHumanization(ViewModel.SelectedTarget) &&
+                            o.EndAction.Equals(Models.NotificationEdit.EndAction.goto_node.ToString())) || !ViewModel.Graph.Root.Choices.Any())
+                        {
+                            counter = false;
+                            break;
+                        }
+
+            if (counter)
+                ViewModel.CanNextStep = ViewModel.Graph.Root.Verbiage.SingleOrDefault(x => x.Target == ViewModel.notificationHelper.ReverseTargetHumanization(Alrerel.Resources.Strings._default)).Text.Length >= 3;
+
+            ViewModel.SelectedTarget = ViewModel.NotificationEditDetailsPageResources.TargetText;
+            ViewModel.IsSelectedTargetVoiceFileValid = true;
+
+            ViewModel.CanAddNewResponseOption = ViewModel.TabList.Count < ViewModel.MaximumTabs;
+            ViewModel.CanRemoveResponseOption = ViewModel.TabList.Count > ViewModel.MinimumTabs;
+
+            ViewModel.setViewModelParameters();
+        }
+
+        void Handle_AddButtonClicked(object sender, EventArgs e)
+        {
+            ViewModel.SelectedTarget = ViewModel.TabList[tabView.SelectedIndex];
+
+            ViewModel.AddNewResponseOption.Execute();
+        }
+
+        void Handle_RecordButtonClicked(object sender, EventArgs e)
+        {
+            var voiceFile = ViewModel.CarouselViewList.Single(x => x.Target == ViewModel.TabList[tabView.SelectedIndex]).VoiceFile;
+
+            ViewModel.RecordAudio.Execute(voiceFile);
+        }
+
+        void Handle_RemoveResponseOption(object sender, EventArgs e)
+        {
+            if (sender == null || e == null)
+                return;
+
+            var parameter = (Alrerel.Models.NotificationGraphNodeChoiceOption)((TappedEventArgs)e).Parameter;
+
+            ViewModel.RemoveResponseOption.Execute(parameter);
+        }
+    }
+}

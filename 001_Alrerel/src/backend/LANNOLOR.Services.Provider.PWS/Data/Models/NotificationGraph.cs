@@ -1,0 +1,7 @@
+namespace Alrerel.Models
+{
+    public class NotificationGraph
+    {
+        public NotificationGraphNode Root { get; set; }
+    }
+}

@@ -1,0 +1,16 @@
+#pragma warning disable 1591
+
+namespace Alrerel.UI.Droid {
+	
+	
+	/// <summary>
+	///  Resource se va genera automáticamente y va conține referințe la toate resursele proiectului.
+	/// </summary>
+	[global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "13.0.0.73")]
+	public partial class Resource {
+		static Resource() {
+			global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+		}
+	}
+}
+#pragma warning restore 1591
