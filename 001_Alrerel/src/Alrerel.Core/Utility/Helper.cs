@@ -1,4 +1,5 @@
 using System;
+using Splat;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 
@@ -20,7 +21,7 @@ namespace Alrerel.Core
             userDialog = Splat.Locator.Current.GetService<IUserDialogs>();
         }
 
-        public static async Task<T> TaskForWhenAllDone<T>(Task<T> task, string tag = "WhenAllDone")
+        public static async Task<T> TaskForWhenAllDone<T>(this Task<T> task, string tag = "WhenAllDone")
         {
             try
             {

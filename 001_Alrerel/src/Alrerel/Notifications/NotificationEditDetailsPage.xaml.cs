@@ -150,7 +150,7 @@ namespace Alrerel.Notifications
             var confirmed = await IoC.Locator.CurrentMutable.Resolve<CommonDialogs>().ConfirmTask(
                 string.Format(Alrerel.Resources.Strings.RemoveTargetTitle, ViewModel.SelectedTarget),
                 string.Format(Alrerel.Resources.Strings.RemoveTargetMessage, ViewModel.SelectedTarget),
-                Alrerel.Resources.Strings.Remove, Alrerel.Resources.Strings.Cancel);
+                Alrerel.Resources.Strings.remove, Alrerel.Resources.Strings.cancel);
 
             if (!confirmed)
                 return;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Net.Http;
 using Alrerel.Core;
-using Alrerel.Core.Extensions;
 using Alrerel.Interfaces;
 using AppEnvironment = Alrerel.Core.AppEnvironment;
 

@@ -163,7 +163,7 @@ namespace Alrerel.ViewModels
 
         public void DisplayToast(string message)
         {
-            var userDialogs = this.Resolve<IUserDialogs>();
+            var userDialogs = this.Resolve<IUserDialogs>(null);
             Observable.Start(() => userDialogs.Toast(message), RxApp.MainThreadScheduler);
         }
 

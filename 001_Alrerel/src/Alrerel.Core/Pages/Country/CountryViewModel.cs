@@ -1,3 +1,4 @@
+using Splat;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using Alrerel.Core.Interfaces;

@@ -3,7 +3,6 @@ using System.Globalization;
 using System.IO;
 using Microsoft.AppCenter.Crashes;
 using Microsoft.AppCenter.Analytics;
-using Alrerel.Core.Extensions;
 using Alrerel.Core.Interfaces;
 using Alrerel.Models;
 using System.Collections.Generic;

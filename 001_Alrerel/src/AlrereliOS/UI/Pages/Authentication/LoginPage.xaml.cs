@@ -2,6 +2,7 @@ using System;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using Rg.Plugins.Popup.Extensions;
+using Rg.Plugins.Popup.Services;
 using Alrerel.Country;
 using Alrerel.Interfaces;
 using Alrerel.UI.Controls;
@@ -21,6 +22,7 @@ namespace Alrerel.UI.Pages
 			InitializeComponent();
 			NavigationPage.SetHasNavigationBar(this, false);
 			SetStatusBarStyle(StatusBarStyle.Dark);
+			PopupNavigation.Instance.PopAllAsync();
 		}
 
 		protected override void SetupBindings(CompositeDisposable compositeDisposable)

@@ -8,6 +8,13 @@ namespace Alrerel.UI.Pages
 {
     public partial class LoginPage : BasePage<LoginViewModel>
     {
+        private StackLayout requestCodeForm, verificationForm, loginForm;
+        private Label selectedCountryLabel, version;
+        private CustomButton selectCountryTap;
+        private CustomEntry requestPhoneNumber, requestCodeEntry, textCodeEntry, username, password, environment, customEnvironment;
+        private Button requestButton, verifyCodeButton, userLoginButton;
+        private ActivityIndicator requestLoading, verifyCodeLoading, userLoginLoading;
+
         private void InitializeComponent()
         {
             string Translate(string key)

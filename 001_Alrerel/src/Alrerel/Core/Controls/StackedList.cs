@@ -1,0 +1,14 @@
+using Alrerel.UI.Controls;
+using Xamarin.Forms;
+
+namespace Alrerel.Core.Controls
+{
+    public class StackedList : SimpleList
+    {
+        public StackOrientation ListOrientation
+        {
+            get => Orientation;
+            set => Orientation = value;
+        }
+    }
+}

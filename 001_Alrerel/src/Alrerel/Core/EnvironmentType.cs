@@ -1,0 +1,10 @@
+namespace Alrerel.Core
+{
+    public enum EnvironmentType
+    {
+        Cloud,
+        Canada,
+        EU,
+        OnPrem
+    }
+}

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+using Alrerel.Models;
+
+namespace Alrerel.Interfaces
+{
+    public interface IAccountStore
+    {
+        IEnumerable<AuthModel> Accounts { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Alrerel.Interfaces
+{
+    public interface IDestructible
+    {
+        void Destroy();
+    }
+}

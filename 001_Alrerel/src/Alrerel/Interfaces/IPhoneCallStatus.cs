@@ -1,0 +1,7 @@
+namespace Alrerel.Interfaces
+{
+    public interface IPhoneCallStatus
+    {
+        PhoneCallStatus PhoneOutgoingCallStatus { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using Xamarin.Forms;
+
+namespace Alrerel.Interfaces
+{
+    public interface IRendererResolver
+    {
+        bool HasRenderer(Page page);
+    }
+}

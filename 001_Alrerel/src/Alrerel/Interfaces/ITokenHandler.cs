@@ -1,0 +1,15 @@
+using System.Threading.Tasks;
+
+namespace Alrerel.Interfaces
+{
+    public interface ITokenHandler
+    {
+        Task RenewToken();
+
+        void StartWatching();
+
+        void StopWatching();
+
+        Task Logout();
+    }
+}

@@ -1,0 +1,8 @@
+using Xamarin.Forms;
+
+namespace Alrerel.UI.Controls
+{
+    public class CustomSwitch : Switch
+    {
+    }
+}

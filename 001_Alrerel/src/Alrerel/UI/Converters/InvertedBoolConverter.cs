@@ -1,0 +1,8 @@
+using Alrerel.UI.Converters;
+
+namespace Alrerel.UI.Controls
+{
+    public class InvertedBoolConverter : InverseBoolConverter
+    {
+    }
+}

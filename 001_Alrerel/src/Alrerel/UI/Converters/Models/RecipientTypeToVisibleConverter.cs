@@ -1,0 +1,20 @@
+using System;
+using System.Globalization;
+using Alrerel.Models;
+using Xamarin.Forms;
+
+namespace Alrerel.UI.Converters
+{
+    public class RecipientTypeToVisibleConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            return value is RecipientType type && type == RecipientType.User;
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            throw new NotSupportedException();
+        }
+    }
+}

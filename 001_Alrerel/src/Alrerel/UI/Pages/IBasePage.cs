@@ -1,0 +1,11 @@
+using System.Threading.Tasks;
+
+namespace Alrerel.UI.Pages
+{
+    public interface IBasePage
+    {
+        void OnRefresh();
+
+        Task<bool> GoBack();
+    }
+}
