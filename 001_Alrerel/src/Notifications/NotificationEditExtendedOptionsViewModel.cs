@@ -1,8 +1,6 @@
 using Acr.UserDialogs;
-using Alrerel.CustomControls;
 using Alrerel.Interfaces;
 using Alrerel.Models;
-using Alrerel.Models.Gql;
 using ReactiveUI;
 using System;
 using System.Net.Http;
@@ -27,7 +25,7 @@ namespace Alrerel.Notifications
 
             LoadItemsCommand = ReactiveCommand.Create(() => true);
 
-            LoadItemsCommand.IsExecuting.StartWith(false).ToProperty(this, x => x.IsLoading, out _isLoading, false);
+            LoadItemsCommand.IsExecuting.StartWith(false).ToProperty(this, x => x.IsLoading, out _isLoading, initialValue: false);
 
             LoadItemsCommand.ThrownExceptions.Subscribe(async ex =>
             {

@@ -100,7 +100,7 @@ namespace Alrerel.Notifications
                     _audioPlayer.Stop();
                 }
 
-                await NavigatePop();
+                await NavigatePop(false, true);
             });
 
             RecordAudio = ReactiveCommand.CreateFromTask<int>(async (id) =>
@@ -245,13 +245,13 @@ namespace Alrerel.Notifications
 
                     await AudioViewModel.Save.Execute();
 
-                    await NavigatePop();
+                    await NavigatePop(false, true);
                 }
             });
 
             UploadAudio.IsExecuting
                 .StartWith(false)
-                .ToProperty(this, x => x.IsLoading, out _isLoading, false);
+                .ToProperty(this, x => x.IsLoading, out _isLoading, initialValue: false);
 
             ChangeStepSelection = ReactiveCommand.Create<int>((id) =>
             {

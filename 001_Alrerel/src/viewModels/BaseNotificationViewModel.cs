@@ -129,15 +129,15 @@ namespace Alrerel.Notifications
                 return;
             }
 
-            await NavigatePop();
+            await NavigatePop(false, true);
         }
 
         private async Task ActionSheetChoice(string choice)
         {
             if (Resources.Strings.close_without_saving.Equals(choice, StringComparison.OrdinalIgnoreCase))
             {
-                await NavigatePop(true);
-                await NavigatePop();
+                await NavigatePop(false, true);
+                await NavigatePop(false, true);
                 _appState.Reset();
             }
             else if (Resources.Strings.save.Equals(choice, StringComparison.OrdinalIgnoreCase))
@@ -152,7 +152,7 @@ namespace Alrerel.Notifications
                 if (await UpdateNotification())
                 {
                     DisplayToast(Resources.Strings.successful_save);
-                    await NavigatePop(true);
+                    await NavigatePop(false, true);
                     await NavigatePop(false, true, true);
                     _appState.Reset();
                 }

@@ -60,7 +60,7 @@ namespace Alrerel.Recipients
             LoadGroupMembers
                 .IsExecuting
                 .StartWith(false)
-                .ToProperty(this, x => x.IsLoading, out _isLoading, false);
+                .ToProperty(this, x => x.IsLoading, out _isLoading, initialValue: false);
 
             LoadGroupMembers.ThrownExceptions.Subscribe(async ex => await HandleException(ex, false, true, false, false));
 

@@ -140,7 +140,8 @@ internal enum SetFlags
     FromTrigger = 4,
     FromDynamicResource = 8,
     FromRenderer = 16,
-    Inherited = 32
+    Inherited = 32,
+    Coerced = 64
 }
 
 // Holds property values, raises PropertyChanged for every change, owns the property's binding and dynamic resource.
@@ -286,13 +287,10 @@ public abstract class BindableObject : INotifyPropertyChanged
     // Re-runs the property's coerceValue callback on the value last asked for.
     protected void CoerceValue(BindableProperty property)
     {
-        var original = _values.TryGetValue(property, out var slot) && slot.HasValue ? slot.Original : GetValue(property);
-        var source = slot?.Source ?? SetFlags.None;
-        SetValueCore(property, original, source | SetFlags.FromRenderer);
-        if (slot != null)
-        {
-            slot.Source = source;
-        }
+        var hasValue = _values.TryGetValue(property, out var slot) && slot.HasValue;
+        var source = hasValue ? slot.Source : SetFlags.Coerced;
+        SetValueCore(property, hasValue ? slot.Original : GetValue(property), SetFlags.FromRenderer);
+        GetSlot(property).Source = source;
     }
 
     internal bool IsSetBy(BindableProperty property, SetFlags source)

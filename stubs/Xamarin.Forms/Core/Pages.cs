@@ -49,9 +49,9 @@ internal sealed class NavigationProxy : INavigation
         _owner = owner;
     }
 
-    public IReadOnlyList<Page> NavigationStack => (IReadOnlyList<Page>)NavigationPage?.Stack ?? new Page[0];
+    public IReadOnlyList<Page> NavigationStack => NavigationPage?.Stack.ToList() ?? new List<Page>();
 
-    public IReadOnlyList<Page> ModalStack => (IReadOnlyList<Page>)Application.Current?.ModalPages ?? new Page[0];
+    public IReadOnlyList<Page> ModalStack => Application.Current?.ModalPages.ToList() ?? new List<Page>();
 
     private NavigationPage NavigationPage
     {

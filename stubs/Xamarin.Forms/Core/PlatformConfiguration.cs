@@ -1,11 +1,6 @@
 // Stand-in of Xamarin.Forms (PlatformConfiguration, Internals): only the members Alrerel calls.
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Reflection;
-using System.Threading;
-using System.Threading.Tasks;
-using System.Windows.Input;
 
 namespace Xamarin.Forms.Internals
 {

@@ -1,13 +1,6 @@
 // Stand-in of Xamarin.Essentials (Launcher): only the members Alrerel calls.
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Collections.Specialized;
-using System.ComponentModel;
-using System.Linq;
 using System.Threading.Tasks;
-using Xamarin.Forms;
 
 namespace Xamarin.Essentials;
 

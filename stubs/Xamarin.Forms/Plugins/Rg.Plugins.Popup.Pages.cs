@@ -1,12 +1,8 @@
 // Stand-in of Rg.Plugins.Popup (PopupPage): only the members Alrerel calls.
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Rg.Plugins.Popup.Contracts;
-using Rg.Plugins.Popup.Enums;
-using Rg.Plugins.Popup.Events;
-using Rg.Plugins.Popup.Pages;
 using Rg.Plugins.Popup.Services;
 using Xamarin.Forms;
 

@@ -1,7 +1,6 @@
-// Stand-in of Rg.Plugins.Popup (PopupPage, PopupNavigation, animations): only the members Alrerel calls.
+// Stand-in of Rg.Plugins.Popup (animations, enums, contracts, back key, navigation extensions): only the members Alrerel calls.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Threading.Tasks;
 using Rg.Plugins.Popup.Contracts;
 using Rg.Plugins.Popup.Enums;

@@ -207,8 +207,12 @@ internal sealed class XamlLoader
         Type attachedOwner = null;
         if (!IsOwnTypeName(target, typeName))
         {
-            attachedOwner = ResolveType(propertyElement.Name.NamespaceName, typeName, null)
-                ?? throw Error(propertyElement, null, $"type {typeName} was not found");
+            attachedOwner = ResolveType(propertyElement.Name.NamespaceName, typeName, null);
+            if (attachedOwner == null || attachedOwner.IsInstanceOfType(target))
+            {
+                attachedOwner = MemberType(target, property, null) != null ? null
+                    : throw Error(propertyElement, null, $"type {typeName} was not found");
+            }
         }
         var children = propertyElement.Elements().ToList();
         if (children.Count == 0)

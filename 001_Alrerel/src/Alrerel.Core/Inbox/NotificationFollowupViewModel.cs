@@ -8,6 +8,7 @@ using Alrerel.Interfaces;
 using Alrerel.Models;
 using Alrerel.ViewModels;
 using ReactiveUI;
+using Splat;
 using Acr.UserDialogs;
 using Alrerel.Resources;
 using Alrerel.Core.Helpers;

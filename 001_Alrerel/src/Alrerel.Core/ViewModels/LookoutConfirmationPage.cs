@@ -128,7 +128,7 @@ namespace Alrerel.Lookouts
 
                 if ((ex is Services.ApiException a) && a.StatusCode == System.Net.HttpStatusCode.Unauthorized)
                 {
-                    await HandleException(a, /* navigateToLogin: */true, shouldDisplayExceptions: true, saveExceptionToAppCenter: false, forceExceptionDisplay: true);
+                    await HandleException(a, showAlert: true, handleUnauthorized: true);
                     return;
                 }
 

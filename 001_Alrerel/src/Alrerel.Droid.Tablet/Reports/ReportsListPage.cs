@@ -4,14 +4,9 @@ using ReactiveUI;
 using ReactiveUI.XamForms;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
-using Alrerel.Utilities;
 using Alrerel.Models;
-using Alrerel.Utilities.Extensions;
 using Alrerel.Interfaces;
 using Alrerel.UI.Pages;
-using Alrerel.Utilities.Localization;
-using Alrerel.UI.Extensions;
-using Alrerel.UI.Helpers;
 
 namespace Alrerel.Reports
 {

@@ -7,6 +7,7 @@ using ReactiveUI;
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
 using Alrerel.Models;
+using Notification = Alrerel.Models.Notification;
 using Alrerel.UI.Pages;
 
 namespace Alrerel.Notifications

@@ -1,6 +1,7 @@
 using Acr.UserDialogs;
 using Alrerel.Interfaces;
 using Alrerel.Models;
+using Notification = Alrerel.Models.Notification;
 using Alrerel.Resources;
 using Alrerel.Services;
 using Alrerel.ViewModels;
@@ -80,7 +81,7 @@ namespace Alrerel.Notifications
                     else
                     {
                         await HandleException(ex, true, true, false, false);
-                        await NavigatePop();
+                        await NavigatePop(false, true);
                     }
                 }
 
@@ -89,7 +90,7 @@ namespace Alrerel.Notifications
 
             LoadItemsCommand.IsExecuting.StartWith(false).ToProperty(this, x => x.IsLoading, out _isLoading);
 
-            LoadItemsCommand.ThrownExceptions.Subscribe(async ex => await HandleException(ex, showFailedConnection: false));
+            LoadItemsCommand.ThrownExceptions.Subscribe(async ex => await HandleException(ex, showAlert: false));
 
             LoadItemsCommand.ObserveOn(RxApp.MainThreadScheduler).Subscribe(async loaded =>
             {
@@ -100,7 +101,7 @@ namespace Alrerel.Notifications
                 else
                 {
                     await DisplayAlert(Strings.notification_no_access);
-                    await NavigatePop();
+                    await NavigatePop(false, true);
                     Initialized = false;
                 }
             });
@@ -148,7 +149,7 @@ namespace Alrerel.Notifications
 
             SendNotification.IsExecuting.StartWith(false).ToProperty(this, x => x.IsSending, out _IsSending);
 
-            SendNotification.ThrownExceptions.Subscribe(async ex => await HandleException(ex, showFailedConnection: true));
+            SendNotification.ThrownExceptions.Subscribe(async ex => await HandleException(ex, showAlert: true));
 
             EditNotification = ReactiveCommand.CreateFromTask(async () =>
             {

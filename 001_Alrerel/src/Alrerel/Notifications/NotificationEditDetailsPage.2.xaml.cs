@@ -3,7 +3,6 @@ using System.Reactive.Linq;
 using Alrerel.UI;
 using Alrerel.UI.Controls;
 using Alrerel.UI.Pages;
-using Alrerel.Utils;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Alrerel.Resources;
@@ -13,10 +12,11 @@ namespace Alrerel.Notifications
 	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class NotificationEditDetailsPage : BasePage<NotificationEditDetailsViewModel>
 	{
-		public NotificationEditDetailsPage()
-		{
-			InitializeComponent();
-		}
+		private NotificationEditDetailsPage notificationEditDetailsPage;
+		private TabView tabView;
+		private CarouselView.FormsPlugin.Abstractions.CarouselViewControl carouselView;
+		private CustomActivityIndicator indicator;
+		private CustomButton NextStepButton;
 
 		void InitializeComponent()
 		{
@@ -49,7 +49,7 @@ namespace Alrerel.Notifications
 			carouselView.SetBinding(CarouselView.FormsPlugin.Abstractions.CarouselViewControl.ItemsSourceProperty, "CarouselViewList", BindingMode.TwoWay);
 			carouselView.PositionSelected += Handle_PositionSelected;
 			carouselView.Scrolled += Handle_Scrolled;
-			carouselView.SetValue(CarouselView.FormsPlugin.Abstractions.CarouselViewControl.ItemTemplateProperty, new DataTemplate(LoadDataTemplate));
+			carouselView.SetValue(CarouselView.FormsPlugin.Abstractions.CarouselViewControl.ItemTemplateProperty, new DataTemplate(CreateDetailsView));
 			grid.Children.Add(carouselView);
 
 			indicator = new CustomActivityIndicator
@@ -74,22 +74,6 @@ namespace Alrerel.Notifications
 			grid.Children.Add(buttonLayout);
 
 			Content = grid;
-		}
-
-		void Handle_TabPositionSelected (object sender, Alrerel.UI.Controls.TabPositionSelectedEventArgs e)
-		{
-			carouselView.Position = e.Position;
-		}
-
-		void Handle_PositionSelected (object sender, CarouselView.FormsPlugin.Abstractions.PositionSelectedEventArgs e)
-		{
-			tabView.SetSelectedIndex(e.NewValue);
-		}
-
-		void Handle_Scrolled (object sender, CarouselView.FormsPlugin.Abstractions.ScrolledEventArgs e)
-		{
-			if (tabView.SelectedIndex != e.NewValue)
-				tabView.SetSelectedIndex(e.NewValue);
 		}
 
 		public async void NextStep()

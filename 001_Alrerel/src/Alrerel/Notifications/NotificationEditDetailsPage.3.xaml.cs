@@ -9,42 +9,6 @@ namespace Alrerel.Notifications
     [Xamarin.Forms.Xaml.XamlFilePath("Notifications/NotificationEditDetailsPage.xaml")]
     public partial class NotificationEditDetailsPage : BasePage<NotificationEditDetailsViewModel>
     {
-        public NotificationEditDetailsPage() : base()
-        {          
-            InitializeComponent();
-
-            AddResponseOption.Command = ViewModel.AddResponseOptionCommand;
-            MyToolbar.DoneButton.Command = ViewModel.DoneCommand;
-            MyToolbar.CancelButton.Command = ViewModel.CancelEditingCommand;
-
-            VoiceFileSelection.AddBinding(IsVisibleProperty, new Binding(nameof(ViewModel.IsRecordingVoiceFile), BindingMode.OneWay, new InvertedBoolConverter()));
-        }
-        void EditResponseOption(object sender, EventArgs args)
-        {
-            var listItem = (RankableItem)((Xamarin.Forms.View)sender).BindingContext;
-
-            foreach (var item in ViewModel.ResponseOptions)
-            {
-                if (item == listItem)
-                    continue;
-
-                item.EditingResponseOption = false;
-            }
-
-            listItem.EditingResponseOption = !listItem.EditingResponseOption;
-        }
-
-        void Handle_RemoveResponseOption(System.Object sender, System.EventArgs e)
-        {
-            var item = (RankableItem)((Xamarin.Forms.View)sender).BindingContext;
-            ViewModel.ResponseOptions.Remove(item);
-        }
-
-        void PlayButtonPressed(object sender, EventArgs args)
-        {
-            var item = (RankableItem)((Xamarin.Forms.View)sender).BindingContext;
-        }
-
         DataTemplate CreateResponseOptionTemplate()
         {
             return new DataTemplate(() =>

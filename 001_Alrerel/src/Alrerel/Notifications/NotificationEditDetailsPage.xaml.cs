@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Runtime.CompilerServices;
 using CarouselView.FormsPlugin.Abstractions;
@@ -147,50 +148,10 @@ namespace Alrerel.Notifications
             if (sender == null || e == null)
                 return;
 
-            var confirmed = await IoC.Locator.CurrentMutable.Resolve<CommonDialogs>().ConfirmTask(
-                string.Format(Alrerel.Resources.Strings.RemoveTargetTitle, ViewModel.SelectedTarget),
-                string.Format(Alrerel.Resources.Strings.RemoveTargetMessage, ViewModel.SelectedTarget),
-                Alrerel.Resources.Strings.remove, Alrerel.Resources.Strings.cancel);
-
-            if (!confirmed)
+            if (tabView.SelectedIndex == -1)
                 return;
 
-            var toRemove = ViewModel.CarouselViewList.SingleOrDefault(x => x.Target == ViewModel.TabList[tabView.SelectedIndex]);
-
-            if (toRemove == null || tabView.SelectedIndex == -1)
-                return;
-
-            var index = tabView.SelectedIndex;
-            var size = ViewModel.TabList.Count;
-            
-            ViewModel.TabList.Remove(ViewModel.TabList[tabView.SelectedIndex]);
-            ViewModel.CarouselViewList.Remove(toRemove);
-
-            tabView.RemoveTab(index, size);
-            ViewModel.Graph.Nodes.Remove(ViewModel.Graph.Nodes.SingleOrDefault(x => x.UID == ViewModel.notificationHelper.ReverseTargetHumanization(ViewModel.SelectedTarget)));
-
-            var counter = true;
-
-            foreach (var node in ViewModel.Graph.Nodes)
-                foreach (var c in node.Choices)
-                    foreach (var o in c.Options)
-                        if ((o.NextNodeId == ViewModel.notificationHelper.ReverseTargetHumanization(ViewModel.SelectedTarget) &&
-                            o.EndAction.Equals(Models.NotificationEdit.EndAction.goto_node.ToString())) || !ViewModel.Graph.Root.Choices.Any())
-                        {
-                            counter = false;
-                            break;
-                        }
-
-            if (counter)
-                ViewModel.CanNextStep = ViewModel.Graph.Root.Verbiage.SingleOrDefault(x => x.Target == ViewModel.notificationHelper.ReverseTargetHumanization(Alrerel.Resources.Strings._default)).Text.Length >= 3;
-
-            ViewModel.SelectedTarget = ViewModel.NotificationEditDetailsPageResources.TargetText;
-            ViewModel.IsSelectedTargetVoiceFileValid = true;
-
-            ViewModel.CanAddNewResponseOption = ViewModel.TabList.Count < ViewModel.MaximumTabs;
-            ViewModel.CanRemoveResponseOption = ViewModel.TabList.Count > ViewModel.MinimumTabs;
-
-            ViewModel.setViewModelParameters();
+            await ViewModel.RemoveTarget.Execute(ViewModel.TabList[tabView.SelectedIndex]);
         }
 
         void Handle_AddButtonClicked(object sender, EventArgs e)

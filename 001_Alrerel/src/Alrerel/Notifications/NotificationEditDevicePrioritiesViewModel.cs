@@ -58,7 +58,7 @@ namespace Alrerel.Notifications
 
                 return true;
             });
-            LoadItemsCommand.IsExecuting.StartWith(false).ToProperty(this, x => x.IsLoading, out _isLoading, false);
+            LoadItemsCommand.IsExecuting.StartWith(false).ToProperty(this, x => x.IsLoading, out _isLoading, initialValue: false);
             LoadItemsCommand.ThrownExceptions.Subscribe(async ex => await HandleException(ex));
             LoadItemsCommand.Subscribe(loaded => Initialized = loaded);
 

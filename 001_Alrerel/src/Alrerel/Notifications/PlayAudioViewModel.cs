@@ -109,7 +109,7 @@ namespace Alrerel.Notifications
                 return true;
             });
 
-            LoadItemsCommand.IsExecuting.StartWith(false).ToProperty(this, x => x.IsLoading, out _isLoading, false);
+            LoadItemsCommand.IsExecuting.StartWith(false).ToProperty(this, x => x.IsLoading, out _isLoading, initialValue: false);
 
             LoadItemsCommand.ThrownExceptions.Subscribe(async ex => await HandleException(ex, false, true));
 
@@ -121,11 +121,11 @@ namespace Alrerel.Notifications
                 }
                 else
                 {
-                    await NavigatePop();
+                    await NavigatePop(false, true);
                 }
             });
 
-            GoBack = ReactiveCommand.CreateFromTask(async () => await NavigatePop());
+            GoBack = ReactiveCommand.CreateFromTask(async () => await NavigatePop(false, true));
 
 
             PlayAudio = new Command((_) =>

@@ -1,12 +1,8 @@
-using Alrerel.AppUtils;
 using Alrerel.Core;
 using Alrerel.Core.Interfaces;
-using Alrerel.Core.Models;
-using Alrerel.Core.WebApi.Api;
 using Alrerel.Interfaces;
 using Alrerel.Models;
 using Alrerel.Services;
-using Alrerel.Views.Account.Part;
 using Acr.UserDialogs;
 using Alrerel.Resources;
 using ReactiveUI;
@@ -19,7 +15,6 @@ using System.Net.Http;
 using System.Reactive;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
-using Alrerel.Services.Storage;
 using Xamarin.Forms;
 using IDeviceService = Alrerel.Interfaces.IDeviceService;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Alrerel.Localization.Resources;
 using Alrerel.Interfaces;
 using Alrerel.Models;
 using Acr.UserDialogs;

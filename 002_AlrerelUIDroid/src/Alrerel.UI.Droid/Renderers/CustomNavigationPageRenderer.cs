@@ -58,7 +58,7 @@ namespace Alrerel.Droid.Renderers
                 toolbar.SetNavigationOnClickListener(new MenuClickListener(Element, Layout));
             }
         }
-        class MenuClickListener : Java.Lang.Object, View.IOnClickListener
+        class MenuClickListener : Java.Lang.Object, Android.Views.View.IOnClickListener
         {
             readonly NavigationPage navigationPage;
             DrawerLayout layout;
@@ -69,7 +69,7 @@ namespace Alrerel.Droid.Renderers
                 this.layout = layout;
             }
 
-            public async void OnClick(View v)
+            public async void OnClick(Android.Views.View v)
             {
                 if (navigationPage.Navigation.NavigationStack.Count > 1)
                 {

@@ -6,7 +6,6 @@ using Android.Runtime;
 using Android.Views;
 using Android.Widget;
 using Alrerel.UI.Controls;
-using Alrerel.UI.Extensions;
 using Xamarin.Forms;
 using AViews = global::Android.Views;
 using Color = Android.Graphics.Color;

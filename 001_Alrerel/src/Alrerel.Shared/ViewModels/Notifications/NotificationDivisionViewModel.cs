@@ -6,7 +6,6 @@ using Alrerel.Models;
 using Alrerel.Services;
 using ReactiveUI;
 using Acr.UserDialogs;
-using Alrerel.Resx;
 using Alrerel.Interfaces;
 using Xamarin.Forms;
 
@@ -95,14 +94,14 @@ namespace Alrerel.Notifications
 
             Cancel = ReactiveCommand.CreateFromTask(async () =>
             {
-                await NavigatePop(useModalNavigation: true);
+                await NavigatePop(false, true);
             });
 
             SelectDivision = ReactiveCommand.CreateFromTask<Division>(async (division) =>
             {
                 DivisionViewModel.SelectedDivision = division;
                 await DivisionViewModel.Save.Execute();
-                await NavigatePop(useModalNavigation: true);
+                await NavigatePop(false, true);
             });
         }
     }

@@ -4,7 +4,6 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using Alrerel.Inbox;
 using Alrerel.UI.Controls;
-using Alrerel.UI.Resources;
 using Alrerel.ViewModels;
 using ReactiveUI;
 using ReactiveUI.XamForms;

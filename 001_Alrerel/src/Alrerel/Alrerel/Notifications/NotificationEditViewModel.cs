@@ -6,6 +6,7 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using Alrerel.Models;
+using Notification = Alrerel.Models.Notification;
 using Alrerel.Interfaces;
 using ReactiveUI;
 using Alrerel.Controls;
@@ -52,8 +53,8 @@ namespace Alrerel.Notifications
                         }
                         if (exception != null)
                         {
-                            await HandleException(exception, showDialog: false, logException: true, showPopup: false, reportException: true);
-                            await NavigatePop(animate: true, preserveStack: true);
+                            await HandleException(exception, showAlert: false);
+                            await NavigatePop(false, true);
                             return false;
                         }
                     }
@@ -93,7 +94,7 @@ namespace Alrerel.Notifications
                 LoadItemsCommand.ThrownExceptions
                     .Subscribe(async (Exception ex) =>
                     {
-                        await HandleException(ex, showDialog: false, logException: true, showPopup: false, reportException: false);
+                        await HandleException(ex, showAlert: false);
                     });
                 LoadItemsCommand
                    .Subscribe((bool loaded) =>

@@ -115,8 +115,8 @@ namespace Alrerel.Notifications
 
                         if (choosePage)
                         {
-                            await Navigate("reports", null, setAsRootPage: true, popToRootPage: false, isAbsoluteUrl: false);
-                            await Navigate("reportdetail", new Dictionary<string, object> { { "id", result.Item2 }, { "title", this.NotificationInitiation.Title } }, pushPageFromLeft: true);
+                            await Navigate("reports", null, resetDetail: true);
+                            await Navigate("reportdetail", new Dictionary<string, object> { { "id", result.Item2 }, { "title", this.NotificationInitiation.Title } });
                         }
                         else
                         {
@@ -125,8 +125,8 @@ namespace Alrerel.Notifications
                     }
                     else
                     {
-                        await Navigate("reports", null, setAsRootPage: true, popToRootPage: false, isAbsoluteUrl: false);
-                        await Navigate("reportdetail", new Dictionary<string, object> { { "id", result.Item2 }, { "title", this.NotificationInitiation.Title } }, pushPageFromLeft: true);
+                        await Navigate("reports", null, resetDetail: true);
+                        await Navigate("reportdetail", new Dictionary<string, object> { { "id", result.Item2 }, { "title", this.NotificationInitiation.Title } });
                     }
 
                     DisplayToast(Strings.send_success);

@@ -61,7 +61,7 @@ namespace Alrerel.Reports
                         });
             });
 
-            ReportDetail.IsExecuting.StartWith(false).ToProperty(this, x => x.IsLoading, out _isLoading, false);
+            ReportDetail.IsExecuting.StartWith(false).ToProperty(this, x => x.IsLoading, out _isLoading, initialValue: false);
 
             // Handle Details
 
@@ -82,7 +82,7 @@ namespace Alrerel.Reports
             });
             LoadItemsCommand
                 .IsExecuting.StartWith(false)
-                .ToProperty(this, x => x.IsLoading, out _isLoading, false);
+                .ToProperty(this, x => x.IsLoading, out _isLoading, initialValue: false);
 
             LoadItemsCommand.ThrownExceptions
                 .Subscribe(async ex => {

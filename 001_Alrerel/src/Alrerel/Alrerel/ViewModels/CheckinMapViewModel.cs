@@ -244,7 +244,7 @@ namespace Alrerel.ViewModels
 			});
 			SearchCommand.ThrownExceptions.Subscribe(async ex =>
 			{
-				await HandleException(ex, exclusiveErrorAlert: false);
+				await HandleException(ex, showAlert: false);
 			});
             
             Func<Task> Next = async () =>
@@ -268,7 +268,7 @@ namespace Alrerel.ViewModels
 
 			NextCommand.ThrownExceptions.Subscribe(async ex =>
 			{
-                await HandleException(ex, exclusiveErrorAlert: true);
+                await HandleException(ex, showAlert: true);
 			});
             GoToSettingsCommand = ReactiveCommand.Create(() =>
             {
@@ -281,7 +281,7 @@ namespace Alrerel.ViewModels
             });
             GoToSettingsCommand.ThrownExceptions.Subscribe(async ex =>
             {
-                await HandleException(ex, exclusiveErrorAlert: true);
+                await HandleException(ex, showAlert: true);
             }).DisposeWith(SubscriptionDisposables);
             
 
@@ -307,7 +307,7 @@ namespace Alrerel.ViewModels
 
 			InitCommand.ThrownExceptions.Subscribe(async ex =>
 			{
-                await HandleException(ex, exclusiveErrorAlert: false);
+                await HandleException(ex, showAlert: false);
 			});
 
             LoadCurrentLocationCommand = ReactiveCommand.CreateFromTask(async () =>
@@ -319,7 +319,7 @@ namespace Alrerel.ViewModels
 
             LoadCurrentLocationCommand.ThrownExceptions.Subscribe(async ex =>
             {
-                await HandleException(ex, exclusiveErrorAlert: true);
+                await HandleException(ex, showAlert: true);
             });
 
             GetAddressCommand = ReactiveCommand.CreateFromTask<Coordinate, GooglePlaceDetails>(async coordinate =>
@@ -337,7 +337,7 @@ namespace Alrerel.ViewModels
 
 			GetAddressCommand.ThrownExceptions.Subscribe(async ex =>
 			{
-                await HandleException(ex, exclusiveErrorAlert: false);
+                await HandleException(ex, showAlert: false);
 			});
 
             GetCurrentAddressCommand = ReactiveCommand.CreateFromTask<Coordinate, GooglePlaceDetails>(async coordinate =>
@@ -356,7 +356,7 @@ namespace Alrerel.ViewModels
 
             GetCurrentAddressCommand.ThrownExceptions.Subscribe(async ex =>
             {
-                await HandleException(ex, exclusiveErrorAlert: true);
+                await HandleException(ex, showAlert: true);
             });
 
             //Setup Reactive Search

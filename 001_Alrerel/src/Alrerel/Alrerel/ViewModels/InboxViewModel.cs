@@ -48,7 +48,7 @@ namespace Alrerel.ViewModels
                 return await GetNotifications().ConfigureAwait(false);
             });
 
-            LoadItemsCommand.IsExecuting.StartWith(false).ToProperty(this, x => x.IsLoading, out _isLoading, false);
+            LoadItemsCommand.IsExecuting.StartWith(false).ToProperty(this, x => x.IsLoading, out _isLoading, initialValue: false);
             LoadItemsCommand.ThrownExceptions.Subscribe(async ex => await HandleException(ex, false, true, false, false));
 
             RefreshCommand = new Command(async p =>

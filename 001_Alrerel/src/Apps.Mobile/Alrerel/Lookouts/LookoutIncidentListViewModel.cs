@@ -38,7 +38,7 @@ namespace Alrerel.Lookouts
             });
             GoBackCommand = ReactiveCommand.CreateFromTask(async () =>
             {
-                await Navigate("lookout", null, true, backNavigation: true, pageFactoryInitializes: true);
+                await Navigate("lookout", null, true, resetDetail: true);
             });
 
             this.WhenAnyValue(vm => vm.SelectedLookout).Where(p => p != null).InvokeCommand(LookoutDetailCommand);

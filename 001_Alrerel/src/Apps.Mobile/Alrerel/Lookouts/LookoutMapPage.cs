@@ -1,6 +1,5 @@
 using Alrerel.Models;
 using ReactiveUI;
-using Alrerel.Checkin;
 using Alrerel.UI.Controls;
 using Xamarin.Forms;
 using Alrerel.UI.Pages;
@@ -11,7 +10,7 @@ namespace Alrerel.Lookouts
     public class LookoutMapPage : CheckinMapPage
     {
         protected override string MenuButtonIcon => "ic_view_incidents_white.png";
-        protected override string PageTitle => Resources.Strings.lookout;
+        protected override string PageTitle => Alrerel.Resources.Strings.lookout;
         protected override bool RequiredLocationPermisson => true;
     }
 }

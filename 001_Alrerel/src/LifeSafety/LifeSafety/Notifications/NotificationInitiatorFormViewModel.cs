@@ -31,7 +31,7 @@ namespace Alrerel.Notifications
                 }
             });
 
-            Close = ReactiveCommand.CreateFromTask(async (_) => { await NavigatePop(true); });
+            Close = ReactiveCommand.CreateFromTask(async (_) => { await NavigatePop(false, true); });
 
         }
 

@@ -165,7 +165,7 @@ namespace Alrerel.Notifications
                 CommandParameter = Division.Id
             };
             
-            selectedGesture.Tapped += (sender, e) => { OptionSelected(e.Parameter.ToString()); };
+            selectedGesture.Tapped += (sender, e) => { OptionSelected(((TappedEventArgs)e).Parameter.ToString()); };
 
             var iconGesture = new TapGestureRecognizer
             {
@@ -212,7 +212,7 @@ namespace Alrerel.Notifications
                  if (!Division.Selected)
                  {
                      Division.Selected = true;
-                     TreeOptionExpanded(e.Parameter.ToString());
+                     TreeOptionExpanded(((TappedEventArgs)e).Parameter.ToString());
                      Device.BeginInvokeOnMainThread(() =>
                      {
                          dropDownIcon.Source ="ic_remove_white";
@@ -230,7 +230,7 @@ namespace Alrerel.Notifications
                          dropDownIcon.TintColor =  (Color) Application.Current.Resources["PrimaryColor"];
                      });
 
-                     var nodeSelected = FindTreeNode(ViewModel.DivisionViewModel.Division, e.Parameter.ToString());
+                     var nodeSelected = FindTreeNode(ViewModel.DivisionViewModel.Division, ((TappedEventArgs)e).Parameter.ToString());
                      var nodes = new List<Division>();
                      nodes = GetChildrenAndSubChildren(nodes, nodeSelected);
 

@@ -136,7 +136,7 @@ namespace Alrerel.ViewModels
                     _settingsService.CheckinByLatLng = checkin;
                     _userDialogs.Toast(new ToastConfig(Strings.successful_checkin) { Duration = TimeSpan.FromSeconds(3) });
 
-                    await Navigate("inbox", animate: false, inner: true);
+                    await Navigate("inbox", animate: false, resetDetail: true);
                 }
                 else
                 {

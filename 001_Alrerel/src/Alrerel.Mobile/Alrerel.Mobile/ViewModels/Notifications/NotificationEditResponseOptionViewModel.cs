@@ -110,7 +110,7 @@ namespace Alrerel.Notifications
 
                         if (ex != null)
                         {
-                            await HandleException(ex, showAlert: true, logException: true, popAsyncIfTopPageInvalid: false, showTrackedDataInDebug: true);
+                            await HandleException(ex, showAlert: true);
                             return false;
                         }
                     }
@@ -167,7 +167,7 @@ namespace Alrerel.Notifications
                     PassedInResponseOption.Option = ResponseOption;
                     await PassedInResponseOption.Save.Execute();
 
-                    await NavigatePop(animated: true, trackPageView: true, popAsyncIfTopPageInvalid: false);
+                    await NavigatePop(false, true);
                 }
             });
 
@@ -223,7 +223,7 @@ namespace Alrerel.Notifications
 
             Close = ReactiveCommand.CreateFromTask(async _ =>
                 {
-                    await NavigatePop(animated: true, trackPageView: true, popAsyncIfTopPageInvalid: false);
+                    await NavigatePop(false, true);
                 });
         }
 

@@ -4,6 +4,7 @@ using System.Reactive.Linq;
 using ReactiveUI;
 using ReactiveUI.XamForms;
 using Xamarin.Forms;
+using Xamarin.Forms.PlatformConfiguration;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
 using Alrerel.Core.Helpers;
 using Alrerel.Interfaces;

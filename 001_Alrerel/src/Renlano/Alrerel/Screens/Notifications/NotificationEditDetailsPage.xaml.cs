@@ -1,17 +1,12 @@
 using System.Linq;
-using Alrerel.Common;
 using Alrerel.Models;
-using Alrerel.Models.Notifications;
-using Alrerel.Services.Device;
-using Alrerel.Services.Voice;
+using Alrerel.Resources;
 using Alrerel.UI.Pages;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using Device = Alrerel.Services.Device;
 
 namespace Alrerel.Notifications
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class NotificationEditDetailsPage : BasePage<NotificationEditDetailsViewModel>
     {
         public NotificationEditDetailsPage(NotificationEditDetailsViewModel vm)
@@ -22,95 +17,17 @@ namespace Alrerel.Notifications
             BindingContext = ViewModel;
         }
 
-        void Handle_RemoveTargetClicked(object sender, System.EventArgs e)
-        {
-            ViewModel.RemoveTarget();
-        }
-
-        void Handle_AddButtonClicked(object sender, System.EventArgs e)
-        {
-            PopUpHelper.ShowPickerAsync(
-                TranslationHelper.Translate("targets"), PickerActions.PickerPostion.Top, ViewModel.TargetTypes
-                    .Select(t => new PickerOption
-                    {
-                        Name = t[Settings.Settings.Current.Language],
-                        Action = async () =>
-                        {
-                            ViewModel.TargetType = t;
-                            await Navigation.PushAsync(new NotificationTargetListPage(ViewModel));
-                        }
-                    }).ToList());
-        }
-
-        void Handle_RecordButtonClicked(object sender, System.EventArgs e)
-        {
-            PopUpHelper.ShowPopupAsync(new VoiceRecordPopUp(
-                voicesTimer => { },
-                file =>
-                {
-                    ViewModel.VoiceFile = file;
-                    ViewModel.HasVoiceFile = ViewModel.VoiceFile != null;
-                    ViewModel.CanRecord = !ViewModel.HasVoiceFile;
-                }).SetVoicesService(ViewModel.VoicesService));
-        }
-
-        void Handle_MessageTextChanged(object sender, TextChangedEventArgs e)
-        {
-            if (e.NewTextValue != null && e.NewTextValue.Length > 50000)
-            {
-                ViewModel.Message = e.OldTextValue;
-            }
-            if (e.OldTextValue == null || e.NewTextValue == null)
-                return;
-            if (e.OldTextValue.Length != e.NewTextValue.Length)
-            {
-                ViewModel.CheckFormValidation = true;
-            }
-        }
-
-        void PlayButtonPressed(object sender, System.EventArgs e)
-        {
-            PopUpHelper.ShowPopupAsync(
-                new VoiceMessagePopUp(
-                    ViewModel.VoiceFile.VoiceFileId,
-                    ViewModel.VoicesService,
-                    onPlayEnds: mode => { }));
-        }
-
-        private void RemoveVoiceFile(object sender, System.EventArgs e)
-        {
-            PopUpHelper.ShowMessageAsync(TranslationHelper.Translate("removeVoiceMessage"),
-                TranslationHelper.Translate("areYouSureRemoveVoiceMessage"),
-                new[]
-                {
-                    new PopUpOption
-                    {
-                        Name = TranslationHelper.Translate("no")
-                    },
-                    new PopUpOption
-                    {
-                        Name = TranslationHelper.Translate("yes"),
-                        Action = () =>
-                        {
-                            ViewModel.VoiceFile = null;
-                            ViewModel.HasVoiceFile = false;
-                            ViewModel.CanRecord = true;
-                        }
-                    },
-                });
-        }
-
         View CreateDetailsView()
         {
             var messageLabel = new Label
             {
-                Text = TranslationHelper.Translate("message"),
+                Text = Strings.message,
                 Margin = new Thickness(15, 0),
                 FormattedText = new FormattedString
                 {
                     Spans =
                     {
-                        new Span { Text = TranslationHelper.Translate("message") },
+                        new Span { Text = Strings.message },
                         new Span { Text = " *" }
                     }
                 }
@@ -119,7 +36,7 @@ namespace Alrerel.Notifications
 
             var messageEditor = new Alrerel.UI.Controls.CustomEditor
             {
-                Placeholder = TranslationHelper.Translate("enter_a_description"),
+                Placeholder = Strings.enter_a_description,
                 Margin = new Thickness(15, 0),
                 FontSize = 14,
                 TextColor = (Color)GetStaticResource("SecondaryTextColor"),
@@ -147,14 +64,14 @@ namespace Alrerel.Notifications
 
             var voiceRecordingLabel = new Label
             {
-                Text = TranslationHelper.Translate("voice_recording"),
+                Text = Strings.voice_recording,
                 VerticalOptions = LayoutOptions.Center
             };
             voiceRecordingLabel.SetDynamicResource(VisualElement.StyleProperty, "FormsPrimary");
 
             var recordButton = new Alrerel.Controls.ImageButton
             {
-                Text = TranslationHelper.Translate("record"),
+                Text = Strings.record,
                 HorizontalOptions = LayoutOptions.EndAndExpand,
                 VerticalOptions = LayoutOptions.Center,
                 WidthRequest = 107,
@@ -256,14 +173,14 @@ namespace Alrerel.Notifications
 
             var responseOptionsLabel = new Label
             {
-                Text = TranslationHelper.Translate("response_options"),
+                Text = Strings.response_options,
                 VerticalOptions = LayoutOptions.Center
             };
             responseOptionsLabel.SetDynamicResource(VisualElement.StyleProperty, "FormsPrimary");
 
             var addButton = new Alrerel.UI.Controls.CustomButton
             {
-                Text = TranslationHelper.Translate("add"),
+                Text = Strings.add,
                 HorizontalOptions = LayoutOptions.EndAndExpand,
                 VerticalOptions = LayoutOptions.Center,
                 HeightRequest = GetPlatformButtonHeight()
@@ -292,7 +209,7 @@ namespace Alrerel.Notifications
             responseOptionsList.SetBinding(Alrerel.UI.Controls.SimpleList.ItemsSourceProperty, "ResponseOptions");
             responseOptionsList.SetValue(Layout.PaddingProperty, new Thickness(0));
             responseOptionsList.SetValue(Alrerel.UI.Controls.SimpleList.ItemTemplateProperty,
-                new DataTemplate(LoadResponseOptionTemplate));
+                CreateResponseOptionTemplate());
 
             var responseOptionsSection = new StackLayout
             {
@@ -317,7 +234,7 @@ namespace Alrerel.Notifications
                 {
                     Spans =
                     {
-                        new Span { Text = TranslationHelper.Translate("required") },
+                        new Span { Text = Strings.required },
                         new Span { Text = " *" }
                     }
                 }
@@ -326,7 +243,7 @@ namespace Alrerel.Notifications
 
             var removeButton = new Alrerel.UI.Controls.CustomButton
             {
-                Text = TranslationHelper.Translate("remove"),
+                Text = Strings.remove,
                 Margin = new Thickness(0, 20, 0, 0),
                 HorizontalOptions = LayoutOptions.Center,
                 VerticalOptions = LayoutOptions.EndAndExpand,

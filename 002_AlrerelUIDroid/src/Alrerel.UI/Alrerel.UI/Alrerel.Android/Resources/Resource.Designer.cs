@@ -6,7 +6,6 @@ namespace Alrerel.UI.Droid {
 	/// <summary>
 	///  Automatic generated class. Do not modify.
 	/// </summary>
-	[global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "13.0.0.73")]
 	public partial class Resource {
 		
 		public partial class Attribute {

@@ -289,7 +289,7 @@ namespace Alrerel.Lookouts
                         // ignored
                     }
 
-                    await NavigatePop();
+                    await NavigatePop(false, true);
                 }
             });
 

@@ -1,0 +1,7 @@
+namespace Alrerel.Interfaces
+{
+    public interface IKeyboardHelper
+    {
+        void HideKeyboard();
+    }
+}
