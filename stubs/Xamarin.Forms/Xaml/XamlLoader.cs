@@ -405,18 +405,16 @@ internal sealed class XamlLoader
 
     private void HookEvent(object target, EventInfo @event, string handlerName, XElement element)
     {
-        MethodInfo method = null;
-        for (var t = _root.GetType(); t != null && method == null; t = t.BaseType)
+        var methods = new List<MethodInfo>();
+        for (var t = _root.GetType(); t != null; t = t.BaseType)
         {
-            method = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                .FirstOrDefault(m => m.Name == handlerName && m.GetParameters().Length == 2);
+            methods.AddRange(t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+                .Where(m => m.Name == handlerName && m.GetParameters().Length == 2));
         }
-        if (method == null)
-        {
-            throw Error(element, @event.Name, $"no method {handlerName}(object, EventArgs) on {_root.GetType().Name}");
-        }
-        var handler = Delegate.CreateDelegate(@event.EventHandlerType, _root, method, false)
-            ?? throw Error(element, @event.Name, $"{handlerName} does not match the event's handler type {@event.EventHandlerType.Name}");
+        var handler = methods.Select(m => Delegate.CreateDelegate(@event.EventHandlerType, _root, m, false)).FirstOrDefault(d => d != null)
+            ?? throw Error(element, @event.Name, methods.Count == 0
+                ? $"no method {handlerName}(object, EventArgs) on {_root.GetType().Name}"
+                : $"{handlerName} does not match the event's handler type {@event.EventHandlerType.Name}");
         @event.AddEventHandler(target, handler);
     }
 
