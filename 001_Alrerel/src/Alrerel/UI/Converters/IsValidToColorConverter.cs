@@ -9,8 +9,8 @@ namespace Alrerel.UI.Converters
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             return value is false
-                ? ResourceLookup.Get("AlrerelRedColor", Color.Red)
-                : ResourceLookup.Get("ListSeperatorGrey", Color.LightGray);
+                ? Application.Current.Resources["AlrerelRedColor"]
+                : Application.Current.Resources["ListSeperatorGrey"];
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

@@ -8,7 +8,7 @@ namespace Alrerel.UI.Converters
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            return value is true ? Color.White : ResourceLookup.Get("VeryLightGrey", Color.LightGray);
+            return value is true ? Color.White : Application.Current.Resources["VeryLightGrey"];
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

@@ -8,7 +8,7 @@ namespace Alrerel.UI.Converters
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            return ResourceLookup.Get<Style>(value is true ? "MediumPrimary" : "MediumText", null);
+            return Application.Current.Resources[value is true ? "MediumPrimary" : "MediumText"];
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

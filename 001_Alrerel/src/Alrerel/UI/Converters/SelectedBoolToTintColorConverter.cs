@@ -8,7 +8,7 @@ namespace Alrerel.UI.Converters
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            return value is true ? ResourceLookup.Get("PrimaryColor", Color.Black) : ResourceLookup.Get("InfoButtonGray", Color.Gray);
+            return value is true ? Application.Current.Resources["PrimaryColor"] : Application.Current.Resources["InfoButtonGray"];
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
