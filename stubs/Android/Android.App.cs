@@ -29,6 +29,16 @@ namespace Android.Content
         public Resources Resources => _resources ?? (_resources = new Resources());
 
         public Drawable GetDrawable(int id) => Resources.GetDrawable(id);
+
+        public string PackageName => "com.alrerel.mobile";
+
+        // Stand-in: the screen an intent opens (settings, browser) is the phone's; it shows the intent.
+        public static event EventHandler<Intent> ActivityStarted;
+
+        public void StartActivity(Intent intent)
+        {
+            ActivityStarted?.Invoke(this, intent ?? throw new ArgumentNullException(nameof(intent)));
+        }
     }
 }
 
@@ -235,14 +245,6 @@ namespace Android.Text
         public int BeforeCount { get; }
 
         public int AfterCount { get; }
-    }
-}
-
-namespace Android.Media
-{
-    // Holds the namespace that SeekbarRenderer imports; nothing in it is called.
-    internal static class NamespaceAnchor
-    {
     }
 }
 

@@ -108,6 +108,13 @@ namespace Xamarin.Forms.Platform.Android
             }
         }
 
+        // The element learns the size its view was laid out at (as Forms' layout pass tells it).
+        protected override void OnLayout(bool changed, int l, int t, int r, int b)
+        {
+            base.OnLayout(changed, l, t, r, b);
+            Element?.SetSize(r - l, b - t);
+        }
+
         protected override void Dispose(bool disposing)
         {
             if (disposing && Element != null)

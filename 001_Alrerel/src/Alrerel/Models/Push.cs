@@ -11,6 +11,10 @@ namespace Alrerel.Models
 
     public class TokenRegistration
     {
+        public string Token { get; set; }
+        public string DeviceType { get; set; }
+        public string AppId { get; set; }
+        public string Environment { get; set; }
     }
 
     public enum UserAgent

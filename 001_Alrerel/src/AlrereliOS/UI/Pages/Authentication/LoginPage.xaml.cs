@@ -86,7 +86,7 @@ namespace Alrerel.UI.Pages
 
 		private void Handle_EnvironmentTapped(object sender, EventArgs e)
 		{
-			ViewModel.SelectEnvironment.Execute();
+			ViewModel.SelectEnvironment.Execute().Subscribe();
 		}
 
 		protected override void OnAppearing()
