@@ -260,6 +260,7 @@ namespace Alrerel.Device
             Android.Media.AudioRecord.HearsTone = true;
             Java.Lang.Runtime.GetRuntime().Exec("logcat -c");
             Application.Current = null;
+            MessagingCenter.ClearSubscribers();
             Locator.SetLocator(new ModernDependencyResolver());
             Locator.CurrentMutable.InitializeSplat();
             Locator.CurrentMutable.InitializeReactiveUI();
@@ -422,7 +423,8 @@ namespace Alrerel.Device
             }
         }
 
-        // What a tap at the element reaches: a shown element over it in the same grid cell takes the tap (unless input-transparent).
+        // What a tap at the element reaches: a shown element over it in the same grid cell takes the tap (unless input-transparent,
+        // or an activity indicator that is not running: Android hides it).
         private static VisualElement HitTarget(VisualElement element)
         {
             var target = element;
@@ -431,7 +433,7 @@ namespace Alrerel.Device
                 if (parent is Grid grid && node is Xamarin.Forms.View child)
                 {
                     var cover = grid.Children.Skip(grid.Children.IndexOf(child) + 1)
-                        .LastOrDefault(s => !s.InputTransparent && ScreenReader.OnScreen(s) && Overlap(child, s));
+                        .LastOrDefault(s => !s.InputTransparent && !(s is ActivityIndicator idle && !idle.IsRunning) && ScreenReader.OnScreen(s) && Overlap(child, s));
                     if (cover != null)
                     {
                         target = cover;
@@ -449,7 +451,7 @@ namespace Alrerel.Device
                 && Spans(Grid.GetColumn(a), Grid.GetColumnSpan(a), Grid.GetColumn(b), Grid.GetColumnSpan(b));
         }
 
-        // The first of the element and its parents that takes a tap gets it, as the touch would on the phone.
+        // The first of the element and its parents that takes a tap gets it (an input-transparent one passes it on), as the touch would on the phone.
         private string Press(VisualElement target)
         {
             for (Element e = target; e != null; e = e.Parent)
@@ -461,6 +463,10 @@ namespace Alrerel.Device
                 if (!(e is Xamarin.Forms.View view))
                 {
                     break;
+                }
+                if (view.InputTransparent)
+                {
+                    continue;
                 }
                 if (!view.IsEnabled)
                 {

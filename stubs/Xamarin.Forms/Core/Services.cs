@@ -144,6 +144,15 @@ public class MessagingCenter
         Remove(subscriber, message, typeof(TSender), typeof(TArgs));
     }
 
+    // As Xamarin.Forms' own reset: a new process starts with no subscribers.
+    public static void ClearSubscribers()
+    {
+        lock (_subscriptions)
+        {
+            _subscriptions.Clear();
+        }
+    }
+
     private static void Add(object subscriber, string message, Type senderType, Type argsType, object source, Action<object, object> callback)
     {
         if (subscriber == null)

@@ -34,7 +34,7 @@ namespace Alrerel.ViewModels
             HasData = true;
             GroupedNotifications = new ObservableCollectionFast<Grouping<string, LiteRecipientNotification>>();
 
-            MessagingCenter.Subscribe<string>(this, "RefreshNotifications", (sender) =>
+            MessagingCenter.Subscribe<Notifications.BaseNotificationViewModel>(this, "RefreshNotifications", (sender) =>
             {
                 if (!IsRefreshing)
                     RefreshCommand.Execute(false);
