@@ -422,7 +422,8 @@ namespace Alrerel.Device
             }
         }
 
-        // What a tap at the element reaches: a shown element over it in the same grid cell takes the tap (unless input-transparent).
+        // What a tap at the element reaches: a shown element over it in the same grid cell takes the tap (unless input-transparent;
+        // a stopped activity indicator is invisible on Android).
         private static VisualElement HitTarget(VisualElement element)
         {
             var target = element;
@@ -431,7 +432,7 @@ namespace Alrerel.Device
                 if (parent is Grid grid && node is Xamarin.Forms.View child)
                 {
                     var cover = grid.Children.Skip(grid.Children.IndexOf(child) + 1)
-                        .LastOrDefault(s => !s.InputTransparent && ScreenReader.OnScreen(s) && Overlap(child, s));
+                        .LastOrDefault(s => !s.InputTransparent && !(s is ActivityIndicator { IsRunning: false }) && ScreenReader.OnScreen(s) && Overlap(child, s));
                     if (cover != null)
                     {
                         target = cover;

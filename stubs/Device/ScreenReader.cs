@@ -1,9 +1,10 @@
 // Phone stand-in: reads the screen. The visible page (through modal, navigation and flyout pages), its title and toolbar
-// items, each element shown on it with a number (labels, buttons, entries, switches, pickers, list rows), then the open
+// items, each element shown on it with a number (labels, buttons, entries, switches, pickers, pictures, list rows), then the open
 // popups, dialogs and permission requests.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Text;
 using Acr.UserDialogs;
@@ -151,7 +152,8 @@ namespace Alrerel.Device
             var tools = page.ToolbarItems.Concat(more).Where(t => t.IsEnabled).ToList();
             if (tools.Count > 0)
             {
-                Line("toolbar: " + string.Join("  ", tools.Select(t => $"[{Add(t, Flat(t.Text))}] {Flat(t.Text)}")));
+                string Name(ToolbarItem t) => Flat(string.IsNullOrEmpty(t.Text) ? t.IconImageSource?.ToString() : t.Text);
+                Line("toolbar: " + string.Join("  ", tools.Select(t => $"[{Add(t, Name(t))}] {Name(t)}")));
             }
         }
 
@@ -210,7 +212,8 @@ namespace Alrerel.Device
                     }
                     return;
                 case Image image:
-                    if (HasTap(image))
+                    // Icons show when they take taps; pictures (a file of the phone's storage or a web address) always.
+                    if (HasTap(image) || image.Source is UriImageSource || image.Source is FileImageSource { File: var file } && Path.IsPathRooted(file))
                     {
                         Item(image, "image " + Flat(image.Source?.ToString()));
                     }

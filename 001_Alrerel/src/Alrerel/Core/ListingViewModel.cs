@@ -26,7 +26,9 @@ namespace Alrerel.Core
         {
             LoadItemsCommand = ReactiveCommand.CreateFromTask(async () =>
             {
+                // A load starts again from the first page: LoadItemsAsync pages on from the items shown.
                 GetCurrentItems().Clear();
+                Items = null;
                 GetCurrentItems().AddRange(await LoadItemsAsync());
                 ShowItems();
                 Initialized = true;

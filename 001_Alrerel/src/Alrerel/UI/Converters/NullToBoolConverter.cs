@@ -9,8 +9,8 @@ namespace Alrerel.UI.Converters
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            var hasValue = value is ICollection collection ? collection.Count > 0 : value != null;
-            return "I".Equals(parameter) ? !hasValue : hasValue;
+            // "I": the value is a list of items, shown while it holds any (the lookout's photos).
+            return "I".Equals(parameter) && value is ICollection collection ? collection.Count > 0 : value != null;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

@@ -82,7 +82,7 @@ namespace Alrerel.Lookouts
 
         public ObservableCollectionFast<string> Photos
         {
-            get => _photos ?? new ObservableCollectionFast<string>();
+            get => _photos ?? (_photos = new ObservableCollectionFast<string>());
             set => this.RaiseAndSetIfChanged(ref _photos, value);
         }
 
