@@ -36,7 +36,7 @@ namespace Alrerel.Device
 {
     public sealed class Phone : IDisposable
     {
-        public const string Commands = "tap N | type N text | pick N option | toggle N | back | menu | answer TEXT | wait | gps LAT LON | gps off | screen | quit";
+        public const string Commands = "tap N | type N text | pick N option | toggle N | back | menu (opens or closes it) | answer TEXT | wait | gps LAT LON | gps off | screen | quit";
 
         private static readonly TimeSpan _quiet = TimeSpan.FromMilliseconds(150);
         private readonly object _sync = new object();
@@ -422,7 +422,8 @@ namespace Alrerel.Device
             }
         }
 
-        // What a tap at the element reaches: a shown element over it in the same grid cell takes the tap (unless input-transparent).
+        // What a tap at the element reaches: a shown element over it in the same grid cell takes the tap (unless input-transparent;
+        // a stopped activity indicator is hidden on Android).
         private static VisualElement HitTarget(VisualElement element)
         {
             var target = element;
@@ -431,7 +432,7 @@ namespace Alrerel.Device
                 if (parent is Grid grid && node is Xamarin.Forms.View child)
                 {
                     var cover = grid.Children.Skip(grid.Children.IndexOf(child) + 1)
-                        .LastOrDefault(s => !s.InputTransparent && ScreenReader.OnScreen(s) && Overlap(child, s));
+                        .LastOrDefault(s => !s.InputTransparent && !(s is ActivityIndicator { IsRunning: false }) && ScreenReader.OnScreen(s) && Overlap(child, s));
                     if (cover != null)
                     {
                         target = cover;
@@ -490,10 +491,11 @@ namespace Alrerel.Device
                     case Picker picker:
                         return "choose with: pick N option (" + string.Join(" | ", picker.Items) + ")";
                 }
-                var tap = view.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault();
-                if (tap != null)
+                // Every tap recognizer of the view gets the tap, as on Android.
+                var taps = view.GestureRecognizers.OfType<TapGestureRecognizer>().ToList();
+                if (taps.Count > 0)
                 {
-                    tap.SendTapped(view);
+                    taps.ForEach(tap => tap.SendTapped(view));
                     return "";
                 }
             }
@@ -641,13 +643,22 @@ namespace Alrerel.Device
             {
                 throw new CommandException("there is no menu on this screen");
             }
+            // With the menu open it closes, as a tap beside the drawer does.
+            var open = !flyout.IsPresented;
             if (Platform.GetRenderer(flyout) is AndroidX.DrawerLayout.Widget.DrawerLayout drawer)
             {
-                drawer.OpenDrawer((int)GravityFlags.Left);
+                if (open)
+                {
+                    drawer.OpenDrawer((int)GravityFlags.Left);
+                }
+                else
+                {
+                    drawer.CloseDrawer((int)GravityFlags.Left);
+                }
             }
             else
             {
-                flyout.IsPresented = true;
+                flyout.IsPresented = open;
             }
             return "";
         }

@@ -148,7 +148,8 @@ namespace Alrerel.Device
         {
             var title = Flat(page.Title);
             Line($"== {button}{(title.Length == 0 ? "" : title + " ")}[{page.GetType().Name}] ==");
-            var tools = page.ToolbarItems.Concat(more).Where(t => t.IsEnabled).ToList();
+            // An item with neither text nor icon shows nothing on the bar.
+            var tools = page.ToolbarItems.Concat(more).Where(t => t.IsEnabled && (Flat(t.Text).Length > 0 || t.IconImageSource != null)).ToList();
             if (tools.Count > 0)
             {
                 Line("toolbar: " + string.Join("  ", tools.Select(t => $"[{Add(t, Flat(t.Text))}] {Flat(t.Text)}")));
@@ -217,6 +218,9 @@ namespace Alrerel.Device
                     return;
                 case ListView list:
                     ShowList(list, x);
+                    return;
+                case Xamarin.Forms.Maps.Map map:
+                    Line(Indent("map" + string.Concat(map.Pins.Select(p => $" | pin {Flat(p.Label)} at {p.Position}"))));
                     return;
             }
             var before = _items.Count;

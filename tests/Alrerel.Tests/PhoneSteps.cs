@@ -66,6 +66,17 @@ namespace Alrerel.Tests
             phone.Shows("[InboxPage]");
         }
 
+        // Taps an entry of the menu, then closes the drawer when it stays open over the page the entry opened.
+        public static void FromMenu(this Phone phone, string entry)
+        {
+            Do(phone, "menu");
+            phone.Tap(entry);
+            if (phone.Screen().Contains("[MenuPage]"))
+            {
+                Do(phone, "menu");
+            }
+        }
+
         public static void Shows(this Phone phone, string text)
         {
             Assert.True(phone.WaitFor(s => s.Contains(text), TimeSpan.FromSeconds(15)), $"'{text}' did not show:\n{phone.Screen()}");

@@ -25,6 +25,7 @@ namespace Alrerel.Sos
         private readonly IPermissions _permissions;
         private readonly IDeviceService _deviceService;
         private readonly ICountryService _countryService;
+        private readonly IPhoneCallStatus _phoneCallStatus;
         private Position _position;
         private bool _initialized;
         private bool _isShowCountryList;
@@ -45,6 +46,7 @@ namespace Alrerel.Sos
             _permissions = permissions;
             _deviceService = deviceService;
             _countryService = countryService;
+            _phoneCallStatus = phoneCallStatus;
             Title = Resources.Strings.sos;
 
             InitCommand = ReactiveCommand.CreateFromTask(async () =>
@@ -64,6 +66,7 @@ namespace Alrerel.Sos
                     return;
                 }
                 _deviceService.MakePhoneCall(number);
+                _phoneCallStatus.PhoneOutgoingCallStatus = new PhoneCallStatus();
                 _tracker.TrackEvent("Tap SOS Call", new Dictionary<string, string> { { "Number", number } });
                 if (_position != null)
                     await _incidentApiService.SendSosLocation(_position.Latitude, _position.Longitude);
@@ -80,6 +83,11 @@ namespace Alrerel.Sos
 
         public async Task GetPositionAndAddress()
         {
+            // The dialer had the screen during the call: once Alrerel is back (resume) the call is over.
+            var call = _phoneCallStatus.PhoneOutgoingCallStatus;
+            if (call != null && !call.HasEnded)
+                _phoneCallStatus.PhoneOutgoingCallStatus = new PhoneCallStatus { HasConnected = call.HasConnected, HasEnded = true };
+
             var status = await _permissions.CheckPermissionStatusAsync<LocationPermission>();
             if (status != PermissionStatus.Granted)
                 status = await _permissions.RequestPermissionAsync<LocationPermission>();

@@ -20,10 +20,10 @@ namespace Alrerel.UI.Pages
 
 		protected override void SetupBindings(CompositeDisposable compositeDisposable)
 		{
-			this.WhenAnyValue(x => x.ViewModel.CheckedIn)
+			this.WhenAnyValue(x => x.ViewModel.CheckedIn, x => x.ViewModel.LocationCityState)
 				.Subscribe(x =>
 				{
-					SetCheckedInStatus(x);
+					SetCheckedInStatus(x.Item1);
 				});
 		}
 
