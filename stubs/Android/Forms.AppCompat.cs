@@ -15,7 +15,8 @@ using AView = Android.Views.View;
 namespace Xamarin.Forms.Platform.Android.AppCompat
 {
     // A toolbar (child 0) over the pages of the stack (child 1). The toolbar's navigation button pops the stack,
-    // or at its root opens the flyout the navigation page is in.
+    // or at its root opens the flyout the navigation page is in; a page pushed while that flyout is open closes it, so the
+    // pushed page is in view.
     public class NavigationPageRenderer : VisualElementRenderer<NavigationPage>, AView.IOnClickListener
     {
         private readonly Toolbar _toolbar;
@@ -40,13 +41,9 @@ namespace Xamarin.Forms.Platform.Android.AppCompat
                 Element.PopAsync();
                 return;
             }
-            for (var parent = Element.Parent; parent != null; parent = parent.Parent)
+            if (FindFlyout() is FlyoutPage flyoutPage)
             {
-                if (parent is FlyoutPage flyoutPage)
-                {
-                    flyoutPage.IsPresented = true;
-                    return;
-                }
+                flyoutPage.IsPresented = true;
             }
         }
 
@@ -56,10 +53,12 @@ namespace Xamarin.Forms.Platform.Android.AppCompat
             if (e.OldElement != null)
             {
                 e.OldElement.Popped -= OnPopped;
+                e.OldElement.Pushed -= OnPushed;
             }
             if (e.NewElement != null)
             {
                 e.NewElement.Popped += OnPopped;
+                e.NewElement.Pushed += OnPushed;
                 UpdateTitle();
             }
         }
@@ -84,8 +83,29 @@ namespace Xamarin.Forms.Platform.Android.AppCompat
             if (disposing && Element != null)
             {
                 Element.Popped -= OnPopped;
+                Element.Pushed -= OnPushed;
             }
             base.Dispose(disposing);
+        }
+
+        private void OnPushed(object sender, NavigationEventArgs e)
+        {
+            if (FindFlyout() is FlyoutPage flyoutPage && flyoutPage.IsPresented)
+            {
+                flyoutPage.IsPresented = false;
+            }
+        }
+
+        private FlyoutPage FindFlyout()
+        {
+            for (var parent = Element.Parent; parent != null; parent = parent.Parent)
+            {
+                if (parent is FlyoutPage flyoutPage)
+                {
+                    return flyoutPage;
+                }
+            }
+            return null;
         }
 
         private async void OnPopped(object sender, NavigationEventArgs e)

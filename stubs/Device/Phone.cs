@@ -1,10 +1,12 @@
 // Phone stand-in: the phone itself. It launches Alrerel's MainActivity as Android does, on one UI thread, shows the screen as
 // numbered text and carries out what the user types (tap, type, pick, toggle, back, menu, answer, wait, gps). Its devices
-// (settings, permissions, GPS, dialer, dialogs, camera, speaker, microphone, browser, push token, log) are fresh for each
-// phone, as for a newly installed app; pass the settings of an earlier phone to start the app again with its data.
+// (settings, permissions, GPS, dialer, dialogs, camera, speaker, microphone, browser, push token, log, the app's data folder)
+// are fresh for each phone, as for a newly installed app; pass the settings of an earlier phone to start the app again with
+// its data. While it runs, the app's console output and error go to the phone's log, as on Android.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Reactive;
 using System.Reactive.Concurrency;
@@ -45,6 +47,9 @@ namespace Alrerel.Device
         private readonly List<Exception> _crashes = new List<Exception>();
         private readonly List<(Permission Permission, TaskCompletionSource<PermissionStatus> Answer)> _requests =
             new List<(Permission, TaskCompletionSource<PermissionStatus>)>();
+        private readonly TextWriter _consoleOut = Console.Out;
+        private readonly TextWriter _consoleError = Console.Error;
+        private readonly string _dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
         private int _eventsTaken;
         private IScheduler _mainScheduler;
         private IScheduler _taskpoolScheduler;
@@ -69,6 +74,9 @@ namespace Alrerel.Device
         public MediaImplementation Camera { get; } = new MediaImplementation();
 
         public MainActivity Activity { get; private set; }
+
+        // The app's private files (its LocalApplicationData folder).
+        public static string DataDirectory { get; } = Path.Combine(Path.GetTempPath(), "alrerel-phone", "data");
 
         // What the phone did for the app ("[phone] calling 911", "[browser] https://...", "[toast] ...", "[crash] ..."), oldest first.
         public IReadOnlyList<string> Events
@@ -226,6 +234,13 @@ namespace Alrerel.Device
                 Crash(ex);
             }
             Listen(false);
+            if (Console.Error != _consoleError)
+            {
+                Console.Error.Dispose();
+            }
+            Console.SetOut(_consoleOut);
+            Console.SetError(_consoleError);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
             if (Xamarin.Forms.Device.MainThreadContext == _looper)
             {
                 Xamarin.Forms.Device.MainThreadContext = null;
@@ -254,7 +269,15 @@ namespace Alrerel.Device
             if (newInstall)
             {
                 Firebase.Iid.FirebaseInstanceId.Instance = new Firebase.Iid.FirebaseInstanceId();
+                if (Directory.Exists(DataDirectory))
+                {
+                    Directory.Delete(DataDirectory, true);
+                }
             }
+            Directory.CreateDirectory(DataDirectory);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataDirectory);
+            Console.SetOut(new LogcatWriter("mono-stdout"));
+            Console.SetError(new LogcatWriter("mono-stderr"));
             Java.Util.Locale.Default = new Java.Util.Locale("en", "US");
             AndroidX.Core.App.NotificationManagerCompat.Enabled = true;
             Android.Media.AudioRecord.HearsTone = true;
@@ -422,7 +445,8 @@ namespace Alrerel.Device
             }
         }
 
-        // What a tap at the element reaches: a shown element over it in the same grid cell takes the tap (unless input-transparent).
+        // What a tap at the element reaches: a shown element over it in the same grid cell takes the tap (unless input-transparent;
+        // an activity indicator that is not running is invisible on Android).
         private static VisualElement HitTarget(VisualElement element)
         {
             var target = element;
@@ -431,7 +455,7 @@ namespace Alrerel.Device
                 if (parent is Grid grid && node is Xamarin.Forms.View child)
                 {
                     var cover = grid.Children.Skip(grid.Children.IndexOf(child) + 1)
-                        .LastOrDefault(s => !s.InputTransparent && ScreenReader.OnScreen(s) && Overlap(child, s));
+                        .LastOrDefault(s => !s.InputTransparent && !(s is ActivityIndicator { IsRunning: false }) && ScreenReader.OnScreen(s) && Overlap(child, s));
                     if (cover != null)
                     {
                         target = cover;
@@ -490,10 +514,11 @@ namespace Alrerel.Device
                     case Picker picker:
                         return "choose with: pick N option (" + string.Join(" | ", picker.Items) + ")";
                 }
-                var tap = view.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault();
-                if (tap != null)
+                // Every tap recognizer of the view gets the tap, as on the phone.
+                var taps = view.GestureRecognizers.OfType<TapGestureRecognizer>().ToList();
+                if (taps.Count > 0)
                 {
-                    tap.SendTapped(view);
+                    taps.ForEach(tap => tap.SendTapped(view));
                     return "";
                 }
             }

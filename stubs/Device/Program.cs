@@ -15,8 +15,6 @@ namespace Alrerel.Device
         {
             Console.OutputEncoding = Encoding.UTF8;
             _screen = Console.Out;
-            Console.SetOut(new LogcatWriter("mono-stdout"));
-            Console.SetError(new LogcatWriter("mono-stderr"));
             _screen.WriteLine("Alrerel on the phone stand-in. Commands: " + Phone.Commands);
             using (var phone = new Phone())
             {
@@ -64,36 +62,6 @@ namespace Alrerel.Device
             }
             _screen.WriteLine(phone.Screen());
             _screen.Flush();
-        }
-
-        // Writes each line to the phone's log under the tag.
-        private sealed class LogcatWriter : TextWriter
-        {
-            private readonly string _tag;
-            private readonly StringBuilder _line = new StringBuilder();
-
-            public LogcatWriter(string tag)
-            {
-                _tag = tag;
-            }
-
-            public override Encoding Encoding => Encoding.UTF8;
-
-            public override void Write(char value)
-            {
-                lock (_line)
-                {
-                    if (value == '\n')
-                    {
-                        Android.Util.Log.Info(_tag, _line.ToString().TrimEnd('\r'));
-                        _line.Clear();
-                    }
-                    else
-                    {
-                        _line.Append(value);
-                    }
-                }
-            }
         }
     }
 }

@@ -144,7 +144,8 @@ namespace Alrerel.Server
                 {
                     return Fail(401, "Your session has expired. Please sign in again.");
                 }
-                session.RefreshToken = null;
+                // The refresh token stays good until it expires: the app keeps the tokens of its sign-in and renews from them
+                // again after a restart.
                 accounts = env.Accounts.Where(a => a.Id == session.AccountId).ToList();
             }
             else

@@ -211,8 +211,7 @@ namespace Alrerel.ViewModels
             CanViewLookout = _profile.HasFeature(Feature.Lookout);
             CanViewSOS = _profile.HasFeature(Feature.SOS);
 
-            CheckedIn = _profile.IsCheckedIn();
-            if (CheckedIn)
+            if (_profile.IsCheckedIn())
             {
                 var a = _profile.GetCheckinAddress();
                 LocationCityState = string.IsNullOrEmpty(a.City) ? a.State : $"{a.City}, {a.State}";
@@ -221,6 +220,7 @@ namespace Alrerel.ViewModels
             {
                 LocationCityState = string.Empty;
             }
+            CheckedIn = _profile.IsCheckedIn();
         }
 
         ReactiveCommand<string, Unit> _MenuItem;

@@ -97,7 +97,7 @@ namespace Alrerel.Services
                 else if (actual.Value?.Result == null)
                 {
                     Helper.Log($"is genericResponse Null {actual.Value?.Result == null}", "RenewToken");
-                    var failedResponse = result.FirstOrDefault();
+                    var failedResponse = taskList.FirstOrDefault();
                     throw failedResponse.Value?.Result?.Exception;
                 }
             }
@@ -147,7 +147,7 @@ namespace Alrerel.Services
             var deviceToken = _userSettings.GetPushTokenOrDefault(true);
             var page = _userSettings.OnboardingViewed ? "login" : "start";
 
-            await _navigationService.Navigate(page);
+            await _navigationService.Navigate(page, resetRoot: true);
 
             _userSettings.IsLoginRequired = false;
 
