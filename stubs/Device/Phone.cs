@@ -1,10 +1,12 @@
 // Phone stand-in: the phone itself. It launches Alrerel's MainActivity as Android does, on one UI thread, shows the screen as
 // numbered text and carries out what the user types (tap, type, pick, toggle, back, menu, answer, wait, gps). Its devices
-// (settings, permissions, GPS, dialer, dialogs, camera, speaker, microphone, browser, push token, log) are fresh for each
-// phone, as for a newly installed app; pass the settings of an earlier phone to start the app again with its data.
+// (settings, permissions, GPS, dialer, dialogs, camera, speaker, microphone, browser, push token, log, the app's data folder)
+// are fresh for each phone, as for a newly installed app; pass the settings of an earlier phone to start the app again with
+// its data. While it runs, the app's console output and error go to the phone's log, as on Android.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Reactive;
 using System.Reactive.Concurrency;
@@ -45,6 +47,9 @@ namespace Alrerel.Device
         private readonly List<Exception> _crashes = new List<Exception>();
         private readonly List<(Permission Permission, TaskCompletionSource<PermissionStatus> Answer)> _requests =
             new List<(Permission, TaskCompletionSource<PermissionStatus>)>();
+        private readonly TextWriter _consoleOut = Console.Out;
+        private readonly TextWriter _consoleError = Console.Error;
+        private readonly string _dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
         private int _eventsTaken;
         private IScheduler _mainScheduler;
         private IScheduler _taskpoolScheduler;
@@ -69,6 +74,9 @@ namespace Alrerel.Device
         public MediaImplementation Camera { get; } = new MediaImplementation();
 
         public MainActivity Activity { get; private set; }
+
+        // The app's private files (its LocalApplicationData folder).
+        public static string DataDirectory { get; } = Path.Combine(Path.GetTempPath(), "alrerel-phone", "data");
 
         // What the phone did for the app ("[phone] calling 911", "[browser] https://...", "[toast] ...", "[crash] ..."), oldest first.
         public IReadOnlyList<string> Events
@@ -226,6 +234,13 @@ namespace Alrerel.Device
                 Crash(ex);
             }
             Listen(false);
+            if (Console.Error != _consoleError)
+            {
+                Console.Error.Dispose();
+            }
+            Console.SetOut(_consoleOut);
+            Console.SetError(_consoleError);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
             if (Xamarin.Forms.Device.MainThreadContext == _looper)
             {
                 Xamarin.Forms.Device.MainThreadContext = null;
@@ -254,7 +269,15 @@ namespace Alrerel.Device
             if (newInstall)
             {
                 Firebase.Iid.FirebaseInstanceId.Instance = new Firebase.Iid.FirebaseInstanceId();
+                if (Directory.Exists(DataDirectory))
+                {
+                    Directory.Delete(DataDirectory, true);
+                }
             }
+            Directory.CreateDirectory(DataDirectory);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataDirectory);
+            Console.SetOut(new LogcatWriter("mono-stdout"));
+            Console.SetError(new LogcatWriter("mono-stderr"));
             Java.Util.Locale.Default = new Java.Util.Locale("en", "US");
             AndroidX.Core.App.NotificationManagerCompat.Enabled = true;
             Android.Media.AudioRecord.HearsTone = true;
