@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Acr.Settings;
 using Alrerel.Device;
+using Alrerel.Core;
 using Alrerel.Resources;
 using Alrerel.Server;
 using Microsoft.AppCenter.Crashes;
@@ -31,6 +32,10 @@ namespace Alrerel.Tests
             Assert.Contains($"] {Strings.lookout_capitalized}\n", screen);
             Assert.DoesNotContain(Strings.notifications_capitalized, screen);
             Assert.DoesNotContain(Strings.reports_capitalized, screen);
+            phone.Tap(Strings.contact_support);
+            phone.Tap(Strings.about);
+            Assert.Contains($"[browser] {Config.SupportUrl}", phone.Events);
+            Assert.Contains($"[browser] {Config.AboutUrl}", phone.Events);
 
             phone.Tap(Strings.view_location.ToUpper());
             phone.Shows("[CheckoutPage]");
