@@ -32,7 +32,7 @@ namespace Alrerel.Reports
         public void RecipientInfoTapped(object sender, EventArgs e)
         {
             var id = (string)((TappedEventArgs)e).Parameter;
-            ViewModel?.RecipientInfoCommand?.Execute(id);
+            ViewModel?.RecipientInfoCommand?.Execute(id).Subscribe();
         }
     }
 }

@@ -36,7 +36,7 @@ namespace Alrerel.Device
 {
     public sealed class Phone : IDisposable
     {
-        public const string Commands = "tap N | type N text | pick N option | toggle N | back | menu | answer TEXT | wait | gps LAT LON | gps off | screen | quit";
+        public const string Commands = "tap N | type N text | pick N option | toggle N | back | menu (open/close) | answer TEXT | wait | gps LAT LON | gps off | screen | quit";
 
         private static readonly TimeSpan _quiet = TimeSpan.FromMilliseconds(150);
         private readonly object _sync = new object();
@@ -100,6 +100,8 @@ namespace Alrerel.Device
             Listen(true);
             _mainScheduler = RxApp.MainThreadScheduler;
             _taskpoolScheduler = RxApp.TaskpoolScheduler;
+            // On a phone RxApp's schedulers are the process's; under a test runner ReactiveUI would keep them per thread.
+            ModeDetector.OverrideModeDetector(new PhoneMode());
             _looper.Invoke(() =>
             {
                 Xamarin.Forms.Device.MainThreadContext = _looper;
@@ -431,7 +433,7 @@ namespace Alrerel.Device
                 if (parent is Grid grid && node is Xamarin.Forms.View child)
                 {
                     var cover = grid.Children.Skip(grid.Children.IndexOf(child) + 1)
-                        .LastOrDefault(s => !s.InputTransparent && ScreenReader.OnScreen(s) && Overlap(child, s));
+                        .LastOrDefault(s => !s.InputTransparent && ScreenReader.OnScreen(s) && Overlap(child, s) && TakesTouch(s));
                     if (cover != null)
                     {
                         target = cover;
@@ -440,6 +442,12 @@ namespace Alrerel.Device
             }
             return target;
         }
+
+        // As on Android, a view that nothing in reacts to a touch (an indicator, a plain label, box or layout) lets it through.
+        private static bool TakesTouch(Element element) =>
+            element is Button || element is InputView || element is Switch || element is Picker || element is Slider || element is ListView
+            || (element is Xamarin.Forms.View view && view.GestureRecognizers.Count > 0)
+            || element.LogicalChildren.Any(TakesTouch);
 
         private static bool Overlap(BindableObject a, BindableObject b)
         {
@@ -547,7 +555,17 @@ namespace Alrerel.Device
                     }
                     return "";
                 case Slider slider when double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value):
-                    ((IElementController)slider).SetValueFromRenderer(Slider.ValueProperty, Math.Max(slider.Minimum, Math.Min(slider.Maximum, value)));
+                    value = Math.Max(slider.Minimum, Math.Min(slider.Maximum, value));
+                    if (Native(slider) is Android.Widget.SeekBar seekBar)
+                    {
+                        // The finger drags the thumb to the value's place on the bar.
+                        var range = slider.Maximum - slider.Minimum;
+                        seekBar.Drag(range <= 0 ? 0 : (int)Math.Round((value - slider.Minimum) / range * seekBar.Max));
+                    }
+                    else
+                    {
+                        ((IElementController)slider).SetValueFromRenderer(Slider.ValueProperty, value);
+                    }
                     return "";
                 default:
                     throw new CommandException("you can type only into an entry, an editor, a search bar or (a number) a slider");
@@ -641,13 +659,21 @@ namespace Alrerel.Device
             {
                 throw new CommandException("there is no menu on this screen");
             }
+            // The menu opens; when it is open already, a touch beside it closes it.
             if (Platform.GetRenderer(flyout) is AndroidX.DrawerLayout.Widget.DrawerLayout drawer)
             {
-                drawer.OpenDrawer((int)GravityFlags.Left);
+                if (drawer.IsDrawerOpen((int)GravityFlags.Left))
+                {
+                    drawer.CloseDrawer((int)GravityFlags.Left);
+                }
+                else
+                {
+                    drawer.OpenDrawer((int)GravityFlags.Left);
+                }
             }
             else
             {
-                flyout.IsPresented = true;
+                flyout.IsPresented = !flyout.IsPresented;
             }
             return "";
         }
@@ -732,6 +758,11 @@ namespace Alrerel.Device
             {
                 Touch(Native(input), () => input.Focus());
             }
+        }
+
+        private sealed class PhoneMode : IModeDetector
+        {
+            public bool? InUnitTestRunner() => false;
         }
 
         private sealed class CommandException : Exception

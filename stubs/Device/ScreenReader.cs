@@ -1,14 +1,20 @@
 // Phone stand-in: reads the screen. The visible page (through modal, navigation and flyout pages), its title and toolbar
 // items, each element shown on it with a number (labels, buttons, entries, switches, pickers, list rows), then the open
-// popups, dialogs and permission requests.
+// popups, dialogs and permission requests. What the renderers painted on the native views shows in braces after an item:
+// its own look, or that of the shape or box it lies in or next to ({rounded #EEEEEE, border #808080}, {● #2ECC71}, the
+// entry's clear icon ✕, a switch's thumb colour).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
 using Acr.UserDialogs;
+using Android.Graphics;
+using Android.Graphics.Drawables;
 using Rg.Plugins.Popup.Services;
 using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+using AView = Android.Views.View;
 
 namespace Alrerel.Device
 {
@@ -54,6 +60,7 @@ namespace Alrerel.Device
 
         private readonly StringBuilder _text = new StringBuilder();
         private readonly List<ScreenItem> _items = new List<ScreenItem>();
+        private readonly List<string> _looks = new List<string>();
         private bool _covered;
         private bool _inRow;
 
@@ -161,6 +168,7 @@ namespace Alrerel.Device
             {
                 return;
             }
+            var look = "";
             if (element is VisualElement visual)
             {
                 x += visual.TranslationX;
@@ -168,6 +176,7 @@ namespace Alrerel.Device
                 {
                     return;
                 }
+                look = Look(visual);
             }
             switch (element)
             {
@@ -175,7 +184,7 @@ namespace Alrerel.Device
                     var words = Flat(label.FormattedText?.ToString() ?? label.Text);
                     if (!_inRow && words.Length > 0)
                     {
-                        Item(label, words);
+                        Item(label, words, look);
                     }
                     return;
                 case Button button:
@@ -186,22 +195,22 @@ namespace Alrerel.Device
                     }
                     if (text.Length > 0)
                     {
-                        Item(button, $"( {text} ){(button.IsEnabled ? "" : " disabled")}");
+                        Item(button, $"( {text} ){(button.IsEnabled ? "" : " disabled")}", look);
                     }
                     return;
                 case InputView input:
-                    Item(input, Field(input));
+                    Item(input, Field(input), look);
                     return;
                 case Switch toggle:
-                    Item(toggle, "switch " + (toggle.IsToggled ? "on" : "off"));
+                    Item(toggle, "switch " + (toggle.IsToggled ? "on" : "off"), look);
                     return;
                 case Picker picker:
                     var options = picker.Items.Count <= 10 ? string.Join(" | ", picker.Items) : $"{picker.Items.Count} options";
                     var chosen = picker.SelectedIndex >= 0 ? $"\"{picker.Items[picker.SelectedIndex]}\"" : $"({picker.Title})";
-                    Item(picker, $"picker {chosen} of {options}");
+                    Item(picker, $"picker {chosen} of {options}", look);
                     return;
                 case Slider slider:
-                    Item(slider, string.Format(CultureInfo.InvariantCulture, "slider {0:0.##} ({1:0.##}-{2:0.##})", slider.Value, slider.Minimum, slider.Maximum));
+                    Item(slider, string.Format(CultureInfo.InvariantCulture, "slider {0:0.##} ({1:0.##}-{2:0.##})", slider.Value, slider.Minimum, slider.Maximum), look);
                     return;
                 case ActivityIndicator indicator:
                     if (indicator.IsRunning)
@@ -212,7 +221,7 @@ namespace Alrerel.Device
                 case Image image:
                     if (HasTap(image))
                     {
-                        Item(image, "image " + Flat(image.Source?.ToString()));
+                        Item(image, "image " + Flat(image.Source?.ToString()), look);
                     }
                     return;
                 case ListView list:
@@ -220,9 +229,20 @@ namespace Alrerel.Device
                     return;
             }
             var before = _items.Count;
-            foreach (var child in element.LogicalChildren.ToList())
+            var waiting = _looks.Count;
+            if (look.Length > 0 && !_inRow)
+            {
+                _looks.Add(look);
+            }
+            var children = element.LogicalChildren.ToList();
+            foreach (var child in children)
             {
                 Walk(child, x);
+            }
+            // A box's look waits for the next item beside it; a container's stays with the items in it.
+            if (children.Count > 0 && _looks.Count > waiting)
+            {
+                _looks.RemoveRange(waiting, _looks.Count - waiting);
             }
             if (element is View view && _items.Count == before && HasTap(view) && !(view.Parent is Cell))
             {
@@ -297,10 +317,58 @@ namespace Alrerel.Device
 
         private static bool HasTap(View view) => view.GestureRecognizers.OfType<TapGestureRecognizer>().Any();
 
-        private void Item(object target, string text)
+        private void Item(object target, string text, string look = "")
         {
+            text += look + string.Concat(_looks);
+            _looks.Clear();
             Line(Indent($"[{Add(target, text)}] {text}"));
         }
+
+        // What the element's renderer painted on its native views: shapes (rounded corners with their fill, a border),
+        // drawn rounded shapes, a clear icon at the right of a text field, a switch's thumb colour.
+        private static string Look(VisualElement element)
+        {
+            var renderer = Platform.GetRenderer(element);
+            if (renderer == null)
+            {
+                return "";
+            }
+            var control = renderer.GetType().GetProperties().FirstOrDefault(p => p.Name == "Control")?.GetValue(renderer) as AView;
+            var parts = new List<string>();
+            foreach (var view in new[] { renderer.View, control }.Where(v => v != null).Distinct())
+            {
+                if (view.Background is GradientDrawable shape)
+                {
+                    if (shape.CornerRadius > 0)
+                    {
+                        parts.Add("rounded" + (shape.Color.A > 0 ? " " + Hex(shape.Color) : ""));
+                    }
+                    if (shape.StrokeWidth > 0 && shape.StrokeColor.A > 0)
+                    {
+                        parts.Add("border " + Hex(shape.StrokeColor));
+                    }
+                }
+                foreach (var drawn in view.Drawing?.RoundRects ?? new Canvas.RoundRect[0])
+                {
+                    if (drawn.Style == Paint.Style.Stroke ? drawn.StrokeWidth > 0 && drawn.Color.A > 0 : drawn.Color.A > 0)
+                    {
+                        parts.Add((drawn.Style == Paint.Style.Stroke ? "border " : drawn.Rx > 0 ? "● " : "■ ") + Hex(drawn.Color));
+                    }
+                }
+            }
+            if (control is Android.Widget.TextView field && field.GetCompoundDrawables()[2] != null)
+            {
+                parts.Add("✕");
+            }
+            if (control is Android.Widget.Switch toggle && toggle.ThumbDrawable?.ColorFilter is PorterDuffColorFilter thumb)
+            {
+                parts.Add("thumb " + Hex(thumb.Color));
+            }
+            return parts.Count == 0 ? "" : " {" + string.Join(", ", parts.Distinct()) + "}";
+        }
+
+        private static string Hex(Android.Graphics.Color color) =>
+            color.A == 255 ? $"#{color.R:X2}{color.G:X2}{color.B:X2}" : color.ToString();
 
         private int Add(object target, string text)
         {

@@ -66,6 +66,17 @@ namespace Alrerel.Tests
             phone.Shows("[InboxPage]");
         }
 
+        // Opens a menu entry; the menu, which stays open over the page it opened, is closed.
+        public static void OpenFromMenu(this Phone phone, string entry)
+        {
+            phone.Do("menu");
+            phone.Tap(entry);
+            if (phone.Screen().Contains("[MenuPage]"))
+            {
+                phone.Do("menu");
+            }
+        }
+
         public static void Shows(this Phone phone, string text)
         {
             Assert.True(phone.WaitFor(s => s.Contains(text), TimeSpan.FromSeconds(15)), $"'{text}' did not show:\n{phone.Screen()}");

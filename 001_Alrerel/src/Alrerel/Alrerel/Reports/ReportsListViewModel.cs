@@ -20,7 +20,7 @@ namespace Alrerel.Reports
     public class ReportsListViewModel : BaseViewModel
     {
         readonly IApiService _apiService;
-        int pageSize;
+        int pageSize = 25;
         int total;
         Core.Command _RefreshCommand;
         bool _Initialized;
@@ -69,11 +69,18 @@ namespace Alrerel.Reports
             .Where(p => p != null)
             .InvokeCommand(ReportDetail);
 
+            Refresh = ReactiveCommand.CreateFromTask(async () => {
+                total = 0;
+                Reports.Clear();
+                await Reports.LoadMoreAsync(manualRefresh: true);
+            });
+
             this
             .WhenAnyValue(x => x.SearchQuery)
             .Throttle(TimeSpan.FromSeconds(0.4), TaskPoolScheduler.Default)
             .Do(x => { })
             .ObserveOn(RxApp.MainThreadScheduler)
+            .Select(_ => Unit.Default)
             .InvokeCommand(Refresh);
 
             LoadItemsCommand = ReactiveCommand.CreateFromTask(async _ => {
@@ -154,12 +161,6 @@ namespace Alrerel.Reports
                 }
             
                 IsRefreshing = false;
-            });
-
-            Refresh = ReactiveCommand.CreateFromTask(async () => {
-                total = 0;
-                Reports.Clear();
-                await Reports.LoadMoreAsync(manualRefresh: true);
             });
 
             Func<string, Task> doSearch = async searchQuery => {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
 using Microcharts;
+using SkiaSharp;
 using Xamarin.Forms;
 
 namespace Alrerel.UI.Controls
@@ -40,10 +41,13 @@ namespace Alrerel.UI.Controls
             }
 
             Chart.Entries = ChartEntries;
-            var values = Chart.Entries.Where(x => x.Value > (Chart.MinValue ?? 0)).Select(x => x.Value.Value).ToList();
-            var total = values.Sum();
-            _label.Text = string.Join("  ", values.Select(x => $"{x:0} ({Math.Round(100 * x / total)}%)"));
+            // One segment per entry above the minimum, in the entry's colour.
+            var segments = Chart.Entries.Where(x => x.Value > (Chart.MinValue ?? 0)).ToList();
+            var total = segments.Sum(x => x.Value.Value);
+            _label.Text = string.Join("  ", segments.Select(x => $"{Hex(x.Color)} {x.Value:0} ({Math.Round(100 * x.Value.Value / total)}%)"));
         }
+
+        private static string Hex(SKColor color) => $"#{color.Red:X2}{color.Green:X2}{color.Blue:X2}";
 
         private static void OnChartEntriesChanged(BindableObject bindable, object oldValue, object newValue)
         {
