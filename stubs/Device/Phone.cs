@@ -108,6 +108,8 @@ namespace Alrerel.Device
             Listen(true);
             _mainScheduler = RxApp.MainThreadScheduler;
             _taskpoolScheduler = RxApp.TaskpoolScheduler;
+            // On a phone RxApp's schedulers are the process's; under a test runner ReactiveUI would keep them per thread.
+            ModeDetector.OverrideModeDetector(new PhoneMode());
             _looper.Invoke(() =>
             {
                 Xamarin.Forms.Device.MainThreadContext = _looper;
@@ -456,7 +458,7 @@ namespace Alrerel.Device
                 if (parent is Grid grid && node is Xamarin.Forms.View child)
                 {
                     var cover = grid.Children.Skip(grid.Children.IndexOf(child) + 1)
-                        .LastOrDefault(s => !s.InputTransparent && !(s is ActivityIndicator idle && !idle.IsRunning) && ScreenReader.OnScreen(s) && Overlap(child, s));
+                        .LastOrDefault(s => !s.InputTransparent && ScreenReader.OnScreen(s) && Overlap(child, s) && TakesTouch(s));
                     if (cover != null)
                     {
                         target = cover;
@@ -465,6 +467,12 @@ namespace Alrerel.Device
             }
             return target;
         }
+
+        // As on Android, a view that nothing in reacts to a touch (an indicator, a plain label, box or layout) lets it through.
+        private static bool TakesTouch(Element element) =>
+            element is Button || element is InputView || element is Switch || element is Picker || element is Slider || element is ListView
+            || (element is Xamarin.Forms.View view && view.GestureRecognizers.Count > 0)
+            || element.LogicalChildren.Any(TakesTouch);
 
         private static bool Overlap(BindableObject a, BindableObject b)
         {
@@ -577,7 +585,17 @@ namespace Alrerel.Device
                     }
                     return "";
                 case Slider slider when double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value):
-                    ((IElementController)slider).SetValueFromRenderer(Slider.ValueProperty, Math.Max(slider.Minimum, Math.Min(slider.Maximum, value)));
+                    value = Math.Max(slider.Minimum, Math.Min(slider.Maximum, value));
+                    if (Native(slider) is Android.Widget.SeekBar seekBar)
+                    {
+                        // The finger drags the thumb to the value's place on the bar.
+                        var range = slider.Maximum - slider.Minimum;
+                        seekBar.Drag(range <= 0 ? 0 : (int)Math.Round((value - slider.Minimum) / range * seekBar.Max));
+                    }
+                    else
+                    {
+                        ((IElementController)slider).SetValueFromRenderer(Slider.ValueProperty, value);
+                    }
                     return "";
                 default:
                     throw new CommandException("you can type only into an entry, an editor, a search bar or (a number) a slider");
@@ -771,6 +789,11 @@ namespace Alrerel.Device
             {
                 Touch(Native(input), () => input.Focus());
             }
+        }
+
+        private sealed class PhoneMode : IModeDetector
+        {
+            public bool? InUnitTestRunner() => false;
         }
 
         private sealed class CommandException : Exception
