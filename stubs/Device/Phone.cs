@@ -458,7 +458,7 @@ namespace Alrerel.Device
                 if (parent is Grid grid && node is Xamarin.Forms.View child)
                 {
                     var cover = grid.Children.Skip(grid.Children.IndexOf(child) + 1)
-                        .LastOrDefault(s => !s.InputTransparent && ScreenReader.OnScreen(s) && Overlap(child, s) && TakesTouch(s));
+                        .LastOrDefault(s => !s.InputTransparent && !(s is ActivityIndicator idle && !idle.IsRunning) && ScreenReader.OnScreen(s) && Overlap(child, s));
                     if (cover != null)
                     {
                         target = cover;
@@ -467,12 +467,6 @@ namespace Alrerel.Device
             }
             return target;
         }
-
-        // As on Android, a view that nothing in reacts to a touch (an indicator, a plain label, box or layout) lets it through.
-        private static bool TakesTouch(Element element) =>
-            element is Button || element is InputView || element is Switch || element is Picker || element is Slider || element is ListView
-            || (element is Xamarin.Forms.View view && view.GestureRecognizers.Count > 0)
-            || element.LogicalChildren.Any(TakesTouch);
 
         private static bool Overlap(BindableObject a, BindableObject b)
         {

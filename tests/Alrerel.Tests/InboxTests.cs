@@ -53,7 +53,8 @@ namespace Alrerel.Tests
             {
                 var screen = phone.Screen();
                 Assert.Contains($"== < {Evacuation} [NotificationPage] ==", screen);
-                Assert.Contains("] Alice Morgan\n[3] Building Evacuation\n[4] AM\n[5] Evacuate Tower A now and go to the North lot", screen);
+                Assert.Contains("] Alice Morgan\n[3] Building Evacuation\n[4] AM {", screen);
+                Assert.Contains("[5] Evacuate Tower A now and go to the North lot", screen);
                 var (colour, drawn) = phone.Run(() =>
                 {
                     var page = (NotificationPage)((FlyoutPage)Application.Current.MainPage).Detail.Navigation.NavigationStack.Last();
@@ -67,7 +68,7 @@ namespace Alrerel.Tests
                 Assert.Contains($"!! Confirm: {Strings.confirm_response} - I am safe [{Strings.ok}] [{Strings.cancel}]", phone.Screen());
                 phone.Do($"answer {Strings.ok}");
                 phone.Do("answer allow");
-                phone.Shows("] I am safe\n");
+                phone.Shows("] I am safe {");
                 Assert.DoesNotContain(Strings.please_select_a_response_option, phone.Screen());
 
                 var entry = Entry(server, "alice", Evacuation);
@@ -99,7 +100,7 @@ namespace Alrerel.Tests
             phone.Tap("Join the call bridge");
             phone.Do($"answer {Strings.ok}");
             phone.Do("answer deny");
-            phone.Shows("] Join the call bridge\n");
+            phone.Shows("] Join the call bridge {");
             Assert.Single(phone.Events, "[phone] calling 15555550142");
             var entry = Entry(server, "alice", Evacuation);
             Assert.Equal(2, entry.Response);
