@@ -113,6 +113,12 @@ namespace Alrerel.Device
             _looper.Invoke(() =>
             {
                 Xamarin.Forms.Device.MainThreadContext = _looper;
+                Alrerel.Core.Config.SetEnvironemnt(Alrerel.Core.EnvironmentType.Cloud);
+                // Popups a former app in this process left behind are gone, as in a new process.
+                foreach (var popup in PopupNavigation.Instance.PopupStack.Reverse())
+                {
+                    PopupNavigation.Instance.RemovePageAsync(popup, false);
+                }
                 RxApp.MainThreadScheduler = new SynchronizationContextScheduler(_looper);
                 RxApp.TaskpoolScheduler = BackgroundWork.Counting(TaskPoolScheduler.Default);
                 RxApp.DefaultExceptionHandler = Observer.Create<Exception>(Crash);
@@ -213,6 +219,8 @@ namespace Alrerel.Device
         {
             try
             {
+                // What the app still has under way finishes first, so nothing of it runs on in the next phone.
+                WaitIdle(TimeSpan.FromSeconds(5));
                 _looper.Invoke(() =>
                 {
                     if (Activity != null)
@@ -230,6 +238,7 @@ namespace Alrerel.Device
                         PopupNavigation.Instance.RemovePageAsync(popup, false);
                     }
                 });
+                WaitIdle(TimeSpan.FromSeconds(5));
             }
             catch (Exception ex)
             {

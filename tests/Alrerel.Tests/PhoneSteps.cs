@@ -28,7 +28,7 @@ namespace Alrerel.Tests
         public static void Do(this Phone phone, string command)
         {
             var reply = phone.Do(command);
-            Assert.True(reply.Length == 0, $"{command}: {reply}\n{phone.Screen()}");
+            Assert.True(reply.Length == 0, $"{command}: {reply}\n{phone.Screen()}\n{string.Join("\n", phone.Events.TakeLast(12))}");
         }
 
         // The server stand-in on a free port, with the app pointed at it.

@@ -41,8 +41,15 @@ public static class Device
     public static void StartTimer(TimeSpan interval, Func<bool> callback)
     {
         Timer timer = null;
+        // A timer belongs to the main thread it was started under: a new one (a new app process) ends it.
+        var owner = MainThreadContext;
         timer = new Timer(_ => BeginInvokeOnMainThread(() =>
         {
+            if (MainThreadContext != owner)
+            {
+                Stop(timer);
+                return;
+            }
             bool again;
             try
             {
