@@ -39,7 +39,7 @@ namespace Android.Media
         private string _path;
         private int _startPosition;
 
-        // Stand-in: what the speaker does ("playing Audio.wav from 0.0 s of 3.2 s", "paused", "stopped", "finished").
+        // Stand-in: what the speaker does ("playing Audio.wav from 0.0 s of 3.2 s", "paused", "stopped", "finished", "volume 50%").
         public static event EventHandler<string> Speaker;
 
         public event EventHandler Completion;
@@ -142,7 +142,8 @@ namespace Android.Media
 
         public void SetVolume(float leftVolume, float rightVolume)
         {
-            Volume = Math.Max(leftVolume, rightVolume);
+            Volume = Math.Max(0, Math.Min(1, Math.Max(leftVolume, rightVolume)));
+            Tell(FormattableString.Invariant($"volume {Volume * 100:0}%"));
         }
 
         public void Reset()

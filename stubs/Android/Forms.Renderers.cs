@@ -55,8 +55,18 @@ namespace Xamarin.Forms.Platform.Android
         private static byte Byte(double value) => (byte)Math.Round(255 * value);
     }
 
+    // An effect on Android: its container is the element's renderer, its control the native view (the renderer's control, if any).
+    public abstract class PlatformEffect : PlatformEffect<ViewGroup, AView>
+    {
+        internal void SetViews(ViewGroup container, AView control)
+        {
+            Container = container;
+            Control = control;
+        }
+    }
+
     // An Android view group that shows one element: it follows the element's property changes until disposed.
-    public abstract class VisualElementRenderer<TElement> : ViewGroup, IVisualElementRenderer, IChildHost where TElement : VisualElement
+    public abstract class VisualElementRenderer<TElement> : ViewGroup, IVisualElementRenderer, IChildHost, IEffectControlProvider where TElement : VisualElement
     {
         protected VisualElementRenderer(Context context)
             : base(context)
@@ -92,7 +102,13 @@ namespace Xamarin.Forms.Platform.Android
             OnElementChanged(new ElementChangedEventArgs<TElement>(oldElement, element));
             UpdateBackgroundColor();
             Invalidate();
+            if (element != null)
+            {
+                element.EffectControlProvider = this;
+            }
         }
+
+        void IEffectControlProvider.RegisterEffect(Effect effect) => (effect as PlatformEffect)?.SetViews(this, BackgroundView);
 
         void IVisualElementRenderer.SetElement(VisualElement element) => SetElement((TElement)element);
 

@@ -422,7 +422,8 @@ namespace Alrerel.Device
             }
         }
 
-        // What a tap at the element reaches: a shown element over it in the same grid cell takes the tap (unless input-transparent).
+        // What a tap at the element reaches: a shown element over it in the same grid cell takes the tap (unless input-transparent;
+        // an activity indicator that is not running is invisible on Android).
         private static VisualElement HitTarget(VisualElement element)
         {
             var target = element;
@@ -431,7 +432,7 @@ namespace Alrerel.Device
                 if (parent is Grid grid && node is Xamarin.Forms.View child)
                 {
                     var cover = grid.Children.Skip(grid.Children.IndexOf(child) + 1)
-                        .LastOrDefault(s => !s.InputTransparent && ScreenReader.OnScreen(s) && Overlap(child, s));
+                        .LastOrDefault(s => !s.InputTransparent && !(s is ActivityIndicator { IsRunning: false }) && ScreenReader.OnScreen(s) && Overlap(child, s));
                     if (cover != null)
                     {
                         target = cover;
@@ -490,10 +491,11 @@ namespace Alrerel.Device
                     case Picker picker:
                         return "choose with: pick N option (" + string.Join(" | ", picker.Items) + ")";
                 }
-                var tap = view.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault();
-                if (tap != null)
+                // Every tap recognizer of the view gets the tap, as on the phone.
+                var taps = view.GestureRecognizers.OfType<TapGestureRecognizer>().ToList();
+                if (taps.Count > 0)
                 {
-                    tap.SendTapped(view);
+                    taps.ForEach(tap => tap.SendTapped(view));
                     return "";
                 }
             }
@@ -547,7 +549,17 @@ namespace Alrerel.Device
                     }
                     return "";
                 case Slider slider when double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value):
-                    ((IElementController)slider).SetValueFromRenderer(Slider.ValueProperty, Math.Max(slider.Minimum, Math.Min(slider.Maximum, value)));
+                    value = Math.Max(slider.Minimum, Math.Min(slider.Maximum, value));
+                    if (Native(slider) is Android.Widget.SeekBar seekBar)
+                    {
+                        // The finger drags the thumb to the value's place on the bar.
+                        var range = slider.Maximum - slider.Minimum;
+                        seekBar.Drag(range <= 0 ? 0 : (int)Math.Round((value - slider.Minimum) / range * seekBar.Max));
+                    }
+                    else
+                    {
+                        ((IElementController)slider).SetValueFromRenderer(Slider.ValueProperty, value);
+                    }
                     return "";
                 default:
                     throw new CommandException("you can type only into an entry, an editor, a search bar or (a number) a slider");

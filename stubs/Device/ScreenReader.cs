@@ -209,6 +209,13 @@ namespace Alrerel.Device
                         Line(Indent("(loading...)"));
                     }
                     return;
+                case CarouselView.FormsPlugin.Abstractions.CarouselViewControl carousel:
+                    // A carousel shows the item at its position; the others lie off the screen beside it.
+                    if (carousel.CurrentView != null)
+                    {
+                        Walk(carousel.CurrentView, x);
+                    }
+                    return;
                 case Image image:
                     if (HasTap(image))
                     {

@@ -40,7 +40,7 @@ namespace Alrerel.Notifications
         public void CustomizeTargetTypes(object sender, EventArgs e)
         {
             var id = (string)((TappedEventArgs)e).Parameter;
-            ViewModel.AddTargets.Execute(id);
+            ViewModel.AddTargets.Execute(id).Subscribe();
         }
     }
 }

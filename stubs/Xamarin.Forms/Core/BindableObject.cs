@@ -370,12 +370,13 @@ public abstract class BindableObject : INotifyPropertyChanged
         {
             return;
         }
-        property.PropertyChanged?.Invoke(this, oldValue, value);
-        OnPropertyChanged(property.PropertyName);
+        // As Xamarin.Forms: a two-way binding's source first, then PropertyChanged, then the property's own callback.
         if ((flags & SetFlags.FromBinding) == 0)
         {
             slot.Binding?.OnTargetChanged();
         }
+        OnPropertyChanged(property.PropertyName);
+        property.PropertyChanged?.Invoke(this, oldValue, value);
     }
 
     private void ClearValueCore(BindableProperty property)

@@ -38,6 +38,7 @@ public abstract class Element : BindableObject, IElementController
     private Element _parent;
     private string _styleId;
     private ElementCollection<Effect> _effects;
+    private IEffectControlProvider _effectControlProvider;
 
     public event EventHandler<ElementEventArgs> ChildAdded;
 
@@ -89,6 +90,20 @@ public abstract class Element : BindableObject, IElementController
     public IReadOnlyList<Element> LogicalChildren => _logicalChildren;
 
     public IList<Effect> Effects => _effects ?? (_effects = new ElementCollection<Effect>(e => e.Attach(this), e => e.Detach()));
+
+    // The element's renderer: platform effects attach through it once it is there.
+    public IEffectControlProvider EffectControlProvider
+    {
+        get => _effectControlProvider;
+        set
+        {
+            _effectControlProvider = value;
+            foreach (var effect in _effects?.Where(e => !e.IsAttached).ToList() ?? new List<Effect>())
+            {
+                effect.Attach(this);
+            }
+        }
+    }
 
     internal virtual ResourceDictionary ResourcesOrNull => null;
 
@@ -495,9 +510,16 @@ public abstract class Effect
 
     public bool IsAttached { get; private set; }
 
+    // An effect exported by the platform assembly as [ResolutionGroupName] + "." + [ExportEffect] name, else one that does nothing.
     public static Effect Resolve(string name)
     {
-        return new NullEffect { ResolveId = name };
+        var type = AppDomain.CurrentDomain.GetAssemblies()
+            .SelectMany(a => a.GetCustomAttributes(typeof(ExportEffectAttribute), false).Cast<ExportEffectAttribute>()
+                .Select(e => (Name: a.GetCustomAttributes(typeof(ResolutionGroupNameAttribute), false).Cast<ResolutionGroupNameAttribute>().FirstOrDefault()?.ShortName + "." + e.Id, e.Type)))
+            .FirstOrDefault(e => e.Name == name).Type;
+        var effect = type == null ? new NullEffect() : (Effect)Activator.CreateInstance(type);
+        effect.ResolveId = name;
+        return effect;
     }
 
     protected virtual void OnAttached()
@@ -511,13 +533,24 @@ public abstract class Effect
     internal void Attach(Element element)
     {
         Element = element;
+        if (element.EffectControlProvider != null)
+        {
+            element.EffectControlProvider.RegisterEffect(this);
+        }
+        else if (this is IPlatformEffect)
+        {
+            return;
+        }
         IsAttached = true;
         OnAttached();
     }
 
     internal void Detach()
     {
-        OnDetached();
+        if (IsAttached)
+        {
+            OnDetached();
+        }
         IsAttached = false;
         Element = null;
     }
@@ -525,6 +558,48 @@ public abstract class Effect
     private sealed class NullEffect : Effect
     {
     }
+}
+
+internal interface IPlatformEffect
+{
+}
+
+// An effect of the platform: it works on the element's native views, which its renderer hands it.
+public abstract class PlatformEffect<TContainer, TControl> : Effect, IPlatformEffect where TContainer : class where TControl : class
+{
+    public TContainer Container { get; protected set; }
+
+    public TControl Control { get; protected set; }
+}
+
+public interface IEffectControlProvider
+{
+    void RegisterEffect(Effect effect);
+}
+
+[AttributeUsage(AttributeTargets.Assembly)]
+public sealed class ResolutionGroupNameAttribute : Attribute
+{
+    public ResolutionGroupNameAttribute(string shortName)
+    {
+        ShortName = shortName;
+    }
+
+    public string ShortName { get; }
+}
+
+[AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
+public sealed class ExportEffectAttribute : Attribute
+{
+    public ExportEffectAttribute(Type effectType, string uniqueName)
+    {
+        Type = effectType;
+        Id = uniqueName;
+    }
+
+    internal Type Type { get; }
+
+    internal string Id { get; }
 }
 
 public class RoutingEffect : Effect

@@ -87,7 +87,7 @@ namespace Alrerel.Notifications
 
         void Handle_MessageTextChanged(object sender, TextChangedEventArgs e)
         {
-            if (sender == null || e == null || ViewModel.TabList.IndexOf(ViewModel.SelectedTarget) != tabView.SelectedIndex)
+            if (sender == null || e == null || ViewModel.TabList.IndexOf((((BindableObject)sender).BindingContext as NotificationEditDetailsViewModel.TargetOptionsModel)?.Target) != tabView.SelectedIndex)
                 return;
             
             var text = string.IsNullOrWhiteSpace(e.NewTextValue) ? string.Empty : e.NewTextValue;
@@ -126,21 +126,21 @@ namespace Alrerel.Notifications
 
             ViewModel.SelectedTarget = ViewModel.TabList[tabView.SelectedIndex];
 
-            ViewModel.EditResponseOption.Execute(option);
+            ViewModel.EditResponseOption.Execute(option).Subscribe();
         }
 
         void PlayButtonPressed(object sender, EventArgs e)
         {
             var index = (int?)((TappedEventArgs)e).Parameter;
 
-            ViewModel.PlayAudio.Execute(index);
+            ViewModel.PlayAudio.Execute(index).Subscribe();
         }
 
         void RemoveVoiceFile(object sender, EventArgs e)
         {
             var index = (int?)((TappedEventArgs)e).Parameter;
 
-            ViewModel.RemoveAudio.Execute(index);
+            ViewModel.RemoveAudio.Execute(index).Subscribe();
         }
 
         public async void Handle_RemoveTargetClicked(object sender, EventArgs e)
@@ -158,14 +158,14 @@ namespace Alrerel.Notifications
         {
             ViewModel.SelectedTarget = ViewModel.TabList[tabView.SelectedIndex];
 
-            ViewModel.AddNewResponseOption.Execute();
+            ViewModel.AddNewResponseOption.Execute().Subscribe();
         }
 
         void Handle_RecordButtonClicked(object sender, EventArgs e)
         {
             var voiceFile = ViewModel.CarouselViewList.Single(x => x.Target == ViewModel.TabList[tabView.SelectedIndex]).VoiceFile;
 
-            ViewModel.RecordAudio.Execute(voiceFile);
+            ViewModel.RecordAudio.Execute(voiceFile).Subscribe();
         }
 
         void Handle_RemoveResponseOption(object sender, EventArgs e)
@@ -175,7 +175,7 @@ namespace Alrerel.Notifications
 
             var parameter = (Alrerel.Models.NotificationGraphNodeChoiceOption)((TappedEventArgs)e).Parameter;
 
-            ViewModel.RemoveResponseOption.Execute(parameter);
+            ViewModel.RemoveResponseOption.Execute(parameter).Subscribe();
         }
     }
 }

@@ -27,7 +27,7 @@ namespace Alrerel.Notifications
 
         public void DoneButtonClicked(object sender, EventArgs e)
         {
-            ViewModel.OptionsButtonPressed.Execute();
+            ViewModel.OptionsButtonPressed.Execute().Subscribe();
         }
     }
 }

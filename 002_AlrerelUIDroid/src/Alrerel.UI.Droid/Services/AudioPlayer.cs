@@ -50,9 +50,11 @@ namespace Alrerel.Droid.Services
             _player?.SeekTo((int)(position * 1000));
         }
 
+        // The app's volume runs from 0 to 10 (its slider); the player's from 0 to 1.
         public void SetVolume(double volume)
         {
-            _player?.SetVolume((float)volume, (float)volume);
+            var level = (float)Math.Max(0, Math.Min(1, volume / 10));
+            _player?.SetVolume(level, level);
         }
 
         private void OnCompletion(object sender, EventArgs e)

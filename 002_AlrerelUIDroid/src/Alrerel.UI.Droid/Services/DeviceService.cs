@@ -31,9 +31,10 @@ namespace Alrerel.Droid.Services
             return $"{_deviceInfo.AppVersion} ({_deviceInfo.AppBuild})";
         }
 
+        // A file of the app's own: a bare name goes into the app's private data folder.
         public string GetSystemFilePath(string fileName)
         {
-            return Path.IsPathRooted(fileName) ? fileName : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), fileName);
+            return Path.IsPathRooted(fileName) ? fileName : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), fileName);
         }
 
         public void OpenSettings()

@@ -76,7 +76,7 @@ namespace Alrerel.Notifications
         public void OptionSelected(string param)
         {
             var selectedOption = FindTreeNode(ViewModel.DivisionViewModel.Division, param);
-            ViewModel.SelectDivision.Execute(selectedOption);
+            ViewModel.SelectDivision.Execute(selectedOption).Subscribe();
         }
 
         private Tuple<int, bool> GetNodeDepth(Division division, Division parent, int depth)

@@ -496,7 +496,7 @@ namespace Alrerel.Notifications
             RemoveTarget = ReactiveCommand.CreateFromTask(async (string target) => 
             {
                 //last tab check
-                bool targetIsDefault = target == NotificationGraphVerbiageTargets.Default.ToString();
+                bool targetIsDefault = target == Resources.Strings._default;
                 string removeTargetTitle = targetIsDefault ?
                     $"{Resources.Strings.remove} {Resources.Strings.all.First().ToString().ToUpper() + Resources.Strings.all.Substring(1)} {PageTitle}" :
                     $"{Resources.Strings.remove} {PageTitle} {target}";
@@ -547,7 +547,7 @@ namespace Alrerel.Notifications
                     var option = CarouselViewList.FirstOrDefault(x => x.Target == SelectedTarget);
                     option.VoiceFile = audioViewModel.VoiceFile;
                     option.HasVoiceFile = true;
-                    var voiceFileObject = EditNotification.Graph.Root.Verbiage.FirstOrDefault(x => x.Locale == TargetLocale && x.Target.ToString() == SelectedTarget);
+                    var voiceFileObject = EditNotification.Graph.Root.Verbiage.FirstOrDefault(x => x.Locale == TargetLocale && notificationHelper.HumanizeTargetType(x.Target) == SelectedTarget);
                     voiceFileObject.VoiceFileId = audioViewModel.VoiceFile.VoiceFileId;
                     voiceFileObject.HasVoiceFile = true;
                 })
@@ -574,7 +574,7 @@ namespace Alrerel.Notifications
                     item.VoiceFile.Locale = oldVoiceFile.Locale;
                     item.VoiceFile.Type = oldVoiceFile.Type;
 
-                    var voiceFileObject = EditNotification.Graph.Root.Verbiage.FirstOrDefault(x => x.Locale == TargetLocale && x.Target.ToString() == SelectedTarget);
+                    var voiceFileObject = EditNotification.Graph.Root.Verbiage.FirstOrDefault(x => x.Locale == TargetLocale && notificationHelper.HumanizeTargetType(x.Target) == SelectedTarget);
                     voiceFileObject.VoiceFileId = null;
                     voiceFileObject.HasVoiceFile = false;
                 }

@@ -77,7 +77,6 @@ namespace Alrerel.Notifications
                 WidthRequest = 107,
                 HeightRequest = GetPlatformButtonHeight()
             };
-            recordButton.Clicked += Handle_RecordButtonClicked;
             recordButton.SetValue(Alrerel.Controls.ImageButton.IconProperty, ImageSource.FromFile("ic_mic_white"));
             recordButton.SetValue(Alrerel.Controls.ImageButton.IconSizeProperty, 16d);
             recordButton.SetValue(Alrerel.Controls.ImageButton.ForegroundColorProperty, Color.White);

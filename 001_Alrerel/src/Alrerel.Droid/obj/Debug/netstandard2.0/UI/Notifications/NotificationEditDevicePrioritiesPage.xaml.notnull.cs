@@ -31,7 +31,7 @@ namespace Alrerel.Notifications {
 
             var button = (UI.Controls.CustomButton)sender;
             var devicePriority = (DevicePriority)button.CommandParameter;
-            ViewModel.ChangeDevicePriority.Execute (devicePriority);
+            ViewModel.ChangeDevicePriority.Execute (devicePriority).Subscribe ();
         }
     }
 }
