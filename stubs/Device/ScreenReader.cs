@@ -221,6 +221,13 @@ namespace Alrerel.Device
                         Line(Indent("(loading...)"));
                     }
                     return;
+                case CarouselView.FormsPlugin.Abstractions.CarouselViewControl carousel:
+                    // A carousel shows the item at its position; the others lie off the screen beside it.
+                    if (carousel.CurrentView != null)
+                    {
+                        Walk(carousel.CurrentView, x);
+                    }
+                    return;
                 case Image image:
                     // Icons show when they take taps; pictures (a file of the phone's storage or a web address) always.
                     if (HasTap(image) || image.Source is UriImageSource || image.Source is FileImageSource { File: var file } && Path.IsPathRooted(file))
