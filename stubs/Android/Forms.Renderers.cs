@@ -1,6 +1,8 @@
 // Stand-in of Xamarin.Forms.Platform.Android (renderers): only the members the Alrerel renderers call.
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 using Android.Content;
 using Android.Graphics.Drawables;
 using Android.Views;
@@ -574,9 +576,12 @@ namespace Xamarin.Forms.Platform.Android
         }
     }
 
-    // The cells' views are the rows of the native list; a tap on row n taps cell n.
+    // The cells' views are the rows of the native list; a tap on row n taps cell n. Each frame shows the rows not shown yet
+    // (the phone's screen has room for every row), and the list reports them as appearing.
     public class ListViewRenderer : ViewRenderer<ListView, AListView>
     {
+        private readonly HashSet<Cell> _shown = new HashSet<Cell>();
+
         public ListViewRenderer(Context context)
             : base(context)
         {
@@ -593,6 +598,16 @@ namespace Xamarin.Forms.Platform.Android
                 SetNativeControl(list);
             }
             base.OnElementChanged(e);
+        }
+
+        internal void DrawRows()
+        {
+            var cells = Element?.TemplatedItems.Where(c => !c.IsGroupHeader).ToList() ?? new List<Cell>();
+            _shown.IntersectWith(cells);
+            foreach (var cell in cells.Where(_shown.Add))
+            {
+                Element.SendCellAppearing(cell);
+            }
         }
 
         private void OnItemClick(object sender, AListView.ItemClickEventArgs e)

@@ -30,6 +30,9 @@ namespace Alrerel.Device
 
         public bool IsCurrent => Thread.CurrentThread == _thread;
 
+        // Run each time the thread has done what was posted (the phone draws a frame then).
+        public Action Idle { get; set; }
+
         public override void Post(SendOrPostCallback d, object state)
         {
             Interlocked.Increment(ref _pending);
@@ -103,19 +106,29 @@ namespace Alrerel.Device
             SetSynchronizationContext(this);
             foreach (var (callback, state) in _queue.GetConsumingEnumerable())
             {
-                try
+                Run(callback, state);
+                if (_queue.Count == 0 && Idle != null)
                 {
-                    callback(state);
+                    Interlocked.Increment(ref _pending);
+                    Run(_ => Idle?.Invoke(), null);
                 }
-                catch (Exception ex)
-                {
-                    _crashed(ex);
-                }
-                finally
-                {
-                    Interlocked.Exchange(ref _lastActivity, Environment.TickCount64);
-                    Interlocked.Decrement(ref _pending);
-                }
+            }
+        }
+
+        private void Run(SendOrPostCallback callback, object state)
+        {
+            try
+            {
+                callback(state);
+            }
+            catch (Exception ex)
+            {
+                _crashed(ex);
+            }
+            finally
+            {
+                Interlocked.Exchange(ref _lastActivity, Environment.TickCount64);
+                Interlocked.Decrement(ref _pending);
             }
         }
     }

@@ -39,6 +39,8 @@ namespace Alrerel.Device
         public const string Commands = "tap N | type N text | pick N option | toggle N | back | menu | answer TEXT | wait | gps LAT LON | gps off | screen | quit";
 
         private static readonly TimeSpan _quiet = TimeSpan.FromMilliseconds(150);
+        // A wait lets the app's own delays (a search runs once typing has paused for up to a second) run out too.
+        private static readonly TimeSpan _settled = TimeSpan.FromMilliseconds(1500);
         private readonly object _sync = new object();
         private readonly Looper _looper;
         private readonly List<string> _events = new List<string>();
@@ -107,6 +109,7 @@ namespace Alrerel.Device
                 RxApp.TaskpoolScheduler = BackgroundWork.Counting(TaskPoolScheduler.Default);
                 RxApp.DefaultExceptionHandler = Observer.Create<Exception>(Crash);
                 Activity = new MainActivity();
+                _looper.Idle = Activity.DrawFrame;
                 Activity.PerformCreate(null);
                 Activity.PerformStart();
                 Activity.PerformResume();
@@ -138,14 +141,15 @@ namespace Alrerel.Device
             }
             if (verb != "screen")
             {
-                WaitIdle(verb == "wait" ? TimeSpan.FromSeconds(30) : (TimeSpan?)null);
+                WaitIdle(verb == "wait" ? TimeSpan.FromSeconds(30) : (TimeSpan?)null, verb == "wait" ? _settled : _quiet);
             }
             return reply;
         }
 
         // True once nothing is queued or running on the UI thread, in the app's background scheduler or over HTTP for a moment.
-        public bool WaitIdle(TimeSpan? timeout = null)
+        public bool WaitIdle(TimeSpan? timeout = null, TimeSpan? quiet = null)
         {
+            var quietFor = (quiet ?? _quiet).TotalMilliseconds;
             var deadline = Environment.TickCount64 + (long)(timeout ?? TimeSpan.FromSeconds(10)).TotalMilliseconds;
             var quietSince = -1L;
             while (Environment.TickCount64 < deadline)
@@ -159,7 +163,7 @@ namespace Alrerel.Device
                 {
                     quietSince = now;
                 }
-                else if (now - quietSince >= _quiet.TotalMilliseconds && now - _looper.LastActivity >= _quiet.TotalMilliseconds)
+                else if (now - quietSince >= quietFor && now - _looper.LastActivity >= quietFor)
                 {
                     return true;
                 }

@@ -151,7 +151,7 @@ namespace Alrerel.Device
             var tools = page.ToolbarItems.Concat(more).Where(t => t.IsEnabled).ToList();
             if (tools.Count > 0)
             {
-                Line("toolbar: " + string.Join("  ", tools.Select(t => $"[{Add(t, Flat(t.Text))}] {Flat(t.Text)}")));
+                Line("toolbar: " + string.Join("  ", tools.Select(t => $"[{Add(t, Tool(t))}] {Tool(t)}")));
             }
         }
 
@@ -213,6 +213,11 @@ namespace Alrerel.Device
                     if (HasTap(image))
                     {
                         Item(image, "image " + Flat(image.Source?.ToString()));
+                    }
+                    else if (_inRow && image.Source != null)
+                    {
+                        // A row's icon shows the row's state (e.g. a selected mark).
+                        Line(Indent("image " + Flat(image.Source.ToString())));
                     }
                     return;
                 case ListView list:
@@ -294,6 +299,9 @@ namespace Alrerel.Device
                 : "\"" + Flat(text) + "\"";
             return $"{kind} {shown}{(input.IsFocused ? " |" : "")}{(input.IsReadOnly || !input.IsEnabled ? " read-only" : "")}";
         }
+
+        // A toolbar item as its text, else as its icon.
+        private static string Tool(ToolbarItem item) => Flat(string.IsNullOrEmpty(item.Text) ? item.IconImageSource?.ToString() : item.Text);
 
         private static bool HasTap(View view) => view.GestureRecognizers.OfType<TapGestureRecognizer>().Any();
 

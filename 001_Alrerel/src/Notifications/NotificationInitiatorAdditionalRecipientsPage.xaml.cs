@@ -25,7 +25,7 @@ namespace Alrerel.Notifications
             this.Bind(ViewModel, vm => vm.SearchQuery, x => x.searchEntry.Text)
                 .DisposeWith(compositeDisposable);
 
-            this.Bind(ViewModel, vm => vm.IsLoading, x => x.indicator.IsRunning)
+            this.OneWayBind(ViewModel, vm => vm.IsLoading, x => x.indicator.IsRunning)
                 .DisposeWith(compositeDisposable);
 
             this.WhenAnyValue(x => x.ViewModel)
@@ -59,7 +59,7 @@ namespace Alrerel.Notifications
         {
             var id = (string)((TappedEventArgs)e).Parameter;
 
-            ViewModel?.RecipientInfoCommand?.Execute(id);
+            ViewModel?.RecipientInfoCommand?.Execute(id).Subscribe();
         }
 
         public void RecipientTapped(object sender, EventArgs e)

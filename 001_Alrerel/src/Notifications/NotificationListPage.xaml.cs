@@ -23,7 +23,7 @@ namespace Alrerel.Notifications
             this.Bind(ViewModel, vm => vm.SearchQuery, x => x.searchEntry.Text)
                 .DisposeWith(compositeDisposable);
 
-            this.Bind(ViewModel, x => x.IsLoading, x => x.indicator.IsRunning)
+            this.OneWayBind(ViewModel, x => x.IsLoading, x => x.indicator.IsRunning)
                 .DisposeWith(compositeDisposable);
 
             this.WhenAnyValue(x => x.ViewModel)
@@ -42,7 +42,7 @@ namespace Alrerel.Notifications
         {
             base.OnAppearing();
             ViewModel.WriteLogs("OnAppearing");
-            ViewModel.Appearing.Execute();
+            ViewModel.Appearing.Execute().Subscribe();
         }
 
         protected override void OnDisappearing()
@@ -61,7 +61,7 @@ namespace Alrerel.Notifications
         {
             ViewModel.WriteLogs("OnResumed");
             if (ViewModel.Initialized)
-                ViewModel.Refresh.Execute();
+                ViewModel.Refresh.Execute().Subscribe();
         }
     }
 }

@@ -144,7 +144,7 @@ namespace Alrerel.Notifications
 			{
 				if (!IsRefreshing)
 				{
-					Refresh.Execute();
+					Refresh.Execute().Subscribe();
 				}
 			});
 

@@ -348,6 +348,12 @@ public class ListView : View
         ItemAppearing?.Invoke(this, new ItemVisibilityEventArgs(item, IndexOf(item).Item2));
     }
 
+    // What the platform does when a row's view is shown (bound by the list's adapter).
+    public void SendCellAppearing(Cell cell)
+    {
+        ItemAppearing?.Invoke(this, new ItemVisibilityEventArgs(cell.BindingContext, IndexOf(cell.BindingContext).Item2));
+    }
+
     public void ScrollTo(object item, object group, ScrollToPosition position, bool animated)
     {
         ScrollTo(item, position, animated);

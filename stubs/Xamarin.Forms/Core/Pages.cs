@@ -76,7 +76,7 @@ internal sealed class NavigationProxy : INavigation
 
     public Task<Page> PopModalAsync() => PopModalAsync(true);
 
-    public Task<Page> PopModalAsync(bool animated) => App.PopModal();
+    public Task<Page> PopModalAsync(bool animated) => App.PopModal(animated);
 
     public Task PopToRootAsync() => PopToRootAsync(true);
 
@@ -716,17 +716,34 @@ public class Application : Element
         return Task.CompletedTask;
     }
 
-    internal Task<Page> PopModal()
+    // Animated, as on Android: the modal page disappears at once, the page under it appears when the slide-out has ended.
+    internal Task<Page> PopModal(bool animated = false)
     {
         var page = _modalPages.LastOrDefault();
         if (page == null)
         {
             return Task.FromResult<Page>(null);
         }
+        if (!animated)
+        {
+            return Task.FromResult(FinishPopModal(page));
+        }
+        page.SendDisappearing();
+        var popped = new TaskCompletionSource<Page>();
+        Device.BeginInvokeOnMainThread(() => popped.SetResult(FinishPopModal(page)));
+        return popped.Task;
+    }
+
+    private Page FinishPopModal(Page page)
+    {
+        if (!_modalPages.Contains(page))
+        {
+            return page;
+        }
         RemoveModal(page);
         VisiblePage?.SendAppearing();
         ModalPopped?.Invoke(this, new ModalPoppedEventArgs(page));
-        return Task.FromResult(page);
+        return page;
     }
 
     // Popups (Rg.Plugins.Popup) live under the application so that bindings and resources reach them.

@@ -41,8 +41,15 @@ public static class Device
     public static void StartTimer(TimeSpan interval, Func<bool> callback)
     {
         Timer timer = null;
+        var mainThread = MainThreadContext;
         timer = new Timer(_ => BeginInvokeOnMainThread(() =>
         {
+            // A timer ends with the UI thread (the app's process) that started it.
+            if (MainThreadContext != mainThread)
+            {
+                Stop(timer);
+                return;
+            }
             bool again;
             try
             {

@@ -299,7 +299,7 @@ namespace Alrerel.ViewModels
             }
             else
             {
-                await Navigate(p);
+                await Navigate(p, resetDetail: true);
             }
         }
 

@@ -22,8 +22,8 @@ namespace Alrerel.Notifications
 
 		protected override void SetupBindings(CompositeDisposable compositeDisposable)
 		{
-			this.Bind(this.ViewModel, x => x.IsLoading, x => x.indicator.IsRunning).DisposeWith(compositeDisposable);
-			this.Bind(this.ViewModel, x => x.IsSending, x => x.sendLoading.IsRunning).DisposeWith(compositeDisposable);
+			this.OneWayBind(this.ViewModel, x => x.IsLoading, x => x.indicator.IsRunning).DisposeWith(compositeDisposable);
+			this.OneWayBind(this.ViewModel, x => x.IsSending, x => x.sendLoading.IsRunning).DisposeWith(compositeDisposable);
 
 			this
 				.WhenAnyValue(x => x.ViewModel)

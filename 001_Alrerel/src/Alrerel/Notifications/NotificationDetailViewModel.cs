@@ -92,7 +92,7 @@ namespace Alrerel.Notifications
 
             LoadItemsCommand.ThrownExceptions.Subscribe(async ex => await HandleException(ex, showAlert: false));
 
-            LoadItemsCommand.ObserveOn(RxApp.MainThreadScheduler).Subscribe(async loaded =>
+            LoadItemsCommand.Subscribe(async loaded =>
             {
                 if (loaded)
                 {

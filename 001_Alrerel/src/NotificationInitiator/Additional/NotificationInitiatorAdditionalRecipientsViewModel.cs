@@ -275,6 +275,19 @@ namespace Alrerel.Notifications
             }
         }
 
+        bool _IsWorking;
+        public bool IsWorking
+        {
+            get
+            {
+                return _IsWorking;
+            }
+            set
+            {
+                this.RaiseAndSetIfChanged(ref _IsWorking, value);
+            }
+        }
+
         bool _Initialized;
         public bool Initialized
         {

@@ -31,7 +31,7 @@ namespace Alrerel.Recipients
         private readonly IApiService _apiService;
         private readonly IUserDialogs _userDialogs;
 
-        private readonly int pageSize;
+        private readonly int pageSize = 25;
 
         private int total;
 
@@ -280,6 +280,7 @@ namespace Alrerel.Recipients
                 },
                 canSearch
             );
+            this.RaisePropertyChanged(nameof(Search));
 
             this.WhenAnyValue(x => x.SearchQuery)
                 .Throttle(TimeSpan.FromSeconds(0.4), TaskPoolScheduler.Default)

@@ -18,7 +18,7 @@ namespace Alrerel.Recipients
 
         protected override void SetupBindings(System.Reactive.Disposables.CompositeDisposable compositeDisposable)
         {
-            this.Bind(this.ViewModel,
+            this.OneWayBind(this.ViewModel,
                       x => x.IsLoading,
                       x => x.indicator.IsRunning)
                 .DisposeWith(compositeDisposable);

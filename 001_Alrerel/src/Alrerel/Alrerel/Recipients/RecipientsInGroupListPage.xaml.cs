@@ -19,7 +19,7 @@ namespace Alrerel.Recipients
 
 		protected override void SetupBindings(CompositeDisposable compositeDisposable)
 		{
-			this.Bind(ViewModel, vm => vm.IsLoading, v => v.indicator.IsRunning).DisposeWith(compositeDisposable);
+			this.OneWayBind(ViewModel, vm => vm.IsLoading, v => v.indicator.IsRunning).DisposeWith(compositeDisposable);
 
 			this.WhenAnyValue(v => v.ViewModel).Where(x => x != null && !x.Initialized).SelectMany(x => x.LoadGroupMembers.Execute()).Subscribe(x =>
 			{
@@ -45,13 +45,13 @@ namespace Alrerel.Recipients
 		public void RecipientInfoTapped(object sender, EventArgs e)
 		{
 			var param = (string)((TappedEventArgs)e).Parameter;
-			this.ViewModel.RecipientInfoCommand.Execute(param);
+			this.ViewModel.RecipientInfoCommand.Execute(param).Subscribe();
 		}
 
 		public void OnResumed()
 		{
 			if (ViewModel.Initialized)
-				ViewModel.LoadGroupMembers.Execute();
+				ViewModel.LoadGroupMembers.Execute().Subscribe();
 		}
 	}
 }

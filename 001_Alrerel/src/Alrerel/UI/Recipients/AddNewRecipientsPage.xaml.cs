@@ -20,7 +20,7 @@ namespace Alrerel.Recipients
             this.Bind(ViewModel, vm => vm.SearchQuery, x => x.searchEntry.Text)
                 .DisposeWith(compositeDisposable);
 
-            this.Bind(ViewModel, x => x.IsLoading, x => x.indicator.IsRunning)
+            this.OneWayBind(ViewModel, x => x.IsLoading, x => x.indicator.IsRunning)
                 .DisposeWith(compositeDisposable);
 
             this.WhenAnyValue(x => x.ViewModel)
@@ -66,7 +66,7 @@ namespace Alrerel.Recipients
         public void RecipientInfoTapped(object sender, EventArgs e)
         {
             var recipientIdParameter = (string)((TappedEventArgs)e).Parameter;
-            ViewModel.RecipientInfoCommand.Execute(recipientIdParameter);
+            ViewModel.RecipientInfoCommand.Execute(recipientIdParameter).Subscribe();
         }
 
     }

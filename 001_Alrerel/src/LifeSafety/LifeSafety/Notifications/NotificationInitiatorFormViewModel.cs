@@ -7,6 +7,7 @@ using Alrerel.Interfaces;
 using Acr.UserDialogs;
 using ReactiveUI;
 using System.Reactive.Linq;
+using System.Reactive.Disposables;
 using System.Reactive;
 using Splat;
 using Alrerel.Models;
@@ -39,6 +40,16 @@ namespace Alrerel.Notifications
         {
             PlaceHoldersNoRecipients = new ObservableCollectionFast<NotificationPlaceHolder>(NotificationInitiationDetails.PlaceHolders.Where(p => p.Type != PlaceHolderType.RECIPIENTS).ToList());
             HasRecipients = NotificationInitiationDetails.PlaceHolders.Any(p => p.Type == PlaceHolderType.RECIPIENTS);
+            PlaceHoldersNoRecipients.Select(p => p.WhenAnyValue(x => x.IsValid)).CombineLatest()
+                .Subscribe(valid => FormValid = valid.All(v => v != false))
+                .DisposeWith(SubscriptionDisposables);
+        }
+
+        bool _FormValid = true;
+        public bool FormValid
+        {
+            get { return _FormValid; }
+            set { this.RaiseAndSetIfChanged(ref _FormValid, value); }
         }
 
         public NotificationInitiationDetails NotificationInitiationDetails

@@ -9,7 +9,8 @@ namespace Alrerel.UI.Converters
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            return value is RecipientType type && type == RecipientType.User;
+            // The info button: an individual's details or a group's members.
+            return value is RecipientType type && (type == RecipientType.User || type == RecipientType.GroupNormal);
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
