@@ -160,8 +160,7 @@ namespace Alrerel.Device
             var tools = page.ToolbarItems.Concat(more).Where(t => t.IsEnabled && (Flat(t.Text).Length > 0 || t.IconImageSource != null)).ToList();
             if (tools.Count > 0)
             {
-                string Name(ToolbarItem t) => Flat(string.IsNullOrEmpty(t.Text) ? t.IconImageSource?.ToString() : t.Text);
-                Line("toolbar: " + string.Join("  ", tools.Select(t => $"[{Add(t, Name(t))}] {Name(t)}")));
+                Line("toolbar: " + string.Join("  ", tools.Select(t => $"[{Add(t, Tool(t))}] {Tool(t)}")));
             }
         }
 
@@ -233,6 +232,11 @@ namespace Alrerel.Device
                     if (HasTap(image) || image.Source is UriImageSource || image.Source is FileImageSource { File: var file } && Path.IsPathRooted(file))
                     {
                         Item(image, "image " + Flat(image.Source?.ToString()), look);
+                    }
+                    else if (_inRow && image.Source != null)
+                    {
+                        // A row's icon shows the row's state (e.g. a selected mark).
+                        Line(Indent("image " + Flat(image.Source.ToString())));
                     }
                     return;
                 case ListView list:
@@ -328,6 +332,9 @@ namespace Alrerel.Device
                 : "\"" + Flat(text) + "\"";
             return $"{kind} {shown}{(input.IsFocused ? " |" : "")}{(input.IsReadOnly || !input.IsEnabled ? " read-only" : "")}";
         }
+
+        // A toolbar item as its text, else as its icon.
+        private static string Tool(ToolbarItem item) => Flat(string.IsNullOrEmpty(item.Text) ? item.IconImageSource?.ToString() : item.Text);
 
         private static bool HasTap(View view) => view.GestureRecognizers.OfType<TapGestureRecognizer>().Any();
 

@@ -736,6 +736,10 @@ public class Application : Element
 
     private Page FinishPopModal(Page page)
     {
+        if (!_modalPages.Contains(page))
+        {
+            return page;
+        }
         RemoveModal(page);
         VisiblePage?.SendAppearing();
         ModalPopped?.Invoke(this, new ModalPoppedEventArgs(page));

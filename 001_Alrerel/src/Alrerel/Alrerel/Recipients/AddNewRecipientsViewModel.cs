@@ -280,6 +280,7 @@ namespace Alrerel.Recipients
                 },
                 canSearch
             );
+            this.RaisePropertyChanged(nameof(Search));
 
             this.WhenAnyValue(x => x.SearchQuery)
                 .Throttle(TimeSpan.FromSeconds(0.4), TaskPoolScheduler.Default)
