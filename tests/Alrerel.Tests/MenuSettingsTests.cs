@@ -58,7 +58,6 @@ namespace Alrerel.Tests
             void OpenMenuAgain()
             {
                 phone.Tap(Strings.settings_capitalized);
-                phone.Do("back");
                 phone.Do("menu");
             }
 
@@ -86,7 +85,7 @@ namespace Alrerel.Tests
             phone.Do("menu");
             phone.Tap(Strings.settings_capitalized);
 
-            phone.Shows("== < Settings [SettingsPage] ==");
+            phone.Shows("== ≡ Settings [SettingsPage] ==");
             var screen = phone.Screen();
             Assert.Contains("] Alice Morgan\n", screen);
             Assert.Contains("] Safety Manager\n", screen);
@@ -130,11 +129,9 @@ namespace Alrerel.Tests
             var logFile = Path.Combine(Phone.DataDirectory, "Mir_Log.txt");
             Assert.True(File.Exists(logFile));
 
-            phone.Do("back");
             phone.Do("menu");
             phone.Tap(Strings.notifications_capitalized);
             phone.Shows("[NotificationListPage]");
-            phone.Do("back");
             ReportAProblem();
             Assert.Contains("==== NotificationListViewModel  : OnAppearing", Crashes.Errors.Last().Attachments.Single().Text);
             Assert.Empty(phone.Crashes);

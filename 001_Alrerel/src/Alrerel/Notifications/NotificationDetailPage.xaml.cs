@@ -33,7 +33,7 @@ namespace Alrerel.Notifications
 				.Subscribe(x =>
 				{
                     SetupScreen(ViewModel.Notification);
-                    if (ViewModel.Initialized && ViewModel.Notification.CanInitiate)
+                    if (x && ViewModel.Notification.CanInitiate)
                     {
 						sendButtonGrid.IsVisible = true;
                     }
