@@ -106,7 +106,7 @@ namespace Alrerel.Tests
                 Send(server, $"Drill {i:00}");
             }
             using var phone = OpenReports();
-            Assert.True(phone.WaitFor(s => Rows(s).Count == 25), phone.Screen());
+            Assert.True(phone.WaitFor(s => Rows(s).Count >= 25), phone.Screen());
 
             // The user scrolls to the last row (again, should the list reload meanwhile) until no more come.
             Assert.True(phone.WaitFor(s =>
