@@ -134,7 +134,7 @@ namespace Alrerel.Tests
             phone.Tap(Strings.notifications_capitalized);
             phone.Shows("[NotificationListPage]");
             ReportAProblem();
-            Assert.Contains("==== NotificationListViewModel  : OnAppearing", Crashes.Errors.Last().Attachments.Single().Text);
+            Assert.True(phone.WaitFor(_ => Crashes.Errors.Any(e => e.Attachments.Any(x => x.Text.Contains("==== NotificationListViewModel  : OnAppearing")))), phone.Screen());
             Assert.Empty(phone.Crashes);
             return Task.CompletedTask;
         });

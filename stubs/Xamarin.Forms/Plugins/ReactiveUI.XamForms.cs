@@ -1,4 +1,4 @@
-// Stand-in of ReactiveUI.XamForms (ReactiveContentPage, ReactiveContentView): only the members Alrerel calls.
+// Stand-in of ReactiveUI.XamForms (ReactiveContentPage): only the members Alrerel calls.
 using ReactiveUI;
 using Xamarin.Forms;
 
@@ -9,26 +9,6 @@ public class ReactiveContentPage<TViewModel> : ContentPage, IViewFor<TViewModel>
 {
     public static readonly BindableProperty ViewModelProperty = BindableProperty.Create(nameof(ViewModel), typeof(TViewModel),
         typeof(ReactiveContentPage<TViewModel>), null, BindingMode.OneWay, propertyChanged: (b, o, n) => b.BindingContext = n);
-
-    public TViewModel ViewModel { get => (TViewModel)GetValue(ViewModelProperty); set => SetValue(ViewModelProperty, value); }
-
-    object IViewFor.ViewModel
-    {
-        get => ViewModel;
-        set => ViewModel = (TViewModel)value;
-    }
-
-    protected override void OnBindingContextChanged()
-    {
-        base.OnBindingContextChanged();
-        ViewModel = BindingContext as TViewModel;
-    }
-}
-
-public class ReactiveContentView<TViewModel> : ContentView, IViewFor<TViewModel> where TViewModel : class
-{
-    public static readonly BindableProperty ViewModelProperty = BindableProperty.Create(nameof(ViewModel), typeof(TViewModel),
-        typeof(ReactiveContentView<TViewModel>), null, BindingMode.OneWay, propertyChanged: (b, o, n) => b.BindingContext = n);
 
     public TViewModel ViewModel { get => (TViewModel)GetValue(ViewModelProperty); set => SetValue(ViewModelProperty, value); }
 
