@@ -28,7 +28,6 @@ namespace Alrerel.Tests
             phone.Shows(Strings.currently_checked_in);
             var screen = phone.Screen();
             Assert.Contains("] SEATTLE, WA\n", screen);
-            Assert.Contains("[1] Bob Chen\n[2] Northwind Health\n", screen);
             Assert.Contains("] SOS\n", screen);
             Assert.Contains($"] {Strings.lookout_capitalized}\n", screen);
             Assert.DoesNotContain(Strings.notifications_capitalized, screen);

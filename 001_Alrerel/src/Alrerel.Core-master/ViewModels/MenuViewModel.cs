@@ -205,7 +205,6 @@ namespace Alrerel.ViewModels
                 }
             }
 
-            this.RaisePropertyChanged(nameof(Profile));
             CanCheckin = _profile.HasFeature(Feature.Checkin);
             CanViewReports = _profile.HasFeature(Feature.Reports);
             CanViewNotifications = _profile.HasFeature(Feature.Notifications);
@@ -348,6 +347,5 @@ namespace Alrerel.ViewModels
 
 
         Profile _profile;
-        public Profile Profile => _profile;
     }
 }
