@@ -28,6 +28,24 @@ namespace Alrerel.Tests
         });
 
         [Fact]
+        public Task AnOrganisationWithACommandCentreIsCalledThereInsteadOfTheLocalNumber() => PhoneSteps.WithServer(server =>
+        {
+            using var phone = PhoneSteps.Onboarded();
+            // olivia's organisation (on premises) has a command centre; alice's has none.
+            phone.SignIn("olivia", "Alrerel6!");
+            phone.Do("gps 45.4236 -75.7009");
+            phone.FromMenu(Strings.sos.ToUpper());
+            phone.Do("answer allow");
+            phone.Shows("] Parliament Hill, 111 Wellington St, Ottawa, ON K1A 0A9\n");
+            Assert.Contains($"] {Strings.custom_emergency}\n", phone.Screen());
+
+            phone.Tap(Strings.custom_emergency);
+            Assert.Equal("16135550100", phone.Messaging.Log.Single().To);
+            Assert.Single(server.Store.Read(st => st.Env("onprem").SosAlerts));
+            return Task.CompletedTask;
+        });
+
+        [Fact]
         public Task WithoutAPositionTheCountryChosenFromTheSearchedListGivesTheNumber() => PhoneSteps.WithServer(server =>
         {
             using var phone = PhoneSteps.Onboarded();

@@ -47,6 +47,7 @@ namespace Alrerel.Sos
             _deviceService = deviceService;
             _countryService = countryService;
             _phoneCallStatus = phoneCallStatus;
+            _customEmergencyNumber = userSettings.CommandCenter;
             Title = Resources.Strings.sos;
 
             InitCommand = ReactiveCommand.CreateFromTask(async () =>
