@@ -232,7 +232,7 @@ namespace Alrerel.Server
                 grouping = e.SentOn.Date == today ? "Today" : e.SentOn.Date == today.AddDays(-1) ? "Yesterday" : "Earlier",
                 sentOn = e.SentOn,
                 responded = e.Response != null,
-                respondedText = e.ResponseText
+                respondedText = e.ResponseText ?? (NotificationLogic.Closed(org, e) ? "Closed" : null)
             }).ToList();
         }
 

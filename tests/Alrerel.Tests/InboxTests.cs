@@ -130,6 +130,10 @@ namespace Alrerel.Tests
             Assert.Contains("[toast] " + Strings.error_updating_response, phone.Events);
             Assert.Contains(Strings.please_select_a_response_option, phone.Screen());
             Assert.Null(Entry(server, "alice", Evacuation).Response);
+            // Reopened, the inbox reads the unanswered closed notification as Closed.
+            phone.FromMenu(Strings.inbox_capitalized);
+            phone.Shows($"| {Evacuation} |");
+            Assert.EndsWith("| Closed", Rows(phone).Single(r => r.Contains($"| {Evacuation} |")));
             return Task.CompletedTask;
         });
 
@@ -165,13 +169,16 @@ namespace Alrerel.Tests
             phone.Tap("( Submit )");
             phone.Do("answer allow");
 
-            phone.Shows("[InboxPage]");
+            phone.Shows("== ≡ Inbox [InboxPage] ==");
             phone.Shows($"| {Evacuation} |");
             Assert.EndsWith("| Responded", Rows(phone).Single(r => r.Contains($"| {Evacuation} |")));
             var entry = Entry(server, "alice", Evacuation);
             Assert.Equal(new[] { new ChosenResponse(3, null), new ChosenResponse(1, null), new ChosenResponse(null, "Twisted ankle on the stairs"),
                 new ChosenResponse(null, "15555550188"), new ChosenResponse(null, "14:30") }, entry.Answers);
             Assert.NotNull(entry.Lat);
+            // The answered follow-up is not behind the inbox: back opens the menu.
+            phone.Do("back");
+            phone.Shows("[MenuPage]");
             Assert.Empty(phone.Crashes);
             return Task.CompletedTask;
         });

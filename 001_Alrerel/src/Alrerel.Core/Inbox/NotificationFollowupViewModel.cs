@@ -135,7 +135,7 @@ namespace Alrerel.Inbox
                 };
 
                 _settings.SetNotificationResponse(Notification.Id, response);
-                await base.Navigate("inbox");
+                await base.Navigate("inbox", resetDetail: true);
             }
             else
             {
