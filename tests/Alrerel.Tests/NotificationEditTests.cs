@@ -82,7 +82,7 @@ namespace Alrerel.Tests
             using var phone = SignedIn();
             var messages = server.Store.Read(st => Texts(Org(st).Template("t1").P("graph").P("root")));
             phone.Tap("Building Evacuation");
-            phone.Shows("[NotificationDetailPage]");
+            phone.Shows($"toolbar: [1] {Strings.edit}");
             phone.Do("tap 1");
             phone.Tap($"( {Strings.next} )");
             phone.Tap($"( {Strings.next} )");
@@ -172,7 +172,7 @@ namespace Alrerel.Tests
         internal static void EditFacilitiesCheck(Phone phone)
         {
             phone.Tap("Facilities Check");
-            phone.Shows("[NotificationDetailPage]");
+            phone.Shows($"toolbar: [1] {Strings.edit}");
             phone.Do("tap 1");
             phone.Shows("[NotificationEditPage]");
         }
