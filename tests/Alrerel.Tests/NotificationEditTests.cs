@@ -40,6 +40,15 @@ namespace Alrerel.Tests
             phone.Do($"toggle {phone.Number("] SMS") + 1}");
             phone.Tap($"( {Strings.done} )");
             Assert.Contains("English | Default, Email, SMS", phone.Screen());
+            // SMS on then off for Spanish, then Spanish off: English keeps its SMS message.
+            phone.Do($"tap {phone.Number("Spanish") + 1}");
+            phone.Do($"tap {phone.Number("Spanish") + 2}");
+            phone.Do($"toggle {phone.Number("] SMS") + 1}");
+            phone.Tap($"( {Strings.done} )");
+            phone.Do($"tap {phone.Number("Spanish") + 2}");
+            phone.Do($"toggle {phone.Number("] SMS") + 1}");
+            phone.Tap($"( {Strings.done} )");
+            phone.Do($"tap {phone.Number("Spanish") + 1}");
             phone.Tap($"( {Strings.next} )");
 
             phone.Shows("== < English [NotificationEditDetailsPage] ==");
@@ -61,6 +70,15 @@ namespace Alrerel.Tests
             phone.Do($"pick {Strings.save_and_exit}");
             phone.Shows("[NotificationEditDetailsPage]");
             Assert.Contains("[toast] " + Strings.successful_save, phone.Events);
+            // Save and Exit on the first page of the chain lands on the list.
+            phone.Do("back");
+            phone.Do("back");
+            phone.Do("back");
+            phone.Shows("[NotificationEditPage]");
+            phone.Do("tap 1");
+            phone.Do($"pick {Strings.save_and_exit}");
+            phone.Shows("[NotificationListPage]");
+            phone.Shows("* Fire Drill");
 
             var t = server.Store.Read(st => Org(st).Templates.Single(x => x.Str("title") == "Fire Drill"));
             Assert.Equal("d-sea", t.P("division").Str("id"));
@@ -122,7 +140,7 @@ namespace Alrerel.Tests
             Assert.Contains("[NotificationEditPage]", phone.Screen());
             var (border, red) = phone.Run(() =>
             {
-                var title = Application.Current.MainPage.Navigation.ModalStack.Last().Descendants().OfType<CustomEntry>().First();
+                var title = ((FlyoutPage)Application.Current.MainPage).Detail.Navigation.NavigationStack.Last().Descendants().OfType<CustomEntry>().First();
                 var filter = (PorterDuffColorFilter)((CustomEntryRenderer)Platform.GetRenderer(title)).Control.Background.ColorFilter;
                 return (filter.Color, ((Xamarin.Forms.Color)Application.Current.Resources["AlrerelRedColor"]).ToAndroid());
             });
@@ -132,6 +150,8 @@ namespace Alrerel.Tests
             var screen = phone.Screen();
             Assert.Contains($"( {Strings.close_without_saving} )", screen);
             Assert.DoesNotContain($"( {Strings.save} )", screen);
+            phone.Do($"pick {Strings.close_without_saving}");
+            phone.Shows("[NotificationListPage]");
             Assert.Equal(templates, server.Store.Read(st => Org(st).Templates.Count));
             return Task.CompletedTask;
         });

@@ -108,7 +108,7 @@ namespace Alrerel.Notifications
 			CreateNotification = ReactiveCommand.CreateFromTask(async () =>
 			{
 				WriteLogs($"CreateNotification called");
-				await Navigate("notificationedit", new Dictionary<string, object>() { { "create", true } }, true, false, false, false, true);
+				await Navigate("notificationedit", new Dictionary<string, object>() { { "create", true } });
 			});
 
 			Refresh = ReactiveCommand.CreateFromTask(async () =>

@@ -115,7 +115,7 @@ namespace Alrerel.Notifications
                     verbiage.Add(new NotificationGraphVerbiage { Locale = locale, Target = target.Target, Text = text });
                 }
                 else if (!target.Selected && verbiage.Any(x => x.Locale == locale && x.Target == target.Target))
-                    verbiage.RemoveAll(x => x.Target == target.Target);
+                    verbiage.RemoveAll(x => x.Locale == locale && x.Target == target.Target);
         }
 
         private void EditOptions(List<NotificationGraphNodeChoiceOption> options, string locale, List<TargetModel> targets)
