@@ -102,6 +102,7 @@ namespace Alrerel.Tests
             phone.Tap("Building Evacuation");
             phone.Shows($"toolbar: [1] {Strings.edit}");
             phone.Do("tap 1");
+            phone.Shows("[NotificationEditPage]");
             phone.Tap($"( {Strings.next} )");
             phone.Tap($"( {Strings.next} )");
             phone.Tap($"( {Strings.next} )");

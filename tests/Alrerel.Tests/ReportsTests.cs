@@ -61,7 +61,7 @@ namespace Alrerel.Tests
             phone.Tap("* Ward 7 Cover");
             phone.Shows($"( {Strings.terminate} )");
             phone.Tap($"( {Strings.terminate} )");
-            Assert.Contains($"!! Confirm: Ward 7 Cover - {Strings.are_you_sure_you_wish_to_terminate_this_notificati}", phone.Screen());
+            phone.Shows($"!! Confirm: Ward 7 Cover - {Strings.are_you_sure_you_wish_to_terminate_this_notificati}");
             phone.Do("answer " + Strings.cancel);
             Assert.Null(server.Store.Read(st => Report(st, id).CompletedOn));
 
