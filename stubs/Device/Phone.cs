@@ -1,8 +1,9 @@
 // Phone stand-in: the phone itself. It launches Alrerel's MainActivity as Android does, on one UI thread, shows the screen as
-// numbered text and carries out what the user types (tap, type, pick, toggle, back, menu, answer, wait, gps). Its devices
+// numbered text and carries out what the user types (tap, type, pick, toggle, clear, longpress, pull, back, menu, answer, wait,
+// gps, restart). Its devices
 // (settings, permissions, GPS, dialer, dialogs, camera, speaker, microphone, browser, push token, log, the app's data folder)
-// are fresh for each phone, as for a newly installed app; pass the settings of an earlier phone to start the app again with
-// its data. While it runs, the app's console output and error go to the phone's log, as on Android.
+// are fresh for each phone, as for a newly installed app; pass the settings of an earlier phone (or restart) to start the app
+// again with its data. While it runs, the app's console output and error go to the phone's log, as on Android.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -38,7 +39,7 @@ namespace Alrerel.Device
 {
     public sealed class Phone : IDisposable
     {
-        public const string Commands = "tap N | type N text | pick N option | toggle N | back | menu (opens or closes it) | answer TEXT | wait | gps LAT LON | gps off | screen | quit";
+        public const string Commands = "tap N (0: the bar's < or ≡) | type N text | pick N option | toggle N | clear N | longpress LAT LON | pull | back | menu (opens or closes it) | answer TEXT | wait | gps LAT LON | gps off | restart | screen | quit";
 
         private static readonly TimeSpan _quiet = TimeSpan.FromMilliseconds(150);
         // A wait lets the app's own delays (a search runs once typing has paused for up to a second) run out too.
@@ -59,6 +60,8 @@ namespace Alrerel.Device
         public Phone(SettingsImpl settings = null)
         {
             Settings = settings ?? new SettingsImpl();
+            Permissions.RequestHandler = Ask;
+            Gps.CurrentPosition = new Position(40.7128, -74.0060);
             FreshProcess(settings == null);
             _looper = new Looper(Crash);
         }
@@ -112,6 +115,12 @@ namespace Alrerel.Device
             _taskpoolScheduler = RxApp.TaskpoolScheduler;
             // On a phone RxApp's schedulers are the process's; under a test runner ReactiveUI would keep them per thread.
             ModeDetector.OverrideModeDetector(new PhoneMode());
+            Launch();
+        }
+
+        // Alrerel starts as a new process on this phone.
+        private void Launch()
+        {
             _looper.Invoke(() =>
             {
                 Xamarin.Forms.Device.MainThreadContext = _looper;
@@ -144,6 +153,14 @@ namespace Alrerel.Device
             string reply;
             try
             {
+                // A restart closes Alrerel as the phone does when it ends the process, then starts it again with the data it stored.
+                if (verb == "restart")
+                {
+                    Stop();
+                    FreshProcess(false);
+                    Launch();
+                    return "";
+                }
                 reply = _looper.Invoke(() => Execute(verb, rest));
             }
             catch (CommandException ex)
@@ -221,9 +238,33 @@ namespace Alrerel.Device
 
         public void Dispose()
         {
+            Stop();
+            Listen(false);
+            if (Console.Error != _consoleError)
+            {
+                Console.Error.Dispose();
+            }
+            Console.SetOut(_consoleOut);
+            Console.SetError(_consoleError);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
+            if (Xamarin.Forms.Device.MainThreadContext == _looper)
+            {
+                Xamarin.Forms.Device.MainThreadContext = null;
+            }
+            Application.Current = null;
+            if (_mainScheduler != null)
+            {
+                RxApp.MainThreadScheduler = _mainScheduler;
+                RxApp.TaskpoolScheduler = _taskpoolScheduler;
+            }
+            _looper.Dispose();
+        }
+
+        // Alrerel closes; what it still has under way finishes first, so nothing of it runs on in the next app.
+        private void Stop()
+        {
             try
             {
-                // What the app still has under way finishes first, so nothing of it runs on in the next phone.
                 WaitIdle(TimeSpan.FromSeconds(5));
                 _looper.Invoke(() =>
                 {
@@ -248,25 +289,6 @@ namespace Alrerel.Device
             {
                 Crash(ex);
             }
-            Listen(false);
-            if (Console.Error != _consoleError)
-            {
-                Console.Error.Dispose();
-            }
-            Console.SetOut(_consoleOut);
-            Console.SetError(_consoleError);
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
-            if (Xamarin.Forms.Device.MainThreadContext == _looper)
-            {
-                Xamarin.Forms.Device.MainThreadContext = null;
-            }
-            Application.Current = null;
-            if (_mainScheduler != null)
-            {
-                RxApp.MainThreadScheduler = _mainScheduler;
-                RxApp.TaskpoolScheduler = _taskpoolScheduler;
-            }
-            _looper.Dispose();
         }
 
         // As a new process: the plug-ins' and the app's statics start over, on this phone's devices.
@@ -279,8 +301,6 @@ namespace Alrerel.Device
             CrossConnectivity.Current = new Plugin.Connectivity.ConnectivityImplementation();
             CrossMedia.Current = Camera;
             UserDialogs.Instance = Dialogs;
-            Permissions.RequestHandler = Ask;
-            Gps.CurrentPosition = new Position(40.7128, -74.0060);
             if (newInstall)
             {
                 Firebase.Iid.FirebaseInstanceId.Instance = new Firebase.Iid.FirebaseInstanceId();
@@ -420,6 +440,24 @@ namespace Alrerel.Device
                     return Pick(args);
                 case "toggle":
                     return Item(args).Target is Switch toggle ? Toggle(toggle) : throw new CommandException("that is not a switch");
+                case "clear":
+                    if (!(Item(args).Target is Entry entry && Native(entry) is AView field))
+                    {
+                        throw new CommandException("that is not an entry");
+                    }
+                    if (HitTarget(entry) != entry)
+                    {
+                        return Press(HitTarget(entry));
+                    }
+                    // A finger on the entry's right end, where its ✕ shows.
+                    Touch(field, null, field.Width - 1);
+                    return "";
+                case "longpress":
+                    return LongPress(rest);
+                case "pull":
+                    var list = Read().Shown.OfType<ListView>().FirstOrDefault(l => l.IsPullToRefreshEnabled) ?? throw new CommandException("no list on the screen refreshes by pulling");
+                    list.SendRefreshing();
+                    return "";
                 case "back":
                     return Back();
                 case "menu":
@@ -453,6 +491,11 @@ namespace Alrerel.Device
             {
                 case ToolbarItem tool:
                     tool.Activate();
+                    return "";
+                case NavigationPage navigation:
+                    // The toolbar (the renderer's first child) has the navigation button first.
+                    var toolbar = (ViewGroup)((ViewGroup)Platform.GetRenderer(navigation)).GetChildAt(0);
+                    Touch(toolbar.GetChildAt(0), null);
                     return "";
                 case Row row:
                     return TapRow(row.List, row.Cell);
@@ -772,22 +815,36 @@ namespace Alrerel.Device
             throw new CommandException("gps LAT LON, or gps off");
         }
 
+        // A long press on the map shown, at the place given.
+        private string LongPress(string rest)
+        {
+            var parts = rest.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length != 2 || !double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var latitude)
+                || !double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var longitude))
+            {
+                throw new CommandException("longpress LAT LON");
+            }
+            var map = Read().Shown.OfType<Xamarin.Forms.Maps.Map>().FirstOrDefault() ?? throw new CommandException("there is no map on the screen");
+            ((Xamarin.Forms.Maps.Android.MapRenderer)Platform.GetRenderer(map)).NativeMap.PerformLongClick(new Android.Gms.Maps.Model.LatLng(latitude, longitude));
+            return "";
+        }
+
         private static AView Native(VisualElement element)
         {
             var renderer = Platform.GetRenderer(element);
             return renderer?.GetType().GetProperties().FirstOrDefault(p => p.Name == "Control")?.GetValue(renderer) as AView;
         }
 
-        // A finger on the native view (down, up); without one the element gets the platform's event.
-        private static void Touch(AView view, Action withoutView)
+        // A finger on the native view (down, up; at x from its left); without one the element gets the platform's event.
+        private static void Touch(AView view, Action withoutView, float x = 1)
         {
             if (view == null)
             {
                 withoutView();
                 return;
             }
-            view.DispatchTouchEvent(MotionEvent.Obtain(0, 0, MotionEventActions.Down, 1, 1, 0));
-            view.DispatchTouchEvent(MotionEvent.Obtain(0, 0, MotionEventActions.Up, 1, 1, 0));
+            view.DispatchTouchEvent(MotionEvent.Obtain(0, 0, MotionEventActions.Down, x, 1, 0));
+            view.DispatchTouchEvent(MotionEvent.Obtain(0, 0, MotionEventActions.Up, x, 1, 0));
         }
 
         private static void Focus(InputView input)

@@ -2,7 +2,7 @@
 // items, each element shown on it with a number (labels, buttons, entries, switches, pickers, pictures, list rows), then the open
 // popups, dialogs and permission requests. What the renderers painted on the native views shows in braces after an item:
 // its own look, or that of the shape or box it lies in or next to ({rounded #EEEEEE, border #808080}, {● #2ECC71}, the
-// entry's clear icon ✕, a switch's thumb colour).
+// entry's clear icon ✕ or tinted line, a switch's thumb colour). The navigation bar's button (< or ≡) is item 0.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -39,7 +39,7 @@ namespace Alrerel.Device
     {
         public int Number { get; set; }
 
-        // A VisualElement, a ToolbarItem or a Row.
+        // A VisualElement, a ToolbarItem, a Row or the NavigationPage whose bar's button it is.
         public object Target { get; set; }
 
         // Under a popup, dialog or permission request: not reachable until it is closed.
@@ -53,6 +53,9 @@ namespace Alrerel.Device
         public string Text { get; set; }
 
         public List<ScreenItem> Items { get; set; }
+
+        // The lists and maps shown and not covered (they take pulls and long presses).
+        public List<VisualElement> Shown { get; set; }
     }
 
     public sealed class ScreenReader
@@ -62,6 +65,7 @@ namespace Alrerel.Device
         private readonly StringBuilder _text = new StringBuilder();
         private readonly List<ScreenItem> _items = new List<ScreenItem>();
         private readonly List<string> _looks = new List<string>();
+        private readonly List<VisualElement> _shown = new List<VisualElement>();
         private bool _covered;
         private bool _inRow;
 
@@ -81,7 +85,7 @@ namespace Alrerel.Device
             {
                 reader.Show(app, dialogs.Where(d => d.Kind != DialogKind.Toast).ToList(), permissionRequests);
             }
-            return new ScreenText { Text = reader._text.ToString(), Items = reader._items };
+            return new ScreenText { Text = reader._text.ToString(), Items = reader._items, Shown = reader._shown };
         }
 
         // Whether the element is on the screen: it and its parents are visible and not moved off the screen.
@@ -142,7 +146,12 @@ namespace Alrerel.Device
                 case NavigationPage navigation when navigation.CurrentPage != null:
                     var current = navigation.CurrentPage;
                     var button = navigation.Navigation.NavigationStack.Count > 1 ? "< " : inFlyout ? "≡ " : "";
-                    Header(current, NavigationPage.GetHasNavigationBar(current) ? button : "", navigation.ToolbarItems);
+                    button = NavigationPage.GetHasNavigationBar(current) ? button : "";
+                    if (button.Length > 0)
+                    {
+                        _items.Add(new ScreenItem { Number = 0, Target = navigation, Covered = _covered, Text = button.Trim() });
+                    }
+                    Header(current, button, navigation.ToolbarItems);
                     Walk(current, 0);
                     break;
                 default:
@@ -243,6 +252,7 @@ namespace Alrerel.Device
                     ShowList(list, x);
                     return;
                 case Xamarin.Forms.Maps.Map map:
+                    Shown(map);
                     Line(Indent("map" + string.Concat(map.Pins.Select(p => $" | pin {Flat(p.Label)} at {p.Position}"))));
                     return;
             }
@@ -270,6 +280,7 @@ namespace Alrerel.Device
 
         private void ShowList(ListView list, double x)
         {
+            Shown(list);
             if (list.Header is View header)
             {
                 Walk(header, x);
@@ -345,7 +356,7 @@ namespace Alrerel.Device
             Line(Indent($"[{Add(target, text)}] {text}"));
         }
 
-        // What the element's renderer painted on its native views: shapes (rounded corners with their fill, a border),
+        // What the element's renderer painted on its native views: a tinted line, shapes (rounded corners with their fill, a border),
         // drawn rounded shapes, a clear icon at the right of a text field, a switch's thumb colour.
         private static string Look(VisualElement element)
         {
@@ -358,6 +369,10 @@ namespace Alrerel.Device
             var parts = new List<string>();
             foreach (var view in new[] { renderer.View, control }.Where(v => v != null).Distinct())
             {
+                if (view.Background?.ColorFilter is PorterDuffColorFilter line)
+                {
+                    parts.Add("line " + Hex(line.Color));
+                }
                 if (view.Background is GradientDrawable shape)
                 {
                     if (shape.CornerRadius > 0)
@@ -391,9 +406,17 @@ namespace Alrerel.Device
         private static string Hex(Android.Graphics.Color color) =>
             color.A == 255 ? $"#{color.R:X2}{color.G:X2}{color.B:X2}" : color.ToString();
 
+        private void Shown(VisualElement element)
+        {
+            if (!_covered)
+            {
+                _shown.Add(element);
+            }
+        }
+
         private int Add(object target, string text)
         {
-            var number = _items.Count + 1;
+            var number = _items.Count(i => i.Number > 0) + 1;
             _items.Add(new ScreenItem { Number = number, Target = target, Covered = _covered, Text = text });
             return number;
         }

@@ -3,11 +3,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Alrerel.Resources;
 using Alrerel.Server;
-using Alrerel.UI.Controls;
-using Android.Gms.Maps.Model;
-using Xamarin.Forms;
-using Xamarin.Forms.Maps.Android;
-using Xamarin.Forms.Platform.Android;
 using Xunit;
 
 namespace Alrerel.Tests
@@ -91,13 +86,11 @@ namespace Alrerel.Tests
             phone.Do("answer allow");
             phone.Shows("\nmap | pin");
 
-            phone.Run(() =>
-            {
-                var map = Application.Current.MainPage.Descendants().OfType<CustomMap>().Single();
-                ((MapRenderer)Platform.GetRenderer(map)).NativeMap.PerformLongClick(new LatLng(45.52, -122.68));
-            });
+            phone.Do("longpress 45.52 -122.68");
             phone.Shows("] Northwind Portland Clinic, 1000 SW Broadway, Portland, OR 97205\n");
             Assert.Contains($"map | pin {Strings.checkin_location} at 45.5163,-122.6816\n", phone.Screen());
+            phone.Tap($"( {Strings.next} )");
+            phone.Shows("[CheckinDurationPage] ==\n[1] Northwind Portland Clinic, 1000 SW Broadway");
             return Task.CompletedTask;
         });
 

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using Acr.Settings;
 using Alrerel.Device;
 using Alrerel.Droid.Renderers;
 using Alrerel.Notifications;
@@ -48,8 +47,7 @@ namespace Alrerel.Tests
         [Fact]
         public Task AnsweringWithAnOptionSendsItWithThePositionAndShowsItAnswered() => PhoneSteps.WithServer(server =>
         {
-            var settings = new SettingsImpl();
-            using (var phone = Open("alice", "Alrerel1!", settings))
+            using (var phone = Open("alice", "Alrerel1!"))
             {
                 var screen = phone.Screen();
                 Assert.Contains($"== < {Evacuation} [NotificationPage] ==", screen);
@@ -76,15 +74,14 @@ namespace Alrerel.Tests
                 Assert.Equal("I am safe", entry.ResponseText);
                 Assert.Equal(40.7128, entry.Lat);
                 Assert.Equal(-74.0060, entry.Lng);
+
+                // Back on the inbox, a pull reads the answer from the server.
+                phone.Do("back");
+                Assert.EndsWith("| In Progress", Rows(phone).Single(r => r.Contains($"| {Evacuation} |")));
+                phone.Do("pull");
+                Assert.EndsWith("| Responded", Rows(phone).Single(r => r.Contains($"| {Evacuation} |")));
                 Assert.Empty(phone.Crashes);
             }
-
-            // Started again, the inbox reads the answer from the server.
-            using var again = new Phone(settings);
-            again.Start();
-            again.Shows($"| {Evacuation} |");
-            Assert.EndsWith("| Responded", Rows(again).Single(r => r.Contains($"| {Evacuation} |")));
-            Assert.Empty(again.Crashes);
             return Task.CompletedTask;
         });
 
@@ -197,9 +194,9 @@ namespace Alrerel.Tests
         });
 
         // Signed in, the Building Evacuation notification opened from the inbox.
-        private static Phone Open(string username, string password, SettingsImpl settings = null)
+        private static Phone Open(string username, string password)
         {
-            var phone = PhoneSteps.Onboarded(settings);
+            var phone = PhoneSteps.Onboarded();
             phone.SignIn(username, password);
             phone.Shows(Evacuation);
             phone.Tap($"| {Evacuation} |");

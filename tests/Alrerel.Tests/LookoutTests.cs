@@ -78,14 +78,10 @@ namespace Alrerel.Tests
             phone.Tap($"( {Strings.next} )");
 
             Assert.Contains("[LookoutDetailPage]", phone.Screen());
-            var (title, details) = phone.Run(() =>
-            {
-                var entries = Application.Current.MainPage.Descendants().OfType<CustomEntry>().ToList();
-                return (entries.Single(e => e.Placeholder == Strings.enter_title_or_subject).BorderColor,
-                    Application.Current.MainPage.Descendants().OfType<CustomEditor>().Single().BorderColor);
-            });
-            Assert.Equal(Application.Current.Resources["AlrerelRedColor"], title);
-            Assert.NotEqual(title, details);
+            // The title's line turns red; the details, given, stay valid.
+            Assert.Contains($"] entry ({Strings.enter_title_or_subject}) {{line #D32F2F}}\n", phone.Screen());
+            var details = phone.Run(() => Application.Current.MainPage.Descendants().OfType<CustomEditor>().Single().BorderColor);
+            Assert.NotEqual(Application.Current.Resources["AlrerelRedColor"], details);
 
             phone.Type(Strings.enter_title_or_subject, "Smoke");
             phone.Tap($"( {Strings.next} )");

@@ -7,11 +7,8 @@ using Alrerel.Models;
 using Alrerel.Notifications;
 using Alrerel.Resources;
 using Alrerel.UI.Controls;
-using Android.Views;
-using AndroidX.AppCompat.Widget;
 using Splat;
 using Xamarin.Forms;
-using Xamarin.Forms.Platform.Android;
 using Xunit;
 
 namespace Alrerel.Tests
@@ -32,12 +29,7 @@ namespace Alrerel.Tests
             // A tap on the field away from the icon keeps the text; a finger on the icon at its right end clears it.
             phone.Tap("entry \"alice\"");
             Assert.Contains("] entry \"alice\" | {border #808080, ✕}\n", phone.Screen());
-            phone.Run(() =>
-            {
-                var field = (Android.Widget.EditText)Native(Application.Current.MainPage.Descendants().OfType<CustomEntry>().Single(e => e.StyleId == "username"));
-                field.DispatchTouchEvent(MotionEvent.Obtain(0, 0, MotionEventActions.Down, field.Width - 5, 5, 0));
-                field.DispatchTouchEvent(MotionEvent.Obtain(0, 0, MotionEventActions.Up, field.Width - 5, 5, 0));
-            });
+            phone.Do($"clear {phone.Number("entry \"alice\"")}");
             phone.Shows($"] entry ({Strings.enter_your_username}) | {{border #808080}}\n");
             Assert.Contains($"] ( {Strings.next} ) disabled", phone.Screen());
             Assert.Empty(phone.Crashes);
@@ -101,7 +93,7 @@ namespace Alrerel.Tests
             phone.Do("back");
 
             phone.Shows("== ≡ Inbox [InboxPage] ==");
-            PressNavigationButton(phone);
+            phone.Do("tap 0");
             phone.Shows("== Menu [MenuPage] ==");
             phone.Tap(Strings.lookout_capitalized);
             if (phone.Screen().Contains("[MenuPage]"))
@@ -115,7 +107,7 @@ namespace Alrerel.Tests
             phone.Shows("== < Lookout [LookoutDetailPage] ==");
 
             // The page's own going back runs: it asks before the lookout is discarded.
-            PressNavigationButton(phone);
+            phone.Do("tap 0");
             phone.Shows($"!! Confirm: {Strings.discard_this_lookout}");
             phone.Do("answer " + Strings.lookout_discard);
             phone.Shows("[LookoutMapPage]");
@@ -124,19 +116,5 @@ namespace Alrerel.Tests
         });
 
         private static T Visible<T>() where T : Page => (T)((FlyoutPage)Application.Current.MainPage).Detail.Navigation.NavigationStack.Last();
-
-        private static Android.Views.View Native(VisualElement element)
-        {
-            var renderer = Platform.GetRenderer(element);
-            return (Android.Views.View)renderer.GetType().GetProperty("Control").GetValue(renderer);
-        }
-
-        // A tap on the toolbar's navigation button (≡ or <) of the detail's navigation page.
-        private static void PressNavigationButton(Phone phone) => phone.Run(() =>
-        {
-            var navigation = (ViewGroup)Platform.GetRenderer(((FlyoutPage)Application.Current.MainPage).Detail);
-            var toolbar = Enumerable.Range(0, navigation.ChildCount).Select(navigation.GetChildAt).OfType<Toolbar>().Single();
-            toolbar.GetChildAt(0).PerformClick();
-        });
     }
 }

@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Threading.Tasks;
-using Acr.Settings;
 using Alrerel.Core;
 using Alrerel.Device;
 using Alrerel.Droid.Renderers;
@@ -74,17 +73,13 @@ namespace Alrerel.Tests
         [Fact]
         public Task AStoredSignInStartsOnTheMainPage() => PhoneSteps.WithServer(server =>
         {
-            var settings = new SettingsImpl();
-            using (var phone = PhoneSteps.Onboarded(settings))
-            {
-                phone.SignIn("alice", "Alrerel1!");
-            }
+            using var phone = PhoneSteps.Onboarded();
+            phone.SignIn("alice", "Alrerel1!");
 
-            using var again = new Phone(settings);
-            again.Start();
-            again.Shows("[InboxPage]");
-            Assert.Equal("Alice", again.Run(() => IdentityContext.Instance.User.Profile.FirstName));
-            Assert.Empty(again.Crashes);
+            phone.Do("restart");
+            phone.Shows("[InboxPage]");
+            Assert.Equal("Alice", phone.Run(() => IdentityContext.Instance.User.Profile.FirstName));
+            Assert.Empty(phone.Crashes);
             return Task.CompletedTask;
         });
     }
