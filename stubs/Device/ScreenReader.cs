@@ -164,7 +164,7 @@ namespace Alrerel.Device
         private void Header(Page page, string button, IEnumerable<ToolbarItem> more)
         {
             var title = Flat(page.Title);
-            Line($"== {button}{(title.Length == 0 ? "" : title + " ")}[{page.GetType().Name}] ==");
+            Line($"== {(button.Length == 0 ? "" : "[0] " + button)}{(title.Length == 0 ? "" : title + " ")}[{page.GetType().Name}] ==");
             // An item with neither text nor icon shows nothing on the bar.
             var tools = page.ToolbarItems.Concat(more).Where(t => t.IsEnabled && (Flat(t.Text).Length > 0 || t.IconImageSource != null)).ToList();
             if (tools.Count > 0)

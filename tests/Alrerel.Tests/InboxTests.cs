@@ -50,7 +50,7 @@ namespace Alrerel.Tests
             using (var phone = Open("alice", "Alrerel1!"))
             {
                 var screen = phone.Screen();
-                Assert.Contains($"== < {Evacuation} [NotificationPage] ==", screen);
+                Assert.Contains($"== [0] < {Evacuation} [NotificationPage] ==", screen);
                 Assert.Contains("] Alice Morgan\n[3] Building Evacuation\n[4] AM {", screen);
                 Assert.Contains("[5] Evacuate Tower A now and go to the North lot", screen);
                 var (colour, drawn) = phone.Run(() =>
@@ -166,7 +166,7 @@ namespace Alrerel.Tests
             phone.Tap("( Submit )");
             phone.Do("answer allow");
 
-            phone.Shows("== ≡ Inbox [InboxPage] ==");
+            phone.Shows("== [0] ≡ Inbox [InboxPage] ==");
             phone.Shows($"| {Evacuation} |");
             Assert.EndsWith("| Responded", Rows(phone).Single(r => r.Contains($"| {Evacuation} |")));
             var entry = Entry(server, "alice", Evacuation);

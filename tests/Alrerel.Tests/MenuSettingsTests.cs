@@ -40,7 +40,7 @@ namespace Alrerel.Tests
             phone.Tap(Strings.view_location.ToUpper());
             phone.Shows("[CheckoutPage]");
             phone.Do("back");
-            phone.Shows("== ≡ Inbox [InboxPage] ==");
+            phone.Shows("== [0] ≡ Inbox [InboxPage] ==");
             // At the root the first back opens the menu, the next one closes the app.
             phone.Do("back");
             phone.Shows("[MenuPage]");
@@ -85,7 +85,7 @@ namespace Alrerel.Tests
             phone.Do("menu");
             phone.Tap(Strings.settings_capitalized);
 
-            phone.Shows("== ≡ Settings [SettingsPage] ==");
+            phone.Shows("== [0] ≡ Settings [SettingsPage] ==");
             var screen = phone.Screen();
             Assert.Contains("] Alice Morgan\n", screen);
             Assert.Contains("] Safety Manager\n", screen);

@@ -51,7 +51,7 @@ namespace Alrerel.Tests
             phone.Do($"tap {phone.Number("Spanish") + 1}");
             phone.Tap($"( {Strings.next} )");
 
-            phone.Shows("== < English [NotificationEditDetailsPage] ==");
+            phone.Shows("== [0] < English [NotificationEditDetailsPage] ==");
             phone.Type("editor", "Fire drill at noon");
             phone.Tap("] Email");
             Assert.Contains("editor \"Fire drill at noon\"", phone.Screen());
@@ -107,7 +107,7 @@ namespace Alrerel.Tests
             phone.Tap($"( {Strings.next} )");
             phone.Tap($"( {Strings.next} )");
             // A message per type (Default, SMS, Phone): each tab keeps its own.
-            phone.Shows("== < English [NotificationEditDetailsPage] ==");
+            phone.Shows("== [0] < English [NotificationEditDetailsPage] ==");
             phone.Tap($"( {Strings.next} )");
             phone.Shows("[NotificationEditInitiatorFormsPage]");
             phone.Tap($"( {Strings.next} )");

@@ -71,12 +71,12 @@ namespace Alrerel.Tests
             TapNth(phone, Select, 0);
             phone.Shows("* Nursing Staff");
             TapInfo(phone, "Nursing Staff");
-            phone.Shows("== < Nursing Staff [RecipientsInGroupListPage] ==");
+            phone.Shows("== [0] < Nursing Staff [RecipientsInGroupListPage] ==");
             Assert.True(phone.WaitFor(s => Regex.Matches(s, @"\] \* ").Count == members.Length), phone.Screen());
             Assert.Equal(members, Regex.Matches(phone.Screen(), @"\] \* (.+)\n").Select(m => m.Groups[1].Value));
 
             TapInfo(phone, bob.Name);
-            phone.Shows($"== < {bob.Name} [RecipientDetailPage] ==");
+            phone.Shows($"== [0] < {bob.Name} [RecipientDetailPage] ==");
             phone.Shows($"] {bob.EmployeeId}\n");
             Assert.Empty(phone.Crashes);
             return Task.CompletedTask;
@@ -90,7 +90,7 @@ namespace Alrerel.Tests
             phone.Shows("* Grace Lee");
             TapInfo(phone, "Grace Lee");
 
-            phone.Shows("== < Grace Lee [RecipientDetailPage] ==");
+            phone.Shows("== [0] < Grace Lee [RecipientDetailPage] ==");
             phone.Shows($"{Strings.employee_id}\n");
             Assert.Matches($@"\] {Strings.employee_id}\n\[\d+\] :\n\[\d+\] NW-1007\n\[\d+\] {Strings.username}\n\[\d+\] :\n\[\d+\] glee\n"
                 + $@"\[\d+\] {Strings.division}\n\[\d+\] :\n\[\d+\] Nursing\n", phone.Screen());

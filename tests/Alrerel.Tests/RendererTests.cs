@@ -87,12 +87,12 @@ namespace Alrerel.Tests
             using var phone = PhoneSteps.Onboarded();
             phone.SignIn("alice", "Alrerel1!");
             phone.Tap("Building Evacuation");
-            phone.Shows("== < Building Evacuation [NotificationPage] ==");
+            phone.Shows("== [0] < Building Evacuation [NotificationPage] ==");
             Assert.Contains("] AM {rounded #1E88E5, border #5C7391}\n", phone.Screen());
             Assert.Contains("] I am safe {rounded, border #10233D}\n", phone.Screen());
             phone.Do("back");
 
-            phone.Shows("== ≡ Inbox [InboxPage] ==");
+            phone.Shows("== [0] ≡ Inbox [InboxPage] ==");
             phone.Do("tap 0");
             phone.Shows("== Menu [MenuPage] ==");
             phone.Tap(Strings.lookout_capitalized);
@@ -104,7 +104,7 @@ namespace Alrerel.Tests
             phone.Do("answer allow");
             phone.Shows($"( {Strings.next} )");
             phone.Tap($"( {Strings.next} )");
-            phone.Shows("== < Lookout [LookoutDetailPage] ==");
+            phone.Shows("== [0] < Lookout [LookoutDetailPage] ==");
 
             // The page's own going back runs: it asks before the lookout is discarded.
             phone.Do("tap 0");

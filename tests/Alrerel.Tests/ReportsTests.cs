@@ -31,7 +31,7 @@ namespace Alrerel.Tests
             phone.Shows("[ReportDetailPage]");
 
             var screen = phone.Screen();
-            Assert.Contains("== < Ward 7 Cover [ReportDetailPage] ==", screen);
+            Assert.Contains("== [0] < Ward 7 Cover [ReportDetailPage] ==", screen);
             Assert.Contains("] #2ECC71 1 (50%)  #E74C3C 1 (50%)\n", screen);
             Assert.Contains("] I can cover {● #2ECC71}\n", screen);
             Assert.Contains("] I cannot cover {● #E74C3C}\n", screen);
@@ -42,7 +42,7 @@ namespace Alrerel.Tests
             Assert.Equal("2", report.TotalResponses);
 
             phone.Tap("] I can cover");
-            phone.Shows("== < I can cover (1) [ReportResponseListPage] ==");
+            phone.Shows("== [0] < I can cover (1) [ReportResponseListPage] ==");
             Assert.Contains("] * Frank Miller\n", phone.Screen());
             Assert.DoesNotContain("Grace Lee", phone.Screen());
             // Its rows cannot be selected: the list renderer took the highlight off the native list.
@@ -132,7 +132,7 @@ namespace Alrerel.Tests
             Assert.Contains("* IT Outage", phone.Screen());
 
             phone.Tap("* Facilities Check");
-            phone.Shows("== < Facilities Check [ReportDetailPage] ==");
+            phone.Shows("== [0] < Facilities Check [ReportDetailPage] ==");
             Assert.Contains("] Not done {● #E74C3C}\n", phone.Screen());
             Assert.Empty(phone.Crashes);
             return Task.CompletedTask;

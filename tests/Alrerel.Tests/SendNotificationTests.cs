@@ -30,7 +30,7 @@ namespace Alrerel.Tests
             Assert.Matches(@"\] Time\n\[\d+\] 18:00\n", phone.Screen());
 
             phone.Tap($"( {Strings.send_button} )");
-            phone.Shows("== < Severe Weather Alert [ReportDetailPage] ==");
+            phone.Shows("== [0] < Severe Weather Alert [ReportDetailPage] ==");
             var (report, inbox, staff) = server.Store.Read(st =>
             {
                 var org = st.Env("cloud").Orgs[0];

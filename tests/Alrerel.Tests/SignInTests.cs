@@ -21,7 +21,7 @@ namespace Alrerel.Tests
             using var phone = PhoneSteps.Onboarded();
             phone.SignIn("alice", "Alrerel1!");
 
-            Assert.Contains("== ≡ Inbox [InboxPage] ==", phone.Screen());
+            Assert.Contains("== [0] ≡ Inbox [InboxPage] ==", phone.Screen());
             Assert.Contains(server.Store.Read(s => s.Events.ToList()), e => e.Env == "cloud" && e.Kind == "login" && e.AccountId == "a1" && e.Detail == "password");
             Assert.Equal("Alice Morgan", phone.Run(() => IdentityContext.Instance.User.Profile.FullName));
             Assert.Empty(phone.Crashes);
