@@ -445,9 +445,10 @@ namespace Alrerel.Device
                     {
                         throw new CommandException("that is not an entry");
                     }
-                    if (HitTarget(entry) != entry)
+                    var hit = HitTarget(entry);
+                    if (hit != entry)
                     {
-                        return Press(HitTarget(entry));
+                        return Press(hit);
                     }
                     // A finger on the entry's right end, where its ✕ shows.
                     Touch(field, null, field.Width - 1);
