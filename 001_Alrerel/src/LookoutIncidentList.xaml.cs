@@ -64,14 +64,14 @@ namespace Alrerel.Lookouts
 
 		protected override bool OnBackButtonPressed ()
 		{
-			ViewModel.GoBackCommand.Execute ();
+			ViewModel.GoBackCommand.Execute ().Subscribe ();
 
 			return true;
 		}
 
 		public override Task<bool> GoBack ()
 		{
-			ViewModel.GoBackCommand.Execute ();
+			ViewModel.GoBackCommand.Execute ().Subscribe ();
 
 			return Task.FromResult (true);
 		}

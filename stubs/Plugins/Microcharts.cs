@@ -7,13 +7,7 @@ namespace Microcharts
 {
     public abstract class Chart
     {
-        private IEnumerable<ChartEntry> _entries = Array.Empty<ChartEntry>();
-
-        public IEnumerable<ChartEntry> Entries
-        {
-            get => _entries;
-            set => _entries = value ?? Array.Empty<ChartEntry>();
-        }
+        public IEnumerable<ChartEntry> Entries { get; set; } = Array.Empty<ChartEntry>();
 
         public SKColor BackgroundColor { get; set; } = SKColors.White;
 

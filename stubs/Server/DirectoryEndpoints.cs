@@ -80,6 +80,11 @@ namespace Alrerel.Server
                 }
                 using var ms = new MemoryStream();
                 await file.CopyToAsync(ms);
+                var audio = Gunzip(ms.ToArray());
+                if (audio == null)
+                {
+                    return Fail(400, "The recording is not a complete gzip archive.");
+                }
                 var q = http.Request.Query;
                 var type = q["FileType"].ToString();
                 var voice = new VoiceFile
@@ -89,7 +94,7 @@ namespace Alrerel.Server
                     Locale = q["Locale"].ToString(),
                     Title = q["Title"].ToString(),
                     Type = type == "RESPONSE_OPTION" || type == "1" ? 1 : 0,
-                    Audio = Gunzip(ms.ToArray())
+                    Audio = audio
                 };
                 if (string.IsNullOrWhiteSpace(voice.Title))
                 {
@@ -130,7 +135,8 @@ namespace Alrerel.Server
 
         private static object VoiceOut(VoiceFile v) => new { voiceFileId = v.Id, title = v.Title, locale = v.Locale, type = v.Type };
 
-        // The app gzips its recordings; anything else is kept as it came.
+        // The app gzips its recordings; anything else is kept as it came. An archive cut short (no trailer giving its
+        // length) is null.
         private static byte[] Gunzip(byte[] data)
         {
             if (data.Length < 2 || data[0] != 0x1f || data[1] != 0x8b)
@@ -140,7 +146,7 @@ namespace Alrerel.Server
             using var gz = new GZipStream(new MemoryStream(data), CompressionMode.Decompress);
             using var ms = new MemoryStream();
             gz.CopyTo(ms);
-            return ms.ToArray();
+            return BitConverter.ToUInt32(data, data.Length - 4) == (uint)ms.Length ? ms.ToArray() : null;
         }
     }
 }

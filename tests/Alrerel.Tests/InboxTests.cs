@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Alrerel.Device;
@@ -176,6 +177,31 @@ namespace Alrerel.Tests
             // The answered follow-up is not behind the inbox: back opens the menu.
             phone.Do("back");
             phone.Shows("[MenuPage]");
+            Assert.Empty(phone.Crashes);
+            return Task.CompletedTask;
+        });
+
+        [Fact]
+        public Task AFollowUpOptionWithoutAQuestionOfItsOwnIsSubmittedAtOnce() => PhoneSteps.WithServer(server =>
+        {
+            // "What help do you need?" gets a third answer that asks nothing more.
+            server.Store.Read(st =>
+            {
+                var alice = Account(st, "alice");
+                var entry = st.Env("cloud").OrgOf(alice).Inbox.Single(e => e.Title == Evacuation && e.RecipientId == alice.PersonId);
+                ((JsonArray)entry.Options[2]["followup"]["options"]).Add(new JsonObject { ["index"] = 3, ["text"] = "I am fine now", ["optionHistoryId"] = "fine" });
+                return 0;
+            });
+            using var phone = Open("alice", "Alrerel1!");
+            phone.Tap("I need help");
+            phone.Shows("[NotificationFollowupPage]");
+            phone.Tap("I am fine now");
+            Assert.DoesNotContain("( Next )", phone.Screen());
+            phone.Tap("( Submit )");
+            phone.Do("answer allow");
+
+            phone.Shows("[InboxPage]");
+            Assert.Equal(new[] { new ChosenResponse(3, null), new ChosenResponse(3, null) }, Entry(server, "alice", Evacuation).Answers);
             Assert.Empty(phone.Crashes);
             return Task.CompletedTask;
         });

@@ -172,6 +172,16 @@ namespace Alrerel.Tests
 
             var rows = phone.Screen().Split('\n').Where(l => l.Contains("] * ")).Select(l => l.Split(" * ")[1].Split(" |")[0]).ToList();
             Assert.Equal(Enumerable.Range(1, 25).Select(i => $"Lookout {i:00}"), rows);
+
+            // A pull the server fails stops spinning; back returns to the map.
+            server.Store.Read(st => st.Env("cloud").Lookouts = null);
+            phone.Do("pull");
+            phone.Do("wait");
+            Assert.DoesNotContain("(refreshing...)", phone.Screen());
+            Assert.Empty(phone.Crashes);
+            phone.Do("back");
+            phone.Do("back");
+            phone.Shows("[LookoutMapPage]");
             return Task.CompletedTask;
         });
 

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Alrerel.Device;
@@ -16,6 +17,13 @@ namespace Alrerel.Tests
         [Fact]
         public Task ATemplateFoundByPartOfItsTitleIsSentOnceItsRequiredTextIsFilledAndItsReportOpens() => PhoneSteps.WithServer(server =>
         {
+            // The template's message in French too, listed first.
+            server.Store.Read(st =>
+            {
+                st.Env("cloud").Orgs[0].Template("t3")["graph"]["root"]["verbiage"].AsArray()
+                    .Insert(0, new JsonObject { ["locale"] = "fr_FR", ["target"] = 0, ["text"] = "Intempéries prévues à {{Time}}." });
+                return 0;
+            });
             using var phone = PhoneSteps.Onboarded();
             phone.SignIn("alice", "Alrerel1!");
             OpenTemplate(phone, "WEATH", "Severe Weather Alert");
@@ -28,6 +36,7 @@ namespace Alrerel.Tests
             phone.Tap(_next);
             phone.Shows("Confirmation [NotificationInitiatorConfirmationPage]");
             Assert.Matches(@"\] Time\n\[\d+\] 18:00\n", phone.Screen());
+            Assert.Contains("] Severe weather expected at", phone.Screen());
 
             phone.Tap($"( {Strings.send_button} )");
             phone.Shows("== [0] < Severe Weather Alert [ReportDetailPage] ==");

@@ -124,6 +124,13 @@ namespace Alrerel.Tests
             Assert.True(phone.WaitFor(_ => phone.Run(() => IdentityContext.Instance.GetToken()) != token, TimeSpan.FromSeconds(5)));
             var renewed = phone.Run(() => IdentityContext.Instance.GetToken());
             Assert.True(server.Store.Read(s => s.Sessions[renewed].Expires > DateTime.UtcNow));
+
+            // Logged out and signed in again, the timer renews the new session.
+            phone.FromMenu(Strings.log_out);
+            phone.SignIn("alice", "Alrerel1!");
+            phone.WaitIdle();
+            token = phone.Run(() => IdentityContext.Instance.GetToken());
+            Assert.True(phone.WaitFor(_ => phone.Run(() => IdentityContext.Instance.GetToken()) != token, TimeSpan.FromSeconds(5)));
             Assert.Empty(phone.Crashes);
             return Task.CompletedTask;
         });

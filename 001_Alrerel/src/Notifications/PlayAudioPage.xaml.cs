@@ -42,7 +42,7 @@ namespace Alrerel.Notifications
         {
             base.OnRefresh();
 
-            ViewModel.LoadItemsCommand.Execute();
+            ViewModel.LoadItemsCommand.Execute().Subscribe();
         }
 
         protected override void OnDisappearing()

@@ -225,13 +225,14 @@ namespace Alrerel.Notifications
                     {
                         using (var ms = new MemoryStream())
                         using (var file = File.OpenRead(_audioRecorder.GetAudioFilePath()))
-                        using (var gzip = new GZipStream(ms, CompressionMode.Compress))
+                        using (var gzip = new GZipStream(ms, CompressionMode.Compress, true))
                         {
                             await file.CopyToAsync(gzip);
                             await gzip.FlushAsync();
+                            gzip.Close();
                             ms.Position = 0;
 
-                            response = await _apiService.UploadVoiceFileAsync(VoiceRecording, ms).ConfigureAwait(false);
+                            response = await _apiService.UploadVoiceFileAsync(VoiceRecording, ms);
                         }
                     }
                     catch (Exception ex)

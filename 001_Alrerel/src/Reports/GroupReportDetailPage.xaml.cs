@@ -20,7 +20,7 @@ namespace Alrerel.Reports
         public override void OnRefresh()
         {
             base.OnRefresh();
-            ViewModel.LoadReportCommand.Execute();
+            ViewModel.LoadReportCommand.Execute().Subscribe();
         }
 
         protected override void SetupBindings(CompositeDisposable compositeDisposable)

@@ -366,7 +366,7 @@ namespace Alrerel.Services
         }
         public async Task<VoiceFileModel> UploadVoiceFileAsync(UploadVoiceFileModel uploadVoiceFileModel, System.IO.Stream stream)
         {
-            var parameters = $"FileName={uploadVoiceFileModel.FileName}&Locale={uploadVoiceFileModel.Locale}&Title={uploadVoiceFileModel.Title}&FileType={uploadVoiceFileModel.FileType}";
+            var parameters = $"FileName={HttpUtility.UrlEncode(uploadVoiceFileModel.FileName)}&Locale={HttpUtility.UrlEncode(uploadVoiceFileModel.Locale)}&Title={HttpUtility.UrlEncode(uploadVoiceFileModel.Title)}&FileType={uploadVoiceFileModel.FileType}";
             var response = await HttpClient.Multipart<VoiceFileModel>($"{BaseUrl}/api/voice/stream?" + parameters, stream, null, GetHeaders(true));
             return response.Body;
         }

@@ -88,7 +88,7 @@ namespace Alrerel.Inbox
                     })
             .Subscribe(v =>
             {
-                ShowNext = v && (CurrentItem?.FreeForm?.Followup != null || (CurrentItem?.Options?.Count(o => o.Followup != null) > 0 || SelectedOption?.Followup != null));
+                ShowNext = v && (CurrentItem?.FreeForm?.Followup != null || SelectedOption?.Followup != null);
                 ShowSubmit = v && !ShowNext;
             });
         }
@@ -122,7 +122,7 @@ namespace Alrerel.Inbox
                 // Write responses
                 newResponse.ChosenResponses = Notification.Responses.Select(k => k.Value).ToArray();
 
-                SendResponseResults = await _apiService.SendRecipientNotifcationResponseAsync(newResponse).ConfigureAwait(false);
+                SendResponseResults = await _apiService.SendRecipientNotifcationResponseAsync(newResponse);
             }
 
             // Write to the disk the last notification answer 

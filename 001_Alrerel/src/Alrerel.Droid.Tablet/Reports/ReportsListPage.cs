@@ -51,7 +51,7 @@ namespace Alrerel.Reports
         {
             base.OnRefresh();
 
-            ViewModel.LoadItemsCommand.Execute();
+            ViewModel.LoadItemsCommand.Execute().Subscribe();
         }
 
         public void OnResumed()

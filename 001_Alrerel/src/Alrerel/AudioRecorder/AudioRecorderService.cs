@@ -36,9 +36,20 @@ namespace Alrerel.AudioRecorder
             _recorded = new TaskCompletionSource<string>();
             _stream.OnBroadcast += Stream_OnBroadcast;
             IsRecording = true;
-            await _stream.Start();
+            try
+            {
+                await _stream.Start();
+            }
+            catch
+            {
+                IsRecording = false;
+                _stream.OnBroadcast -= Stream_OnBroadcast;
+                _file.Dispose();
+                throw;
+            }
+            var recorded = _recorded;
             if (StopRecordingAfterTimeout)
-                _ = Task.Delay(TotalAudioTimeout).ContinueWith(_ => StopRecording());
+                _ = Task.Delay(TotalAudioTimeout).ContinueWith(_ => _recorded == recorded ? StopRecording() : Task.CompletedTask);
             return _recorded.Task;
         }
 

@@ -39,7 +39,8 @@ namespace Alrerel.Core
 
             RefreshCommand = ReactiveCommand.CreateFromTask(async () =>
             {
-                await LoadItemsCommand.Execute();
+                // A failed load is shown by LoadItemsCommand's own handler; the spinner stops either way.
+                await LoadItemsCommand.Execute().Catch(Observable.Return(false));
                 IsRefreshing = false;
             });
 

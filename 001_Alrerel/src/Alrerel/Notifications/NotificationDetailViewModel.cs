@@ -50,7 +50,7 @@ namespace Alrerel.Notifications
 
                     if (PassedInNotification == null)
                     {
-                        var notification = await _apiService.GetNotificationDetailsAsync(LiteNotification.Id).ConfigureAwait(false);
+                        var notification = await _apiService.GetNotificationDetailsAsync(LiteNotification.Id);
                         Notification = notification;
                     }
                     else
@@ -81,7 +81,6 @@ namespace Alrerel.Notifications
                     else
                     {
                         await HandleException(ex, true, true, false, false);
-                        await NavigatePop(false, true);
                     }
                 }
 

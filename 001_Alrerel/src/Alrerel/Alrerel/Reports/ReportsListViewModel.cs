@@ -75,14 +75,6 @@ namespace Alrerel.Reports
                 await Reports.LoadMoreAsync(manualRefresh: true);
             });
 
-            this
-            .WhenAnyValue(x => x.SearchQuery)
-            .Throttle(TimeSpan.FromSeconds(0.4), TaskPoolScheduler.Default)
-            .Do(x => { })
-            .ObserveOn(RxApp.MainThreadScheduler)
-            .Select(_ => Unit.Default)
-            .InvokeCommand(Refresh);
-
             LoadItemsCommand = ReactiveCommand.CreateFromTask(async _ => {
                 await Refresh.Execute();
                 return true;

@@ -34,7 +34,7 @@ namespace Alrerel.UI.Controls
 
         public void InvalidateSurface()
         {
-            if (Chart == null)
+            if (Chart == null || ChartEntries == null)
             {
                 _label.Text = string.Empty;
                 return;

@@ -46,7 +46,7 @@ namespace Alrerel.Notifications
 
             if (verbiages != null && verbiages.Count > 0)
             {
-                if (verbiages.All(x => x.Locale == ViewModel.Locale))
+                if (verbiages.Any(x => x.Locale == ViewModel.Locale))
                 {
                     MessageLabel.Text = verbiages.FirstOrDefault(v => v.Locale == ViewModel.Locale &&
                                                                       v.Target == Models.NotificationGraphVerbiageTargets.Default)?.Text ?? "";

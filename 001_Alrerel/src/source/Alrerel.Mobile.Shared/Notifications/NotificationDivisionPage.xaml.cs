@@ -37,6 +37,7 @@ namespace Alrerel.Notifications
         private void Init()
         {
             // Show top level
+            treeOptions.Children.Clear();
             treeOptions.Children.Add(CreateNewBranch(ViewModel.DivisionViewModel.Division));
             ViewModel.DivisionViewModel.Division.Selected = true;
             TreeOptionExpanded(ViewModel.DivisionViewModel.Division.Id);

@@ -156,7 +156,7 @@ namespace Alrerel.Notifications
                     }
                 }
 
-                if (IsTitleValid && IsCallbridgeValid)
+                if (isValid && IsTitleValid && IsCallbridgeValid)
                 {
                     if (IsCallout)
                     {
@@ -255,7 +255,7 @@ namespace Alrerel.Notifications
             bool isValid = true;
             List<string> errors = new List<string>();
 
-            ResponseOptionTitle = ResponseOptionTitle.Trim();
+            ResponseOptionTitle = ResponseOptionTitle?.Trim();
 
             if (string.IsNullOrEmpty(ResponseOptionTitle))
             {
@@ -273,13 +273,17 @@ namespace Alrerel.Notifications
                  isValid = false;
             }
 
-            if (ResponseOptionType.Equals(Resources.Strings.call_bridge, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(ResponseOptionType, Resources.Strings.call_bridge, StringComparison.OrdinalIgnoreCase))
             {
                 if (ResponseOption.Callbridge == null)
                 {
                     IsCallbridgeValid = false;
                     isValid = false;
                 }
+            }
+            else
+            {
+                IsCallbridgeValid = true;
             }
 
             if (!IsTitleValid || !IsCallbridgeValid)
