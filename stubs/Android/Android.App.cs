@@ -32,6 +32,11 @@ namespace Android.Content
 
         public string PackageName => "com.alrerel.mobile";
 
+        public const string InputMethodService = "input_method";
+
+        public Java.Lang.Object GetSystemService(string name) =>
+            name == InputMethodService ? Android.Views.InputMethods.InputMethodManager.Keyboard : null;
+
         // Stand-in: the screen an intent opens (settings, browser) is the phone's; it shows the intent.
         public static event EventHandler<Intent> ActivityStarted;
 
@@ -187,6 +192,14 @@ namespace Android.OS
     public sealed class Bundle : Java.Lang.Object
     {
     }
+
+    public interface IBinder
+    {
+    }
+
+    public class Binder : Java.Lang.Object, IBinder
+    {
+    }
 }
 
 namespace Android.Runtime
@@ -288,8 +301,11 @@ namespace Android.App
 
         public void SetContentView(View view)
         {
+            // The keyboard of the window replaced goes with it.
+            Android.Views.InputMethods.InputMethodManager.Keyboard.HideSoftInputFromWindow(ContentView?.WindowToken, Android.Views.InputMethods.HideSoftInputFlags.None);
             ContentView?.DispatchDetachedFromWindow();
             ContentView = view;
+            view.Token = new Binder();
             view.DispatchAttachedToWindow();
             view.Layout(0, 0, Resources.DisplayMetrics.WidthPixels, Resources.DisplayMetrics.HeightPixels);
         }

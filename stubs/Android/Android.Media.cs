@@ -38,6 +38,7 @@ namespace Android.Media
         private Timer _endTimer;
         private string _path;
         private int _startPosition;
+        private bool _stopped;
 
         // Stand-in: what the speaker does ("playing Audio.wav from 0.0 s of 3.2 s", "paused", "stopped", "finished", "volume 50%").
         public static event EventHandler<string> Speaker;
@@ -93,10 +94,16 @@ namespace Android.Media
             {
                 throw new Java.Lang.IllegalStateException("No data source");
             }
+            _stopped = false;
         }
 
+        // As on Android, a stopped player starts or seeks only once prepared again.
         public void Start()
         {
+            if (_stopped)
+            {
+                throw new Java.Lang.IllegalStateException("start called in state Stopped");
+            }
             if (IsPlaying || _path == null)
             {
                 return;
@@ -124,6 +131,7 @@ namespace Android.Media
         {
             var wasPlaying = IsPlaying;
             Halt(0);
+            _stopped = _path != null;
             if (wasPlaying)
             {
                 Tell("stopped");
@@ -132,6 +140,10 @@ namespace Android.Media
 
         public void SeekTo(int msec)
         {
+            if (_stopped)
+            {
+                throw new Java.Lang.IllegalStateException("seekTo called in state Stopped");
+            }
             var playing = IsPlaying;
             Halt(Math.Max(0, Math.Min(Duration, msec)));
             if (playing)
@@ -150,6 +162,7 @@ namespace Android.Media
         {
             Halt(0);
             _path = null;
+            _stopped = false;
             Duration = 0;
         }
 

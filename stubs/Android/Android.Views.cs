@@ -77,6 +77,11 @@ namespace Android.Views
 
         public Context Context { get; }
 
+        // Stand-in: the token of the window this root view was put on the screen with (Activity.SetContentView).
+        internal Android.OS.IBinder Token { get; set; }
+
+        public Android.OS.IBinder WindowToken => IsAttachedToWindow ? RootView.Token : null;
+
         public Resources Resources => Context.Resources;
 
         public int Id { get; set; }
@@ -378,6 +383,38 @@ namespace Android.Views
             {
                 child.Layout(0, 0, r - l, b - t);
             }
+        }
+    }
+}
+
+namespace Android.Views.InputMethods
+{
+    public enum HideSoftInputFlags
+    {
+        None = 0
+    }
+
+    // The phone's soft keyboard: an editable view touched shows it for its window, and it stays up, wherever the focus
+    // goes, until the input method is told to hide it for that window.
+    public sealed class InputMethodManager : Java.Lang.Object
+    {
+        internal static InputMethodManager Keyboard { get; } = new InputMethodManager();
+
+        private Android.OS.IBinder _window;
+
+        // Stand-in: whether the keyboard is up.
+        public static bool IsShown => Keyboard._window != null;
+
+        internal void Show(Android.OS.IBinder window) => _window = window ?? _window;
+
+        public bool HideSoftInputFromWindow(Android.OS.IBinder windowToken, HideSoftInputFlags flags)
+        {
+            if (windowToken == null || windowToken != _window)
+            {
+                return false;
+            }
+            _window = null;
+            return true;
         }
     }
 }

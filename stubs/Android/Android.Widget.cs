@@ -115,6 +115,16 @@ namespace Android.Widget
             FocusableInTouchMode = true;
             Background = new GradientDrawable();
         }
+
+        public override bool OnTouchEvent(MotionEvent e)
+        {
+            var handled = base.OnTouchEvent(e);
+            if (e.Action == MotionEventActions.Up && IsFocused)
+            {
+                Android.Views.InputMethods.InputMethodManager.Keyboard.Show(WindowToken);
+            }
+            return handled;
+        }
     }
 
     public class Button : TextView

@@ -137,6 +137,7 @@ namespace Alrerel.Tests
             phone.Do("tap 1");
             phone.Shows("[NotificationEditPage]");
             phone.Type("entry ()", "Fi");
+            Assert.True(Android.Views.InputMethods.InputMethodManager.IsShown);
             phone.Tap($"( {Strings.next} )");
             Assert.Contains("[NotificationEditPage]", phone.Screen());
             var (border, red) = phone.Run(() =>
@@ -148,6 +149,7 @@ namespace Alrerel.Tests
             Assert.Equal(red, border);
 
             phone.Do("tap 1");
+            Assert.False(Android.Views.InputMethods.InputMethodManager.IsShown);
             var screen = phone.Screen();
             Assert.Contains($"( {Strings.close_without_saving} )", screen);
             Assert.DoesNotContain($"( {Strings.save} )", screen);
@@ -175,6 +177,32 @@ namespace Alrerel.Tests
             phone.Do("menu");
             phone.Tap(Strings.inbox_capitalized);
             phone.Shows("Facilities Check");
+            Assert.Empty(phone.Crashes);
+            return Task.CompletedTask;
+        });
+
+        [Fact]
+        public Task AnOptionWithoutWordingInALanguageOfTheMessageIsNotSavedBeforeItHasAType() => PhoneSteps.WithServer(server =>
+        {
+            // Facilities Check's message in Spanish too; its options are worded in English only.
+            server.Store.Read(st =>
+            {
+                Org(st).Template("t5")["graph"]["root"]["verbiage"].AsArray().Add(new JsonObject { ["locale"] = "es_ES", ["target"] = 0, ["text"] = "Revise los generadores." });
+                return 0;
+            });
+            using var phone = SignedIn();
+            EditFacilitiesCheck(phone);
+            for (var i = 0; i < 4; i++)
+            {
+                phone.Tap($"( {Strings.next} )");
+            }
+            phone.Shows("== [0] < Spanish [NotificationEditDetailsPage] ==");
+            phone.Tap("image ic_info_outline_white");
+            phone.Shows("[NotificationEditResponseOptionPage]");
+            phone.Type("entry ()", "Hecho");
+            phone.Tap($"( {Strings.save} )");
+
+            Assert.Contains("[NotificationEditResponseOptionPage]", phone.Screen());
             Assert.Empty(phone.Crashes);
             return Task.CompletedTask;
         });

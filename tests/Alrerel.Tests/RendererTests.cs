@@ -71,6 +71,9 @@ namespace Alrerel.Tests
                 var seekBar = Application.Current.MainPage.Descendants().OfType<Seekbar>().Single();
                 seekBar.TouchDown += (s, e) => touches.Add("down at " + seekBar.Value);
                 seekBar.TouchUp += (s, e) => touches.Add("up at " + seekBar.Value);
+                // A later layout pass (as when the volume bar opens) lays the slider out again.
+                var native = Xamarin.Forms.Platform.Android.Platform.GetRenderer(seekBar).View;
+                native.Layout(native.Left, native.Top, native.Right, native.Bottom + 1);
             });
 
             phone.Type("] slider", "1");

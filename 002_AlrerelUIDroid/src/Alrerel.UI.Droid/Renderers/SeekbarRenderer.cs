@@ -9,6 +9,8 @@ namespace Alrerel.Droid.Renderers
 {
     public class SeekbarRenderer : SliderRenderer
     {
+        bool _handlersAdded;
+
         public SeekbarRenderer(Context context) : base(context) { }
 
         protected override void OnLayout(bool changed, int l, int t, int r, int b)
@@ -17,8 +19,9 @@ namespace Alrerel.Droid.Renderers
 
             var seekbar = (Seekbar)Element;
 
-            if (Control != null)
+            if (Control != null && !_handlersAdded)
             {
+                _handlersAdded = true;
                 Control.StartTrackingTouch += (sender, args) =>
                 {
                     seekbar.TouchDownEvent.Invoke(this, System.EventArgs.Empty);

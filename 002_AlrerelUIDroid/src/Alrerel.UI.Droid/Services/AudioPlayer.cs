@@ -40,9 +40,11 @@ namespace Alrerel.Droid.Services
             _player?.Pause();
         }
 
+        // A stopped player is prepared again, so that Play and Seek can start it from the beginning.
         public void Stop()
         {
             _player?.Stop();
+            _player?.Prepare();
         }
 
         public void Seek(double position)

@@ -1,6 +1,8 @@
 using Alrerel.Interfaces;
 using Android.App;
+using Android.Content;
 using Android.Views;
+using Android.Views.InputMethods;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
@@ -14,7 +16,7 @@ namespace Alrerel.Droid.Services
         }
     }
 
-    // Hiding the keyboard takes the focus off the view that has it.
+    // Hiding the keyboard takes the focus off the view that has it and tells the input method to hide it.
     public class KeyboardHelper : IKeyboardHelper
     {
         private readonly Activity _activity;
@@ -27,6 +29,7 @@ namespace Alrerel.Droid.Services
         public void HideKeyboard()
         {
             FindFocus(_activity.ContentView)?.ClearFocus();
+            ((InputMethodManager)_activity.GetSystemService(Context.InputMethodService)).HideSoftInputFromWindow(_activity.ContentView?.WindowToken, HideSoftInputFlags.None);
         }
 
         private static Android.Views.View FindFocus(Android.Views.View view)
