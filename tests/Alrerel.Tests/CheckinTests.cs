@@ -107,6 +107,14 @@ namespace Alrerel.Tests
             Assert.Contains($"] ( {Strings.Go_to_settings} )\n", screen);
             Assert.DoesNotContain($"( {Strings.next} )", screen);
 
+            // Denied, the permission is given in the app's settings; with location off, in the location settings.
+            phone.Do("answer " + Strings.Go_to_settings);
+            Assert.Contains("[settings] android.settings.APPLICATION_DETAILS_SETTINGS package:com.alrerel.mobile", phone.Events);
+            Assert.DoesNotContain("[settings] android.settings.LOCATION_SOURCE_SETTINGS", phone.Events);
+            phone.Permissions.Statuses[Plugin.Permissions.Abstractions.Permission.Location] = Plugin.Permissions.Abstractions.PermissionStatus.Granted;
+            phone.Do("gps off");
+            phone.FromMenu(Strings.check_in.ToUpper());
+            phone.Shows($"!! Confirm: {Strings.location_disabed} - {Strings.location_disabed_tap_settings}");
             phone.Do("answer " + Strings.Go_to_settings);
             Assert.Contains("[settings] android.settings.LOCATION_SOURCE_SETTINGS", phone.Events);
             return Task.CompletedTask;

@@ -129,9 +129,17 @@ namespace Alrerel.Tests
             var logFile = Path.Combine(Phone.DataDirectory, "Mir_Log.txt");
             Assert.True(File.Exists(logFile));
 
+            string ReadLog()
+            {
+                using var log = new StreamReader(new FileStream(logFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+                return log.ReadToEnd();
+            }
+            var logged = ReadLog().Length;
             phone.Do("menu");
             phone.Tap(Strings.notifications_capitalized);
             phone.Shows("[NotificationListPage]");
+            // Each line is in the file as soon as it is logged (a crash would lose nothing).
+            Assert.Contains("==== NotificationListViewModel  : OnAppearing", ReadLog().Substring(logged));
             ReportAProblem();
             Assert.True(phone.WaitFor(_ => Crashes.Errors.Any(e => e.Attachments.Any(x => x.Text.Contains("==== NotificationListViewModel  : OnAppearing")))), phone.Screen());
             Assert.Empty(phone.Crashes);

@@ -50,6 +50,10 @@ namespace Alrerel.Tests
             Assert.Equal($"[speaker] playing Audio.wav from 1.0 s of {length} s", phone.Events.Last());
             phone.Tap("ic_stop");
             phone.Shows("] 0:00\n");
+            Assert.False(phone.Run(() => Xamarin.Forms.Application.Current.MainPage.Descendants().OfType<Notifications.PlayAudioPage>().Single().ViewModel.IsPlaying));
+            // Stopped, it plays again from the start.
+            phone.Tap("ic_play_circle_outline");
+            Assert.Equal($"[speaker] playing Audio.wav from 0.0 s of {length} s", phone.Events.Last());
             Assert.Empty(phone.Crashes);
             return Task.CompletedTask;
         });

@@ -183,7 +183,7 @@ namespace Alrerel.Notifications
                 {
                     if (EditNotification.Id == null)
                     {
-                        var response = await _apiService.CreateNotificationAsync(EditNotification).ConfigureAwait(false);
+                        var response = await _apiService.CreateNotificationAsync(EditNotification);
 
                         if (response.Succeeded)
                         {
@@ -202,7 +202,7 @@ namespace Alrerel.Notifications
                     }
                     else
                     {
-                        var response = await _apiService.UpdateNotificationAsync(EditNotification).ConfigureAwait(false);
+                        var response = await _apiService.UpdateNotificationAsync(EditNotification);
 
                         if (response.Succeeded)
                         {
@@ -248,11 +248,11 @@ namespace Alrerel.Notifications
             {
                 if (sendType == SendType.SendToMe || sendType == SendType.SendWithoutSaving)
                 {
-                    initiateDetails = await _apiService.GetOneStepNotificationInitiationDetailsAsync(notification).ConfigureAwait(false);
+                    initiateDetails = await _apiService.GetOneStepNotificationInitiationDetailsAsync(notification);
                 }
                 else
                 {
-                    initiateDetails = await _apiService.GetNotificationInitiatorDetailsAsync(notification.Id).ConfigureAwait(false);
+                    initiateDetails = await _apiService.GetNotificationInitiatorDetailsAsync(notification.Id);
                 }
 
                 if (sendType == SendType.SendToMe)

@@ -44,7 +44,7 @@ namespace Alrerel.ViewModels
         }
 
         public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> LearnMore { get; set; }
-        public ReactiveCommand<System.Reactive.Unit, Task> RetryPushRegistration { get; set; }
+        public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> RetryPushRegistration { get; set; }
         public ReactiveCommand<System.Reactive.Unit, bool> LoadSettings { get; set; }  
 
         public bool PushNotificationEnabled
@@ -67,7 +67,7 @@ namespace Alrerel.ViewModels
                  return  await _pushService.IsPushNotificaitonsPermissionEnabled();
              });
 
-            RetryPushRegistration = ReactiveCommand.Create(async () =>
+            RetryPushRegistration = ReactiveCommand.CreateFromTask(async () =>
             {
                 if (string.IsNullOrEmpty(_userSettings.GetPushTokenOrDefault(true)))
                 {
@@ -82,6 +82,7 @@ namespace Alrerel.ViewModels
                 }
                 UpdateStatusText();
             });
+            RetryPushRegistration.ThrownExceptions.Subscribe(async ex => await HandleException(ex, true));
 
             LoadSettings.Subscribe(enabled =>
             {

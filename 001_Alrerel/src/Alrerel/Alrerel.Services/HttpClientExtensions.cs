@@ -185,6 +185,10 @@ namespace Alrerel.Services
 
         public async static Task<T> ReadJson<T>(HttpResponseMessage response)
         {
+            // A string body (GetRaw) is the content as it came, not a JSON string.
+            if (typeof(T) == typeof(string))
+                return (T)(object)await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+
             using (var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
             {
                 using (var sr = new System.IO.StreamReader(stream))

@@ -83,7 +83,7 @@ namespace Alrerel.Notifications
 
                 try
                 {
-                    var result = await _apiService.GetVoiceFileStreamAsync(VoiceFileId.Value).ConfigureAwait(false);
+                    var result = await _apiService.GetVoiceFileStreamAsync(VoiceFileId.Value);
 
                     VoiceFileStream = result;
 
@@ -151,6 +151,7 @@ namespace Alrerel.Notifications
             StopAudio = new Command((_) =>
             {
                 _audioPlayer.Stop();
+                IsPlaying = false;
                 CurrentTime = 0;
             });
             Seek = new Command<double>((position) =>

@@ -26,7 +26,7 @@ namespace Alrerel.Reports
                 try
                 {
                     var reportId = (LiteReport == null) ? ReportId : LiteReport.Id;
-                    var report = await _apiService.GetNotificationGroupReportDetailsAsync(reportId).ConfigureAwait(false);
+                    var report = await _apiService.GetNotificationGroupReportDetailsAsync(reportId);
 
                     GroupReport = report;
                 }
@@ -71,7 +71,7 @@ namespace Alrerel.Reports
 
             //https://stackoverflow.com/questions/32321952/how-can-i-disable-a-button-based-on-a-condition-in-xamarin
             //https://www.reactiveui.net/docs/handbook/observable-state-machines/ ... Great document
-            _isLoading = ReportDetail.IsExecuting.StartWith(false).ToProperty(this, x => x.IsLoading);
+            _isLoading = ReportDetail.IsExecuting.CombineLatest(LoadReportCommand.IsExecuting, (opening, loading) => opening || loading).StartWith(false).ToProperty(this, x => x.IsLoading);
 
             //Make sure the button needs to be clicked.
             this.WhenAnyValue(vm => vm.SelectedReport)

@@ -145,7 +145,7 @@ namespace Alrerel.Reports
                 {
                     var id = LiteReport == null ? ReportId : LiteReport.Id;
 
-                    Report report = await _apiService.GetReportDetailsAsync(id).ConfigureAwait(false);
+                    Report report = await _apiService.GetReportDetailsAsync(id);
 
                     Report = report;
                 }
@@ -194,7 +194,7 @@ namespace Alrerel.Reports
 
                 try
                 {
-                    Report report = await _apiService.GetReportDetailsAsync(Report.Id).ConfigureAwait(false);
+                    Report report = await _apiService.GetReportDetailsAsync(Report.Id);
 
                     Report = report;
                     
@@ -227,7 +227,7 @@ namespace Alrerel.Reports
                     try
                     {
 
-                        await _apiService.TerminateNotificationAsync(Report.Id).ConfigureAwait(false);
+                        await _apiService.TerminateNotificationAsync(Report.Id);
                     }
                     catch (Exception e)
                     {

@@ -122,7 +122,7 @@ namespace Alrerel.Services
 
         public async Task NavigatePop(bool modal, bool animate, bool refresh = false)
         {
-            await Observable.Start(async () =>
+            await await Observable.Start(async () =>
                 {
                     var navigation = GetNavigation.Invoke();
                     if (navigation.ModalStack.Count > 0)

@@ -82,7 +82,7 @@ namespace Alrerel.ViewModels
                 if (result)
                 {
                     _tracker.TrackEvent("Tap checkout");
-                    await _apiService.CheckoutAsync().ConfigureAwait(false);
+                    await _apiService.CheckoutAsync();
 
                     _settingsService.CheckinByLatLng = null;
 

@@ -420,7 +420,7 @@ namespace Alrerel.ViewModels
                     var shouldSetting = await _userDialogs.ConfirmAsync(Strings.location_disabed_tap_settings, Strings.location_disabed, Strings.Go_to_settings, Strings.cancel);
                     if (shouldSetting)
                     {
-                        _phoneService.OpenLocationSetting();
+                        GoToSettingsCommand.Execute().Subscribe();
                     } else {
 						IsShowLocationRequired = true;
                     }

@@ -81,7 +81,7 @@ namespace Alrerel.Services
             {
                 Console.Error?.Close();
 
-                Console.SetError(new StreamWriter(fileName, true));
+                Console.SetError(new StreamWriter(fileName, true) { AutoFlush = true });
             }
             catch (Exception ex)
             {

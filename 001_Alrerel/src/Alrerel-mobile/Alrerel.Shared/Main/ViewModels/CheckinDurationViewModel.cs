@@ -118,7 +118,7 @@ namespace Alrerel.ViewModels
 
                 using (_userDialogs.Loading(""))
                 {
-                    var baseModel = await _apiService.CheckInByPlaceAsync(checkinPlace).ConfigureAwait(false);
+                    var baseModel = await _apiService.CheckInByPlaceAsync(checkinPlace);
                     if (baseModel != null)
                     {
                         successfulCheckin = baseModel.Success;

@@ -259,7 +259,7 @@ namespace Alrerel.Notifications
                             Exception exception = null;
                             try
                             {
-                                voiceFile = await _apiService.GetVoiceFileDetailsAsync(verbiage.VoiceFileId ?? -1).ConfigureAwait(false);
+                                voiceFile = await _apiService.GetVoiceFileDetailsAsync(verbiage.VoiceFileId ?? -1);
                             } catch (Exception e)
                             {
                                 exception = e;
