@@ -8,6 +8,7 @@ using Android.Graphics.Drawables;
 using Android.OS;
 using Android.Util;
 using Android.Views;
+using Android.Views.InputMethods;
 
 namespace Android
 {
@@ -35,7 +36,7 @@ namespace Android.Content
         public const string InputMethodService = "input_method";
 
         public Java.Lang.Object GetSystemService(string name) =>
-            name == InputMethodService ? Android.Views.InputMethods.InputMethodManager.Keyboard : null;
+            name == InputMethodService ? InputMethodManager.Keyboard : null;
 
         // Stand-in: the screen an intent opens (settings, browser) is the phone's; it shows the intent.
         public static event EventHandler<Intent> ActivityStarted;
@@ -302,7 +303,7 @@ namespace Android.App
         public void SetContentView(View view)
         {
             // The keyboard of the window replaced goes with it.
-            Android.Views.InputMethods.InputMethodManager.Keyboard.HideSoftInputFromWindow(ContentView?.WindowToken, Android.Views.InputMethods.HideSoftInputFlags.None);
+            InputMethodManager.Keyboard.HideSoftInputFromWindow(ContentView?.WindowToken, HideSoftInputFlags.None);
             ContentView?.DispatchDetachedFromWindow();
             ContentView = view;
             view.Token = new Binder();

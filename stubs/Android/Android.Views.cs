@@ -1,10 +1,11 @@
-// Stand-in of Mono.Android (Android.Views): only the members the Alrerel renderers call.
+// Stand-in of Mono.Android (Android.Views, Android.Views.InputMethods): only the members the Alrerel renderers call.
 using System;
 using System.Collections.Generic;
 using Android.Content;
 using Android.Content.Res;
 using Android.Graphics;
 using Android.Graphics.Drawables;
+using Android.OS;
 
 namespace Android.Views
 {
@@ -78,9 +79,9 @@ namespace Android.Views
         public Context Context { get; }
 
         // Stand-in: the token of the window this root view was put on the screen with (Activity.SetContentView).
-        internal Android.OS.IBinder Token { get; set; }
+        internal IBinder Token { get; set; }
 
-        public Android.OS.IBinder WindowToken => IsAttachedToWindow ? RootView.Token : null;
+        public IBinder WindowToken => IsAttachedToWindow ? RootView.Token : null;
 
         public Resources Resources => Context.Resources;
 
@@ -400,14 +401,14 @@ namespace Android.Views.InputMethods
     {
         internal static InputMethodManager Keyboard { get; } = new InputMethodManager();
 
-        private Android.OS.IBinder _window;
+        private IBinder _window;
 
         // Stand-in: whether the keyboard is up.
         public static bool IsShown => Keyboard._window != null;
 
-        internal void Show(Android.OS.IBinder window) => _window = window ?? _window;
+        internal void Show(IBinder window) => _window = window ?? _window;
 
-        public bool HideSoftInputFromWindow(Android.OS.IBinder windowToken, HideSoftInputFlags flags)
+        public bool HideSoftInputFromWindow(IBinder windowToken, HideSoftInputFlags flags)
         {
             if (windowToken == null || windowToken != _window)
             {

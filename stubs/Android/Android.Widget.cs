@@ -5,6 +5,7 @@ using Android.Content.Res;
 using Android.Graphics.Drawables;
 using Android.Text;
 using Android.Views;
+using Android.Views.InputMethods;
 
 namespace Android.Widget
 {
@@ -121,7 +122,7 @@ namespace Android.Widget
             var handled = base.OnTouchEvent(e);
             if (e.Action == MotionEventActions.Up && IsFocused)
             {
-                Android.Views.InputMethods.InputMethodManager.Keyboard.Show(WindowToken);
+                InputMethodManager.Keyboard.Show(WindowToken);
             }
             return handled;
         }
