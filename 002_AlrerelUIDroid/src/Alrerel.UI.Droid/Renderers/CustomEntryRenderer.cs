@@ -71,8 +71,8 @@ namespace Alrerel.Droid.Renderers
 
         private void TouchHandler(object sender, View.TouchEventArgs motionEvent)
         {
-            int drawableleft = (int)motionEvent.Event.GetX();
-            if (_ClearTextIcon.IsVisible && (drawableleft > (Control.Width - Control.PaddingRight - _ClearTextIcon.IntrinsicWidth)))
+            int touchX = (int)motionEvent.Event.GetX();
+            if (_ClearTextIcon.IsVisible && (touchX > (Control.Width - Control.PaddingRight - _ClearTextIcon.IntrinsicWidth)))
             {
                 if (motionEvent.Event.Action == MotionEventActions.Up)
                 {
@@ -84,7 +84,7 @@ namespace Alrerel.Droid.Renderers
 
         private void SetRigthButtonColor()
         {
-            if ((int)Build.VERSION.SdkInt >= 21)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
                 _ClearTextIcon.SetTint(Element.PlaceholderColor.ToAndroid());
             else
             {
@@ -159,8 +159,7 @@ namespace Alrerel.Droid.Renderers
 
         private int MultiplyPixelsByDp(float px)
         {
-            int convertedValue = (int)(px * Resources.DisplayMetrics.Density);
-            return convertedValue;
+            return (int)(px * Resources.DisplayMetrics.Density);
         }
 
         protected override void Dispose(bool disposing)

@@ -21,8 +21,7 @@ namespace Alrerel.Droid.Renderers
 
             if (Control != null && e.NewElement != null)
             {
-                var element = e.NewElement;
-                var customListView = (CustomListView)element;
+                var customListView = (CustomListView)e.NewElement;
 
                 if (!customListView.RowsSelectable)
                 {

@@ -17,9 +17,7 @@ namespace Alrerel.Droid.Renderers
 
         protected override async Task<bool> OnPopViewAsync(Page page, bool animated)
         {
-            var result = await base.OnPopViewAsync(page, animated);
-
-            return result;
+            return await base.OnPopViewAsync(page, animated);
         }
 
         protected override void OnAttachedToWindow()

@@ -40,8 +40,7 @@ namespace Alrerel.Droid.Renderers
 
         int MultiplyPixelsByDp(float px)
         {
-            int convertedValue = (int)(px * Resources.DisplayMetrics.Density);
-            return convertedValue;
+            return (int)(px * Resources.DisplayMetrics.Density);
         }
     }
 }

@@ -56,7 +56,7 @@ namespace Alrerel.Droid.Renderers
 
         private static void SetBackgroundDrawabale(global::Android.Views.View nativeControl, GradientDrawable background)
         {
-            if ((int)Build.VERSION.SdkInt >= 16)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.JellyBean)
             {
                 nativeControl.Background = background;
             }

@@ -1,20 +1,15 @@
 #pragma warning disable 1591
 
-namespace Alrerel.UI.Droid
-{
-	public partial class Resource
-	{
-
-		public partial class Style
-		{
-			static Style()
-			{
-				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
-			}
-
-			private Style()
-			{
-			}
+namespace Alrerel.UI.Droid {
+	
+	
+	/// <summary>
+	///  Resource is generated automatically and holds the ids of all the project's resources.
+	/// </summary>
+	[global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "13.0.0.73")]
+	public partial class Resource {
+		static Resource() {
+			global::Android.Runtime.ResourceIdManager.UpdateIdValues();
 		}
 	}
 }
