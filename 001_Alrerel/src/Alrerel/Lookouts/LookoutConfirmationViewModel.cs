@@ -126,9 +126,9 @@ namespace Alrerel.Lookouts
             {
                 _userDialogs.HideLoading();
 
-                if ((ex is Services.ApiException a) && a.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                if ((ex is Services.ApiException apiException) && apiException.StatusCode == System.Net.HttpStatusCode.Unauthorized)
                 {
-                    await HandleException(a, showAlert: true, handleUnauthorized: true);
+                    await HandleException(apiException, showAlert: true, handleUnauthorized: true);
                     return;
                 }
 

@@ -58,9 +58,7 @@ namespace Alrerel.Lookouts
         {
             var profile = _userSettings.GetProfile();
             long? anchor = Items?.LastOrDefault()?.CreatedTime.ToFileTimeUtc();
-            var _Lookouts = await _apiService.SearchLookoutsAsync(profile.Id, PageSize, anchor);
-            
-            return _Lookouts;
+            return await _apiService.SearchLookoutsAsync(profile.Id, PageSize, anchor);
         }
 
         protected override PagedList<Lookout> GetCurrentItems()

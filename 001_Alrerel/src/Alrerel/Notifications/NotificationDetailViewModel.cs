@@ -50,8 +50,7 @@ namespace Alrerel.Notifications
 
                     if (PassedInNotification == null)
                     {
-                        var notification = await _apiService.GetNotificationDetailsAsync(LiteNotification.Id);
-                        Notification = notification;
+                        Notification = await _apiService.GetNotificationDetailsAsync(LiteNotification.Id);
                     }
                     else
                     {

@@ -89,10 +89,10 @@ namespace Alrerel.Notifications
 
             foreach (var child in parent.Children)
             {
-                var i = GetNodeDepth(division, child, depth + 1);
-                if (i.Item2)
+                var childDepth = GetNodeDepth(division, child, depth + 1);
+                if (childDepth.Item2)
                 {
-                    return i;
+                    return childDepth;
                 }
             }
 

@@ -58,8 +58,7 @@ namespace Alrerel.Notifications
                 Exception loadItemsError = null;
                 try
                 {
-                    var dvm = DivisionViewModel;
-                    dvm.Division = IsCreateNew ? await _apiService.GetDivisionForCreateNotificationAsync().ConfigureAwait(false) : await _apiService.GetDivisionForEditNotificationAsync().ConfigureAwait(false);
+                    DivisionViewModel.Division = IsCreateNew ? await _apiService.GetDivisionForCreateNotificationAsync().ConfigureAwait(false) : await _apiService.GetDivisionForEditNotificationAsync().ConfigureAwait(false);
                 }
                 catch (Exception ex)
                 {

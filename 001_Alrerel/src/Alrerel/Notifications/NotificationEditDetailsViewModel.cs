@@ -336,9 +336,9 @@ namespace Alrerel.Notifications
                 { 
                     CanRefresh = true;
 
-                    foreach (var emailTitle in EditNotification.Graph.Root.Verbiage)
+                    foreach (var verbiage in EditNotification.Graph.Root.Verbiage)
                     {
-                        emailTitle.Text = emailTitle.Text.Trim();
+                        verbiage.Text = verbiage.Text.Trim();
                     }
                     foreach (var view in CarouselViewList)
                     {
@@ -747,7 +747,7 @@ namespace Alrerel.Notifications
             string target, 
             ObservableCollectionFast<NotificationGraphNodeChoiceOption> list)
         {
-            var responseStrategy = EditNotification.Options.ResponseStrategy != NotificationResponseStrategy.Broadcast;
+            var isNotBroadcast = EditNotification.Options.ResponseStrategy != NotificationResponseStrategy.Broadcast;
             foreach (var option in options)
             {
                 list.Add(
@@ -762,7 +762,7 @@ namespace Alrerel.Notifications
                             .ToList(),
                         Callbridge = option.Callbridge,
                         Type = option.Type,
-                        Success = responseStrategy ? option.Success : false,
+                        Success = isNotBroadcast ? option.Success : false,
                         FollowupNode = option.FollowupNode
                     });
                     var lastVerbiage = list.LastOrDefault()?.Verbiage?.LastOrDefault();

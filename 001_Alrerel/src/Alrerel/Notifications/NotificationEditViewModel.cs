@@ -42,8 +42,7 @@ namespace Alrerel.Notifications
                         Exception exception = null;
                         try
                         {
-                            var defaultNotification = await _apiService.CreateDefaultNotificationAsync().ConfigureAwait(false);
-                            EditNotification = defaultNotification;
+                            EditNotification = await _apiService.CreateDefaultNotificationAsync().ConfigureAwait(false);
                             EditNotification.Graph.Root.Verbiage.Clear();
                             EditNotification.Division = GetDefaultDivision(EditNotification.Division);
                         }

@@ -83,15 +83,13 @@ namespace Alrerel.Notifications
 
                 try
                 {
-                    var result = await _apiService.GetVoiceFileStreamAsync(VoiceFileId.Value);
-
-                    VoiceFileStream = result;
+                    VoiceFileStream = await _apiService.GetVoiceFileStreamAsync(VoiceFileId.Value);
 
                     var bytes = Convert.FromBase64String(VoiceFileStream.Audio);
                     var path = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments), "Audio.wav");
-                    var developPath = _deviceService.GetSystemFilePath(path);
-                    System.IO.File.WriteAllBytes(developPath, bytes);
-                    _audioPlayer.Load(developPath);
+                    var systemFilePath = _deviceService.GetSystemFilePath(path);
+                    System.IO.File.WriteAllBytes(systemFilePath, bytes);
+                    _audioPlayer.Load(systemFilePath);
 
                     Duration = (int) _audioPlayer.Duration;
                 }

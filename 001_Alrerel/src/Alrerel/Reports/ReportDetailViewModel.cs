@@ -269,12 +269,12 @@ namespace Alrerel.Reports
 
             for (int i = 0; i < Report.Responses.Count; i++)
             {
-                var chartValues = new ChartEntry(Report.Responses.ElementAt(i).ResponseCount)
+                var chartEntry = new ChartEntry(Report.Responses.ElementAt(i).ResponseCount)
                 {
                     Color = SKColor.Parse(Report.Responses.ElementAt(i).Color)
                 };
 
-                ChartValues.Add(chartValues);
+                ChartValues.Add(chartEntry);
             }
 
             Chart.BackgroundColor = SKColor.Parse("#fbfbfb");

@@ -137,8 +137,7 @@ namespace Alrerel.Services
                 { "jailbroken", isJailbroken.ToString() }
             };
 
-            var result = await Login(loginData); // login code is cloud only atm. no country shards for login code
-            return result;
+            return await Login(loginData); // login code is cloud only atm. no country shards for login code
         }
 
         private async Task<IEnumerable<AuthModel>> Login(Dictionary<string, string> data, EnvironmentType environmentType = EnvironmentType.Cloud)

@@ -73,19 +73,19 @@ namespace Alrerel.Services
         private T GetJsonResource<T>(string resourceName)
         {
             var stream = typeof(Strings).Assembly.GetManifestResourceStream(resourceName);
-            T emergencyList;
+            T result;
             using (stream)
             {
                 using (var sr = new StreamReader(stream))
                 {
                     using (var reader = new JsonTextReader(sr))
                     {
-                        emergencyList = _serializer.Deserialize<T>(reader);
+                        result = _serializer.Deserialize<T>(reader);
                     }
                 }
             }
 
-            return emergencyList;
+            return result;
         }
 
         private static JsonSerializer _serializer { get; } = new JsonSerializer();

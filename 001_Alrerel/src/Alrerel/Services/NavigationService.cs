@@ -159,20 +159,20 @@ namespace Alrerel.Services
             {
                 var viewCreation = _viewRegistry[action.Path];
                 IViewFor view;
-                using (var page = new PerfLogger("create page", action.Path))
+                using (var perfLogger = new PerfLogger("create page", action.Path))
                     view = viewCreation.Key();
 
                 BaseViewModel viewModel;
-                using (var page = new PerfLogger("create view model", action.Path))
+                using (var perfLogger = new PerfLogger("create view model", action.Path))
                     viewModel = (action.ViewModel ?? viewCreation.Value()) as BaseViewModel;
 
-                using (var page = new PerfLogger("params view model", action.Path))
+                using (var perfLogger = new PerfLogger("params view model", action.Path))
                     viewModel.NavigationParameters = action.Parameters;
 
-                using (var page = new PerfLogger("init view model", action.Path))
+                using (var perfLogger = new PerfLogger("init view model", action.Path))
                     viewModel?.Initialize();
 
-                using (var page = new PerfLogger("set view model", action.Path))
+                using (var perfLogger = new PerfLogger("set view model", action.Path))
                     view.ViewModel = viewModel;
 
                 return view;

@@ -48,7 +48,7 @@ namespace Alrerel.ViewModels
                 var apiEx = ex as ApiException;
                 try
                 {
-                    if (apiEx.StatusCode == (HttpStatusCode)429)
+                    if (apiEx.StatusCode == HttpStatusCode.TooManyRequests)
                     {
                         await DisplayAlert(message: string.Format(Strings.retry_attempts_exceeded_text, 10),
                             title: Strings.verification_code_failed_text);

@@ -87,13 +87,13 @@ namespace Alrerel.ViewModels
         public ReactiveCommand<Unit, List<Duration>> LoadItemsCommand { get; set; }
         public ReactiveCommand<DateTime, Unit> DateSelectedCommand { get; set; }
 
-        private async Task<bool> Checkin(DateTime duration)
+        private async Task<bool> Checkin(DateTime expiration)
         {
             bool successfulCheckin = false;
             if (await _userDialogs.ConfirmAsync(new ConfirmConfig()
             {
                 Title = Strings.confirm_checkin,
-                Message = Location.FormattedAddress + "\n\n-" + Strings.until + "-\n\n" + duration.ToShortDateString(),
+                Message = Location.FormattedAddress + "\n\n-" + Strings.until + "-\n\n" + expiration.ToShortDateString(),
                 CancelText = Strings.cancel,
                 OkText = Strings.ok
             }))
@@ -106,12 +106,12 @@ namespace Alrerel.ViewModels
                     Lng = Location.Location.Longitude,
                     City = string.IsNullOrEmpty(Location.City) ? Location.County : Location.City,
                     State = Location.State,
-                    Expiration = duration
+                    Expiration = expiration
                 };
 
                 CheckInByPlace checkinPlace = new CheckInByPlace()
                 {
-                    Expiration = duration,
+                    Expiration = expiration,
                     PlaceId = Location.Id
                 };
 
@@ -177,8 +177,7 @@ namespace Alrerel.ViewModels
             }
             else
             {
-                var tempDate = DateTime.Now.AddDays((int)duration.Length);
-                await Checkin(tempDate);
+                await Checkin(DateTime.Now.AddDays((int)duration.Length));
             }
             SelectedDuration = null;
         }

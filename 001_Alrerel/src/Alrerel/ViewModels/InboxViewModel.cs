@@ -99,7 +99,7 @@ namespace Alrerel.ViewModels
 
             ShowNotification.ThrownExceptions.Subscribe(async ex => await HandleException(ex, true, true, false, false));
 
-            this.WhenAnyValue(vm => vm.SelectedItem).Where(p => p != null).InvokeCommand((ReactiveCommand<LiteRecipientNotification, Unit>)ShowNotification);
+            this.WhenAnyValue(vm => vm.SelectedItem).Where(p => p != null).InvokeCommand(ShowNotification);
         }
 
         public async Task<List<LiteRecipientNotification>> GetNotifications()

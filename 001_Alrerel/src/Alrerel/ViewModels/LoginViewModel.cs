@@ -92,8 +92,8 @@ namespace Alrerel.ViewModels
 
             ShowLogin = true;
             Title = Strings.sign_in;
-            var _version = _deviceService.GetVersion();
-            this.Version = _version.Substring(0, _version.IndexOf('('));
+            var version = _deviceService.GetVersion();
+            this.Version = version.Substring(0, version.IndexOf('('));
 
             ChangeFormCommand = ReactiveCommand.Create<string>(p =>
             {
@@ -269,14 +269,14 @@ namespace Alrerel.ViewModels
 
             DevModeCommand = ReactiveCommand.Create((Unit _) =>
             {
-                var IsTapped = DateTime.Now;
+                var tapTime = DateTime.Now;
                 if (debugMenuCounter == 0)
                 {
                     debugMenuCounter++;
                 }
                 else
                 {
-                    if ((IsTapped - lastTick).TotalSeconds <= 2)
+                    if ((tapTime - lastTick).TotalSeconds <= 2)
                     {
                         debugMenuCounter++;
                     }
@@ -299,7 +299,7 @@ namespace Alrerel.ViewModels
                         };
                     }
                 }
-                lastTick = IsTapped;
+                lastTick = tapTime;
             });
         }
 

@@ -213,8 +213,8 @@ namespace Alrerel.ViewModels
 
             if (_profile.IsCheckedIn())
             {
-                var a = _profile.GetCheckinAddress();
-                LocationCityState = string.IsNullOrEmpty(a.City) ? a.State : $"{a.City}, {a.State}";
+                var address = _profile.GetCheckinAddress();
+                LocationCityState = string.IsNullOrEmpty(address.City) ? address.State : $"{address.City}, {address.State}";
             }
             else
             {

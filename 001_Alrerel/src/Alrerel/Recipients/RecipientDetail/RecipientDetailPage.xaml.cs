@@ -28,7 +28,7 @@ namespace Alrerel.Recipients
         {
             base.OnRefresh();
 
-            var test = await this.ViewModel.LoadRecipientInfo.Execute();
+            await this.ViewModel.LoadRecipientInfo.Execute();
         }
 
         protected override void OnAppearing()

@@ -93,7 +93,7 @@ namespace Alrerel.UI.Pages
             using (new PerfLogger("OnDetached - Clear", GetType().Name))
             {
                 ControlBindings?.Value?.Clear();
-                ((BaseViewModel)ViewModel)?.Destroy();
+                ViewModel?.Destroy();
             }
         }
 
@@ -112,7 +112,7 @@ namespace Alrerel.UI.Pages
 
         protected override bool OnBackButtonPressed()
         {
-            ((BaseViewModel)ViewModel).OnBack();
+            ViewModel.OnBack();
             return true;
         }
 
@@ -121,7 +121,7 @@ namespace Alrerel.UI.Pages
         /// </summary>
         public virtual async Task<bool> GoBack()
         {
-            await ((BaseViewModel)ViewModel).OnBack();
+            await ViewModel.OnBack();
             return true;
         }
     }

@@ -50,10 +50,10 @@ namespace Alrerel.UI.Pages
                         var animation = new Animation();
 
                         var step1Width = step2.Width;
-                        Animation anonymousClassStep1Exit = new Animation(d => step1.TranslationX = d, 0, -step1Width, Easing.CubicOut);
-                        Animation anonymousClassStep2Enter = new Animation(d => step2.TranslationX = d, step1Width, 0, Easing.CubicOut);
-                        animation.WithConcurrent(anonymousClassStep1Exit, 0, 1);
-                        animation.WithConcurrent(anonymousClassStep2Enter, 0, 1);
+                        Animation step1Exit = new Animation(d => step1.TranslationX = d, 0, -step1Width, Easing.CubicOut);
+                        Animation step2Enter = new Animation(d => step2.TranslationX = d, step1Width, 0, Easing.CubicOut);
+                        animation.WithConcurrent(step1Exit, 0, 1);
+                        animation.WithConcurrent(step2Enter, 0, 1);
 
                         animation.Commit(this.step2, "Step2", 16, 250, null, async (arg1, arg2) =>
                         {

@@ -19,7 +19,7 @@ namespace Alrerel.UI.Pages
         {
             string Translate(string key)
             {
-                return (string)((IMarkupExtension)new TranslateExtension { Text = key }).ProvideValue(null);
+                return (string)new TranslateExtension { Text = key }.ProvideValue(null);
             }
 
             Label StyledLabel(string key, string style)

@@ -79,8 +79,7 @@ namespace Alrerel.UI.Pages
 				.ObserveOn(RxApp.MainThreadScheduler)
 				.Subscribe(async args =>
 				{
-					MainNavigationPage mainNavigationPage = new MainNavigationPage(new CountryPage(ViewModel.CountryViewModel), false);
-					await Navigation.PushModalAsync(mainNavigationPage);
+					await Navigation.PushModalAsync(new MainNavigationPage(new CountryPage(ViewModel.CountryViewModel), false));
 				}).DisposeWith(compositeDisposable);
 		}
 
