@@ -205,9 +205,9 @@ namespace Alrerel.Models
             return NotificationResponseStrategy.Broadcast;
         }
 
-        public string HumanizeResponseChoice(NotificationGraphNodeChoiceOptionType responseStrategy)
+        public string HumanizeResponseChoice(NotificationGraphNodeChoiceOptionType responseChoice)
         {
-            switch (responseStrategy)
+            switch (responseChoice)
             {
                 case NotificationGraphNodeChoiceOptionType.Generic:
                     return Resources.Strings.none;
@@ -222,24 +222,24 @@ namespace Alrerel.Models
             }
         }
 
-        public string HumanizeResponseChoice(string responseStrategy)
+        public string HumanizeResponseChoice(string responseChoice)
         {
-            if (responseStrategy.Equals(NotificationGraphNodeChoiceOptionType.Generic.ToString(), StringComparison.OrdinalIgnoreCase))
+            if (responseChoice.Equals(NotificationGraphNodeChoiceOptionType.Generic.ToString(), StringComparison.OrdinalIgnoreCase))
             {
                 return Resources.Strings.none;
             }
 
-            if (responseStrategy.Equals(NotificationGraphNodeChoiceOptionType.Callbridge.ToString(), StringComparison.OrdinalIgnoreCase))
+            if (responseChoice.Equals(NotificationGraphNodeChoiceOptionType.Callbridge.ToString(), StringComparison.OrdinalIgnoreCase))
             {
                 return Resources.Strings.call_bridge;
             }
 
-            if (responseStrategy.Equals(NotificationGraphNodeChoiceOptionType.Followup.ToString(), StringComparison.OrdinalIgnoreCase))
+            if (responseChoice.Equals(NotificationGraphNodeChoiceOptionType.Followup.ToString(), StringComparison.OrdinalIgnoreCase))
             {
                 return Resources.Strings.followup;
             }
 
-            if (responseStrategy.Equals(NotificationGraphNodeChoiceOptionType.RecipientNotAvailable.ToString(), StringComparison.OrdinalIgnoreCase))
+            if (responseChoice.Equals(NotificationGraphNodeChoiceOptionType.RecipientNotAvailable.ToString(), StringComparison.OrdinalIgnoreCase))
             {
                 return Resources.Strings.recipient_not_available;
             }
@@ -247,24 +247,24 @@ namespace Alrerel.Models
             return null;
         }
 
-        public NotificationGraphNodeChoiceOptionType ReverseResponseChoiceHumanization(string responseStrategy)
+        public NotificationGraphNodeChoiceOptionType ReverseResponseChoiceHumanization(string responseChoice)
         {
-            if (responseStrategy.Equals(Resources.Strings.none, StringComparison.OrdinalIgnoreCase))
+            if (responseChoice.Equals(Resources.Strings.none, StringComparison.OrdinalIgnoreCase))
             {
                 return NotificationGraphNodeChoiceOptionType.Generic;
             }
 
-            if (responseStrategy.Equals(Resources.Strings.call_bridge, StringComparison.OrdinalIgnoreCase))
+            if (responseChoice.Equals(Resources.Strings.call_bridge, StringComparison.OrdinalIgnoreCase))
             {
                 return NotificationGraphNodeChoiceOptionType.Callbridge;
             }
 
-            if (responseStrategy.Equals(Resources.Strings.followup, StringComparison.OrdinalIgnoreCase))
+            if (responseChoice.Equals(Resources.Strings.followup, StringComparison.OrdinalIgnoreCase))
             {
                 return NotificationGraphNodeChoiceOptionType.Followup;
             }
 
-            if (responseStrategy.Equals(Resources.Strings.recipient_not_available, StringComparison.OrdinalIgnoreCase))
+            if (responseChoice.Equals(Resources.Strings.recipient_not_available, StringComparison.OrdinalIgnoreCase))
             {
                 return NotificationGraphNodeChoiceOptionType.RecipientNotAvailable;
             }

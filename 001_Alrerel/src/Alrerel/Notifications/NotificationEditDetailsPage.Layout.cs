@@ -76,7 +76,7 @@ namespace Alrerel.Notifications
 			Content = grid;
 		}
 
-		public async void NextStep()
+		public async void RemoveSelectedTarget()
 		{
 	        string forRemove = ViewModel.TabList[tabView.SelectedIndex];
 	        if (!Strings._default.Equals(forRemove, StringComparison.OrdinalIgnoreCase)) {

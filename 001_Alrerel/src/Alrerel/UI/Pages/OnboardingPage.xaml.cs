@@ -75,7 +75,7 @@ namespace Alrerel.UI.Pages
 
                         var step2Exit = new Animation();
 
-                        if (Device.RuntimePlatform == "Android")
+                        if (Device.RuntimePlatform == Device.Android)
                         {
                             step2Exit = new Animation(d => step1.TranslationX = d, 0, -step1Width, Easing.CubicOut);
                         }
