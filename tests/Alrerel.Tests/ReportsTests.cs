@@ -41,6 +41,8 @@ namespace Alrerel.Tests
                 report.Report.TotalContacted, report.Report.TotalNotContacted));
             Assert.Equal("2", report.TotalResponses);
 
+            // The running indicator lies over the responses until the load has ended.
+            Assert.True(phone.WaitFor(s => !s.Contains("(loading...)")), phone.Screen());
             phone.Tap("] I can cover");
             phone.Shows("== [0] < I can cover (1) [ReportResponseListPage] ==");
             Assert.Contains("] * Frank Miller\n", phone.Screen());
