@@ -55,9 +55,13 @@ namespace Alrerel.AudioRecorder
 
         public async Task StopRecording(bool continueProcessing = true)
         {
-            if (!IsRecording)
-                return;
-            IsRecording = false;
+            // The timeout's continuation and the user's stop may arrive at once: only one stops the stream and ends the file.
+            lock (_filePath)
+            {
+                if (!IsRecording)
+                    return;
+                IsRecording = false;
+            }
             await _stream.Stop();
             _stream.OnBroadcast -= Stream_OnBroadcast;
             lock (_file)

@@ -61,7 +61,8 @@ namespace Alrerel.Lookouts
                 .Where(x => x != null)
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(location => 
-                addressLabel.Text = location.FullFormattedAddress);
+                addressLabel.Text = location.FullFormattedAddress)
+                .DisposeWith(compositeDisposable);
 
             this.WhenAnyValue(v => v.ViewModel.ShowLookoutLocationDetail)
                 .DistinctUntilChanged()
@@ -70,7 +71,8 @@ namespace Alrerel.Lookouts
                 {
                     addressDetailButton.IsVisible = !show;
                     addressDetailEntry.IsVisible = show;
-                });
+                })
+                .DisposeWith(compositeDisposable);
 
             // Evaluate when Lookout Title was entered
             this.WhenAnyValue(v => v.ViewModel.LookoutTitle)
@@ -80,7 +82,8 @@ namespace Alrerel.Lookouts
                 .Subscribe(isInputValid =>
                 {
                     ViewModel.IsTitleValid = isInputValid;
-                });
+                })
+                .DisposeWith(compositeDisposable);
 
             // Evaluate when Lookout Description was entered
             this.WhenAnyValue(v => v.ViewModel.LookoutDescription)
@@ -90,7 +93,8 @@ namespace Alrerel.Lookouts
                 .Subscribe(isInputValid =>
                 {
                     ViewModel.IsDetailsValid = isInputValid;
-                });
+                })
+                .DisposeWith(compositeDisposable);
 
             this.WhenAnyValue(x => x.ViewModel)
                 .Where(x => x != null && x.Initialized == false)

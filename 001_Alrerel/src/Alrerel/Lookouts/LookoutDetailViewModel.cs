@@ -88,7 +88,7 @@ namespace Alrerel.Lookouts
 
         public ObservableCollectionFast<string> ThumbnailPhotos
         {
-            get => _thumbnailPhotos ?? new ObservableCollectionFast<string>();
+            get => _thumbnailPhotos ?? (_thumbnailPhotos = new ObservableCollectionFast<string>());
             set => this.RaiseAndSetIfChanged(ref _thumbnailPhotos, value);
         }
 
@@ -340,7 +340,7 @@ namespace Alrerel.Lookouts
             }, this.WhenAnyValue(x => x.Photos.Count).Select(x => x <= 2));
 
             TakePhotosCommand.ThrownExceptions.Subscribe(async ex => await HandleException(ex, true, true));
-            TakePhotosCommand.IsExecuting.StartWith(false)
+            TakePhotosCommand.IsExecuting.CombineLatest(LoadItemsCommand.IsExecuting, (taking, loading) => taking || loading).StartWith(false)
                  .ToProperty(this, x => x.IsLoading, out _isLoading);
 
             DeletePhoto = ReactiveCommand.Create<string>(

@@ -40,7 +40,7 @@ namespace Alrerel.Lookouts
 			this
 				.WhenAnyValue (x => x.ViewModel.Initialized)
 				.ObserveOn (RxApp.MainThreadScheduler)
-				.Subscribe (x => listView.IsVisible = true)
+				.Subscribe (x => listView.IsVisible = x)
 				.DisposeWith (compositeDisposable);
 
 			this

@@ -77,6 +77,11 @@ namespace Alrerel.Models
                 return Resources.Strings.pager_two_way;
             }
 
+            if (target.Equals(NotificationGraphVerbiageTargets.PhoneAnsweringMachine.ToString(), StringComparison.OrdinalIgnoreCase))
+            {
+                return Resources.Strings.phone_answering_machine;
+            }
+
             if (target.Equals(NotificationGraphVerbiageTargets.Sms.ToString(), StringComparison.OrdinalIgnoreCase))
             {
                 return Resources.Strings.sms;

@@ -155,7 +155,10 @@ namespace Alrerel.Notifications
             Seek = new Command<double>((position) =>
             {
                 _audioPlayer.Seek(position);
-                _audioPlayer.Play();
+                if (IsPlaying)
+                    _audioPlayer.Play();
+                else
+                    PlayAudio.Execute(null);
             });
             ChangeAudioVolume = new Command(_ => _audioPlayer.SetVolume(Volume));
         }

@@ -160,7 +160,7 @@ namespace Alrerel.Notifications
                 }
             });
 
-            PlayAudio = ReactiveCommand.Create<int>(async (id) =>
+            PlayAudio = ReactiveCommand.CreateFromTask<int>(async (id) =>
             {
                 if (!Validate(id))
                 {
@@ -207,6 +207,7 @@ namespace Alrerel.Notifications
                     });
                 }
             });
+            PlayAudio.ThrownExceptions.Subscribe(async ex => await HandleException(ex, true, true));
 
             UploadAudio = ReactiveCommand.CreateFromTask(async () =>
             {

@@ -80,7 +80,7 @@ namespace Alrerel.Reports
                 return true;
             });
             LoadItemsCommand
-                .IsExecuting.StartWith(false)
+                .IsExecuting.CombineLatest(ReportDetail.IsExecuting, (loading, opening) => loading || opening).StartWith(false)
                 .ToProperty(this, x => x.IsLoading, out _isLoading, initialValue: false);
 
             LoadItemsCommand.ThrownExceptions

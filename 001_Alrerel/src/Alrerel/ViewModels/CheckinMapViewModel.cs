@@ -315,7 +315,7 @@ namespace Alrerel.ViewModels
                 await GetCurrentPositionAndAddress(silent: false);
             });
 
-            _isExecuting = LoadCurrentLocationCommand.IsExecuting.StartWith(false).SubscribeOn(RxApp.MainThreadScheduler).ToProperty(this, x => x.IsExecuting);
+            _isExecuting = LoadCurrentLocationCommand.IsExecuting.CombineLatest(InitCommand.IsExecuting, (loading, initializing) => loading || initializing).StartWith(false).SubscribeOn(RxApp.MainThreadScheduler).ToProperty(this, x => x.IsExecuting);
 
             LoadCurrentLocationCommand.ThrownExceptions.Subscribe(async ex =>
             {

@@ -117,6 +117,7 @@ namespace Alrerel.ViewModels
                 }
                 catch (Exception crash)
                 {
+                    _logsFileService.SetOutErrorStream();
                     _tracker.TrackException(crash, 
                         new Dictionary<string, string> {{"CRASH", "Reported Problem Action"}, 
                             {"User", Profile.FullName}});

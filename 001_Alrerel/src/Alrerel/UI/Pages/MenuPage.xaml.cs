@@ -24,7 +24,7 @@ namespace Alrerel.UI.Pages
 				.Subscribe(x =>
 				{
 					SetCheckedInStatus(x.Item1);
-				});
+				}).DisposeWith(compositeDisposable);
 		}
 
 		protected async override void OnAppearing()

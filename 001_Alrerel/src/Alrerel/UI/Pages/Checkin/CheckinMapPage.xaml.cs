@@ -52,6 +52,7 @@ namespace Alrerel.UI.Pages
         {
             base.OnAppearing();
             InitPage();
+            CrossConnectivity.Current.ConnectivityChanged += Current_ConnectivityChanged;
 
             if (Device.RuntimePlatform == Device.Android)
             {
@@ -68,8 +69,6 @@ namespace Alrerel.UI.Pages
                         });
                 }
             });
-
-            CrossConnectivity.Current.ConnectivityChanged += Current_ConnectivityChanged;
         }
 
         protected override void SetupBindings(CompositeDisposable compositeDisposable)

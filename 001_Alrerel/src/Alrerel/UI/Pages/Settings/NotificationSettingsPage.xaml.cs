@@ -34,7 +34,7 @@ namespace Alrerel.UI.Pages
                     this.statusIcon.Source = _push_NotificationsAllowed;
                 else
                     this.statusIcon.Source = _pushNotificationsNotallowed;
-            });
+            }).DisposeWith(compositeDisposable);
 
             this.WhenAnyValue(x => x.ViewModel.IsPushProfileAdded).Subscribe(x => {
                 this.learnMoreButton.IsVisible = true;
@@ -42,7 +42,7 @@ namespace Alrerel.UI.Pages
                     this.profileStatusIcon.Source = _push_NotificationsAllowed;
                 else
                     this.profileStatusIcon.Source = _pushNotificationsNotallowed;
-            });
+            }).DisposeWith(compositeDisposable);
 
             this.WhenAnyValue(x => x.ViewModel.LoadSettings)
                 .SelectMany(x => x.Execute()).Subscribe().DisposeWith(compositeDisposable);
